@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Selrevia.App.Avalonia.Views.Dialogs;
+
+public partial class ContextHelpDialog : UserControl
+{
+	public ContextHelpDialog()
+	{
+		// Loads the paired .axaml layout; named controls stay null until this runs.
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Selrevia.App.Avalonia.Views.Dialogs;
+
+public partial class DiagnosticLogDialog : UserControl
+{
+	public DiagnosticLogDialog()
+	{
+		// Loads the paired .axaml layout; named controls stay null until this runs.
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,15 @@
+using Selrevia.App.Services.Settings;
+using Selrevia.App.ViewModels;
+
+namespace Selrevia.App.Services.Dialogs;
+
+/// <summary>
+/// CanViewDiagnosticLog decides whether the diagnostic log button is offered.
+/// </summary>
+public sealed record InstanceStatusPrompt(
+	string Title,
+	string Status,
+	string Report,
+	string DiagnosticLogButtonText,
+	string CloseButtonText,
+	bool CanViewDiagnosticLog);

@@ -1,0 +1,65 @@
+namespace Selrevia.App.ViewModels;
+
+
+using Selrevia.Core.Host;
+using Selrevia.Core.Intake;
+using Selrevia.Core.Mail;
+using Selrevia.Core.Processing;
+using Selrevia.Core.Security;
+
+/// <summary>
+/// UI phase marker for a host or bootstrap progress row.
+/// </summary>
+public enum InstallationPhaseState
+{
+	/// <summary>
+	/// Work has not started.
+	/// </summary>
+	Pending,
+
+	/// <summary>
+	/// Work is currently running.
+	/// </summary>
+	Current,
+
+	/// <summary>
+	/// Work completed successfully.
+	/// </summary>
+	Complete,
+}
+
+/// <summary>
+/// Display row for one installation phase.
+/// </summary>
+public sealed record InstallationPhaseItem(string Id, string Marker, string Title, string Status, InstallationPhaseState State);
+
+/// <summary>
+/// Main screen selected in the portable shell.
+/// </summary>
+public enum ApplicationMainPage
+{
+	/// <summary>
+	/// Archive workspace.
+	/// </summary>
+	Archive,
+
+	/// <summary>
+	/// Search and navigation workspace.
+	/// </summary>
+	Find,
+
+	/// <summary>
+	/// Analytics and trend workspace.
+	/// </summary>
+	Analytics,
+
+	/// <summary>
+	/// Full import history and restore workspace.
+	/// </summary>
+	History,
+
+	/// <summary>
+	/// Main help workspace.
+	/// </summary>
+	Help,
+}

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace Selrevia.App.Views;
+
+public partial class AvailabilityHubView : UserControl
+{
+	/// <summary>
+	/// Card layout and bindings live in the XAML; compiled bindings check property names at build
+	/// time.
+	/// </summary>
+	public AvailabilityHubView()
+	{
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,631 @@
+using System.Globalization;
+using Selrevia.Core.Containers;
+
+namespace Selrevia.Core.Deployment;
+
+/// <summary>
+/// Optional monitoring module: the definition runs Prometheus as the main container, and the
+/// supporting containers expose metrics ports on the "default" network for it to scrape.
+/// </summary>
+public static class MonitoringManagedContainerModule
+{
+    public const string ModuleId = "server-monitoring";
+    public const int SchemaVersion = 1;
+    public const string PrometheusImageReference = "prom/prometheus:latest";
+    public const string PrometheusVersionPrefix = "3";
+    public const string NodeExporterImageReference = "prom/node-exporter:latest";
+    public const string NodeExporterVersionPrefix = "1";
+    public const string CadvisorImageReference = "ghcr.io/google/cadvisor:v0.60.5";
+    public const string PostgresExporterImageReference =
+        "quay.io/prometheuscommunity/postgres-exporter:v0.20.1";
+    public const string RedisExporterImageReference =
+        "oliver006/redis_exporter:v1.84.0";
+    public const string SummaryCollectorImageReference =
+        "python:3.13.11-alpine3.23";
+    public const string RetentionDaysSettingKey = "retention-days";
+    public const string StorageLimitMibSettingKey = "storage-limit-mib";
+    public const string ScrapeIntervalSecondsSettingKey =
+        "scrape-interval-seconds";
+    /// <summary>
+    /// Thirty days is both the definition's default and the value Create writes, so the two stay
+    /// equal only while both read this constant.
+    /// </summary>
+    public const int DetailedRetentionDays = 30;
+    public const int MinimumRetentionDays = 1;
+    public const int MaximumRetentionDays = 365;
+    /// <summary>
+    /// The storage limit may range from 1024 to 2048 MiB; StorageLimitMib is both the default and
+    /// the upper bound, so raising it widens the range as well.
+    /// </summary>
+    public const int MinimumStorageLimitMib = 1024;
+    public const int StorageLimitMib = 2048;
+    /// <summary>
+    /// The scrape interval uses this value as default, minimum and maximum, so the setting is fixed
+    /// at 30 seconds and any other value fails validation.
+    /// </summary>
+    public const int ScrapeIntervalSeconds = 30;
+
+    /// <summary>
+    /// Settings are bound either to Prometheus command arguments or to a configuration file entry,
+    /// and each default is written with the invariant culture so the digits don't depend on the
+    /// host locale.
+    /// </summary>
+    public static ManagedContainerModuleDefinition Definition { get; } =
+        new(
+            ModuleId,
+            SchemaVersion,
+            new(
+                "prometheus",
+                new(PrometheusImageReference, false, PrometheusVersionPrefix),
+                ["default"],
+                [9090],
+                false,
+                false,
+                Supporting:
+                [
+                    new(
+                        "host-metrics",
+                        "node-exporter",
+                        new(
+                            NodeExporterImageReference,
+                            false,
+                            NodeExporterVersionPrefix
+                        ),
+                        ["default"],
+                        [9100],
+                        new(0, 64, 16),
+                        [
+                            new(
+                                "metrics-port",
+                                ManagedContainerHealthCheckKind.Tcp,
+                                "node-exporter:9100",
+                                5
+                            )
+                        ],
+                        ManagedContainerHostAccess.ReadOnlySystemMetrics
+                    ),
+                    new(
+                        "container-metrics",
+                        "cadvisor",
+                        new(CadvisorImageReference, false),
+                        ["default"],
+                        [8080],
+                        new(0, 96, 16),
+                        [
+                            new(
+                                "metrics-port",
+                                ManagedContainerHealthCheckKind.Tcp,
+                                "cadvisor:8080",
+                                5
+                            )
+                        ],
+                        ManagedContainerHostAccess.ReadOnlySystemMetrics
+                    ),
+                    new(
+                        "database-metrics",
+                        "postgres-exporter",
+                        new(PostgresExporterImageReference, false),
+                        ["default"],
+                        [9187],
+                        new(0, 64, 16),
+                        [
+                            new(
+                                "metrics-port",
+                                ManagedContainerHealthCheckKind.Tcp,
+                                "postgres-exporter:9187",
+                                5
+                            )
+                        ],
+                        ManagedContainerHostAccess.None
+                    ),
+                    new(
+                        "queue-metrics",
+                        "redis-exporter",
+                        new(RedisExporterImageReference, false),
+                        ["default"],
+                        [9121],
+                        new(0, 64, 16),
+                        [
+                            new(
+                                "metrics-port",
+                                ManagedContainerHealthCheckKind.Tcp,
+                                "redis-exporter:9121",
+                                5
+                            )
+                        ],
+                        ManagedContainerHostAccess.None
+                    ),
+                    new(
+                        "daily-summaries",
+                        "monitoring-summary",
+                        new(SummaryCollectorImageReference, false),
+                        ["default"],
+                        Array.Empty<int>(),
+                        new(0, 64, 16),
+                        [
+                            new(
+                                "collector-process",
+                                ManagedContainerHealthCheckKind.Command,
+                                "python3 --version",
+                                5
+                            )
+                        ],
+                        ManagedContainerHostAccess.None
+                    )
+                ]
+            ),
+            new(0, 256, 64),
+            [
+                new(
+                    RetentionDaysSettingKey,
+                    ManagedContainerSettingKind.Integer,
+                    true,
+                    new(
+                        ManagedContainerSettingBindingKind.CommandArgument,
+                        "--storage.tsdb.retention.time"
+                    ),
+                    DetailedRetentionDays.ToString(
+                        CultureInfo.InvariantCulture
+                    ),
+                    MinimumRetentionDays,
+                    MaximumRetentionDays
+                ),
+                new(
+                    StorageLimitMibSettingKey,
+                    ManagedContainerSettingKind.Integer,
+                    true,
+                    new(
+                        ManagedContainerSettingBindingKind.CommandArgument,
+                        "--storage.tsdb.retention.size"
+                    ),
+                    StorageLimitMib.ToString(CultureInfo.InvariantCulture),
+                    MinimumStorageLimitMib,
+                    StorageLimitMib
+                ),
+                new(
+                    ScrapeIntervalSecondsSettingKey,
+                    ManagedContainerSettingKind.Integer,
+                    true,
+                    new(
+                        ManagedContainerSettingBindingKind.ConfigurationFile,
+                        "prometheus.yml.scrape_interval"
+                    ),
+                    ScrapeIntervalSeconds.ToString(
+                        CultureInfo.InvariantCulture
+                    ),
+                    ScrapeIntervalSeconds,
+                    ScrapeIntervalSeconds
+                )
+            ],
+            new HashSet<string>(StringComparer.Ordinal),
+            [
+                new(
+                    "ready",
+                    ManagedContainerHealthCheckKind.Http,
+                    "http://127.0.0.1:9090/-/ready",
+                    5
+                )
+            ],
+            new(
+                ManagedContainerBackupDisposition.EphemeralTelemetry,
+                ["core.n8n"],
+                [],
+                true,
+                true,
+                true,
+                true
+            ),
+            "CompositionMonitoringTitle",
+            "CompositionMonitoringDescription",
+            ManagedContainerModuleRole.Optional,
+            25
+        );
+
+    /// <summary>
+    /// Built through Create, so even the disabled configuration passes validation when the type is
+    /// first initialised; an invalid default here would throw during type initialisation.
+    /// </summary>
+    public static ManagedContainerModuleConfiguration Disabled { get; } =
+        Create(false, false);
+
+    /// <summary>
+    /// The three settings it writes match the definition's defaults, and the configuration is
+    /// validated before it is returned, so a mismatch with Definition throws here rather than
+    /// later.
+    /// </summary>
+    public static ManagedContainerModuleConfiguration Create(
+        bool enabled,
+        bool suspended = false
+    )
+    {
+        var configuration = new ManagedContainerModuleConfiguration(
+            Definition.SchemaVersion,
+            Definition.ModuleId,
+            enabled,
+            Definition.DefaultResources,
+            [
+                new(
+                    RetentionDaysSettingKey,
+                    DetailedRetentionDays.ToString(
+                        CultureInfo.InvariantCulture
+                    ),
+                    false
+                ),
+                new(
+                    StorageLimitMibSettingKey,
+                    StorageLimitMib.ToString(CultureInfo.InvariantCulture),
+                    false
+                ),
+                new(
+                    ScrapeIntervalSecondsSettingKey,
+                    ScrapeIntervalSeconds.ToString(
+                        CultureInfo.InvariantCulture
+                    ),
+                    false
+                )
+            ],
+            [],
+            suspended
+        );
+        ManagedContainerModuleValidation.EnsureValidConfiguration(
+            Definition,
+            configuration
+        );
+        return configuration;
+    }
+
+    /// <summary>
+    /// Validation runs first so that Single finds exactly one retention entry and the value is a
+    /// valid integer. NumberStyles.None accepts digits only, so "30" parses but " 30" or "-1"
+    /// throws.
+    /// </summary>
+    public static int GetRetentionDays(
+        ManagedContainerModuleConfiguration configuration
+    )
+    {
+        ManagedContainerModuleValidation.EnsureValidConfiguration(
+            Definition,
+            configuration
+        );
+        return int.Parse(
+            configuration.Settings.Single(item =>
+                item.Key == RetentionDaysSettingKey
+            ).Value,
+            NumberStyles.None,
+            CultureInfo.InvariantCulture
+        );
+    }
+
+    /// <summary>
+    /// Monitoring adds no resource rules beyond the shared validation, unlike the Playwright and
+    /// Qdrant modules.
+    /// </summary>
+    public static void EnsureValid(
+        ManagedContainerModuleConfiguration configuration
+    ) =>
+        ManagedContainerModuleValidation.EnsureValidConfiguration(
+            Definition,
+            configuration
+        );
+}
+
+/// <summary>
+/// Optional browser-automation module reached by other containers at InternalEndpoint on port 8931.
+/// </summary>
+public static class PlaywrightManagedContainerModule
+{
+    public const string ModuleId = "playwright";
+    public const int SchemaVersion = 1;
+    public const string ImageReference = "mcr.microsoft.com/playwright/mcp:latest";
+    public const string VersionPrefix = "0.0";
+    public const string SharedBrowserContextSettingKey =
+        "shared-browser-context";
+    /// <summary>
+    /// The host and port in this endpoint must agree with the container name and the port 8931 used
+    /// in Definition and its health check.
+    /// </summary>
+    public const string InternalEndpoint = "http://playwright:8931/mcp";
+    public const long MinimumMemoryMib = 1024;
+    public const long MaximumMemoryMib = 8192;
+    /// <summary>
+    /// Default, minimum and maximum memory are all whole multiples of 1024 MiB, which EnsureValid
+    /// requires.
+    /// </summary>
+    public const long DefaultMemoryMib = 1024;
+
+    /// <summary>
+    /// Shared memory in the default resources is set to DefaultMemoryMib, and EnsureValid demands
+    /// that exact value, so changing one without the other makes every configuration fail.
+    /// </summary>
+    public static ManagedContainerModuleDefinition Definition { get; } =
+        new(
+            ModuleId,
+            SchemaVersion,
+            new(
+                ModuleId,
+                new(ImageReference, false, VersionPrefix),
+                ["default"],
+                [8931],
+                true,
+                true
+            ),
+            new(0, DefaultMemoryMib, DefaultMemoryMib),
+            [
+                new(
+                    SharedBrowserContextSettingKey,
+                    ManagedContainerSettingKind.Boolean,
+                    true,
+                    new(
+                        ManagedContainerSettingBindingKind.EnvironmentVariable,
+                        "PLAYWRIGHT_MCP_SHARED_BROWSER_CONTEXT"
+                    ),
+                    bool.FalseString.ToLowerInvariant(),
+                    null,
+                    null,
+                    null,
+                    "PlaywrightSharedBrowserContextLabel",
+                    "PlaywrightSharedBrowserContextDescription",
+                    true
+                )
+            ],
+            new HashSet<string>(StringComparer.Ordinal)
+            {
+                "PLAYWRIGHT_MCP_ALLOWED_HOSTS",
+                "PLAYWRIGHT_MCP_HEADLESS",
+                "PLAYWRIGHT_MCP_HOST",
+                "PLAYWRIGHT_MCP_PORT",
+                "PLAYWRIGHT_MCP_SANDBOX",
+                "PLAYWRIGHT_MCP_NO_SANDBOX"
+            },
+            [
+                new(
+                    "mcp-port",
+                    ManagedContainerHealthCheckKind.Tcp,
+                    "playwright:8931",
+                    5
+                )
+            ],
+            new(
+                ManagedContainerBackupDisposition.Reconstructible,
+                ["core.n8n"],
+                [],
+                true,
+                true,
+                true,
+                true
+            ),
+            "CompositionPlaywrightTitle",
+            "CompositionPlaywrightDescription",
+            ManagedContainerModuleRole.Optional,
+            100
+        );
+
+    public static ManagedContainerModuleConfiguration Disabled { get; } =
+        Create(false, null, false);
+
+    /// <summary>
+    /// Only memory is taken from the caller; CPU and shared memory always come from the defaults. A
+    /// null variables list becomes empty.
+    /// </summary>
+    public static ManagedContainerModuleConfiguration Create(
+        bool enabled,
+        IReadOnlyList<ManagedContainerEnvironmentVariable>? variables = null,
+        bool sharedBrowserContext = false,
+        bool suspended = false,
+        long memoryMib = DefaultMemoryMib
+    )
+    {
+        var configuration = new ManagedContainerModuleConfiguration(
+            Definition.SchemaVersion,
+            Definition.ModuleId,
+            enabled,
+            Definition.DefaultResources with { MemoryMib = memoryMib },
+            [
+                new(
+                    SharedBrowserContextSettingKey,
+                    sharedBrowserContext.ToString().ToLowerInvariant(),
+                    false
+                )
+            ],
+            variables ?? [],
+            suspended
+        );
+        EnsureValid(configuration);
+        return configuration;
+    }
+
+    /// <summary>
+    /// The module-specific checks run after the shared validation. CPU must be 0 or 100, shared
+    /// memory must equal DefaultMemoryMib, and memory must lie between 1024 and 8192 MiB in steps
+    /// of 1024. For example, 2048 passes while 1536 and 9216 are rejected.
+    /// </summary>
+    public static void EnsureValid(
+        ManagedContainerModuleConfiguration configuration
+    )
+    {
+        ManagedContainerModuleValidation.EnsureValidConfiguration(
+            Definition,
+            configuration
+        );
+        if (
+            (configuration.Resources.CpuLimitPercent != 0
+                && configuration.Resources.CpuLimitPercent != 100)
+            || configuration.Resources.SharedMemoryMib
+                != DefaultMemoryMib
+            || configuration.Resources.MemoryMib is < MinimumMemoryMib
+                or > MaximumMemoryMib
+            || configuration.Resources.MemoryMib % 1024 != 0
+        )
+        {
+            throw new InvalidOperationException(
+                "Playwright resource limits are invalid."
+            );
+        }
+    }
+}
+
+/// <summary>
+/// Optional vector database module. The backup-mode setting chooses whether scheduled backups take
+/// the data or only the configuration.
+/// </summary>
+public static class QdrantManagedContainerModule
+{
+    public const string ModuleId = "qdrant";
+    public const int SchemaVersion = 1;
+    public const string ImageReference = "qdrant/qdrant:latest";
+    public const string VersionPrefix = "1";
+    public const string InternalEndpoint = "http://qdrant:6333";
+    public const string BackupModeSettingKey = "backup-mode";
+    public const string BackupModeConfigurationAndData =
+        "configuration-and-data";
+    public const string BackupModeConfigurationOnly = "configuration-only";
+    public const long MinimumMemoryMib = 1024;
+    public const long MaximumMemoryMib = 8192;
+    /// <summary>
+    /// Shared memory for this module is fixed at 64 MiB rather than tied to memory, as it is for
+    /// Playwright; EnsureValid checks the literal 64.
+    /// </summary>
+    public const long DefaultMemoryMib = 1024;
+
+    /// <summary>
+    /// The backup-mode setting has a Runtime binding, so it is not passed to the container;
+    /// IncludesDataInScheduledBackup reads it back instead.
+    /// </summary>
+    public static ManagedContainerModuleDefinition Definition { get; } =
+        new(
+            ModuleId,
+            SchemaVersion,
+            new(
+                ModuleId,
+                new(ImageReference, false, VersionPrefix),
+                ["default"],
+                [6333, 6334],
+                false,
+                true
+            ),
+            new(0, DefaultMemoryMib, 64),
+            [
+                new(
+                    BackupModeSettingKey,
+                    ManagedContainerSettingKind.Enumeration,
+                    true,
+                    new(ManagedContainerSettingBindingKind.Runtime, "backupMode"),
+                    BackupModeConfigurationAndData,
+                    null,
+                    null,
+                    [
+                        BackupModeConfigurationAndData,
+                        BackupModeConfigurationOnly
+                    ],
+                    "QdrantBackupModeLabel",
+                    "QdrantBackupModeDescription",
+                    true
+                )
+            ],
+            new HashSet<string>(StringComparer.Ordinal)
+            {
+                "QDRANT__SERVICE__API_KEY",
+                "QDRANT__TELEMETRY_DISABLED",
+                "QDRANT__SERVICE__HOST",
+                "QDRANT__SERVICE__HTTP_PORT",
+                "QDRANT__SERVICE__GRPC_PORT",
+                "QDRANT__STORAGE__STORAGE_PATH",
+                "QDRANT__STORAGE__SNAPSHOTS_PATH"
+            },
+            [
+                new(
+                    "ready",
+                    ManagedContainerHealthCheckKind.Http,
+                    "http://127.0.0.1:6333/readyz",
+                    5
+                )
+            ],
+            new(
+                ManagedContainerBackupDisposition.OnlineData,
+                ["core.n8n"],
+                [],
+                true,
+                true,
+                true,
+                true
+            ),
+            "CompositionQdrantTitle",
+            "CompositionQdrantDescription",
+            ManagedContainerModuleRole.Optional,
+            100
+        );
+
+    public static ManagedContainerModuleConfiguration Disabled { get; } =
+        Create(false);
+
+    /// <summary>
+    /// includeDataInScheduledBackup maps true to "configuration-and-data" and false to
+    /// "configuration-only", the only two allowed values.
+    /// </summary>
+    public static ManagedContainerModuleConfiguration Create(
+        bool enabled,
+        bool includeDataInScheduledBackup = true,
+        bool suspended = false,
+        long memoryMib = DefaultMemoryMib
+    )
+    {
+        var configuration = new ManagedContainerModuleConfiguration(
+            Definition.SchemaVersion,
+            Definition.ModuleId,
+            enabled,
+            Definition.DefaultResources with { MemoryMib = memoryMib },
+            [
+                new(
+                    BackupModeSettingKey,
+                    includeDataInScheduledBackup
+                        ? BackupModeConfigurationAndData
+                        : BackupModeConfigurationOnly,
+                    false
+                )
+            ],
+            [],
+            suspended
+        );
+        EnsureValid(configuration);
+        return configuration;
+    }
+
+    /// <summary>
+    /// Validation before lookup guarantees exactly one backup-mode entry; any value other than
+    /// configuration-and-data counts as configuration only.
+    /// </summary>
+    public static bool IncludesDataInScheduledBackup(
+        ManagedContainerModuleConfiguration configuration
+    )
+    {
+        EnsureValid(configuration);
+        return configuration.Settings.Single(item =>
+            item.Key == BackupModeSettingKey
+        ).Value == BackupModeConfigurationAndData;
+    }
+
+    public static void EnsureValid(
+        ManagedContainerModuleConfiguration configuration
+    )
+    {
+        ManagedContainerModuleValidation.EnsureValidConfiguration(
+            Definition,
+            configuration
+        );
+        // The CPU and memory rules are the same as Playwright's; only the fixed shared-memory
+        // value of 64 differs.
+        if (
+            (configuration.Resources.CpuLimitPercent != 0
+                && configuration.Resources.CpuLimitPercent != 100)
+            || configuration.Resources.SharedMemoryMib != 64
+            || configuration.Resources.MemoryMib is < MinimumMemoryMib
+                or > MaximumMemoryMib
+            || configuration.Resources.MemoryMib % 1024 != 0
+        )
+        {
+            throw new InvalidOperationException(
+                "Qdrant resource limits are invalid."
+            );
+        }
+    }
+}
