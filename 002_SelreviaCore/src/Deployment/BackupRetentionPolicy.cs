@@ -13,7 +13,7 @@ public static class BackupRetentionPolicy
     /// Schema 3 requires AllCopiesForDays to be 0. Schema 4 and later require 1 to 365 days, with
     /// Daily at least as long. Other versions and null are invalid.
     /// </summary>
-    public static bool IsValid(BackupRetention retention, int schemaVersion)
+    public static bool IsValid(BackupRetention? retention, int schemaVersion)
     {
         if (retention is null)
             return false;

@@ -97,6 +97,19 @@ public static partial class CoreManagedContainerModules
         };
 
     /// <summary>
+    /// An installation runs exactly n8n, PostgreSQL and Caddy, each once and in any order.
+    /// </summary>
+    private static void ValidateComponentList(IReadOnlyList<string>? components)
+    {
+        if (components is null
+            || components.Count != 3
+            || !components.Order(StringComparer.Ordinal).SequenceEqual(["caddy", "n8n", "postgresql"], StringComparer.Ordinal))
+        {
+            throw new InvalidOperationException("The installation components must be n8n, postgresql and caddy.");
+        }
+    }
+
+    /// <summary>
     /// Definitions are built in a static constructor so that Definitions is assigned only after the
     /// three module definitions exist.
     /// </summary>
@@ -123,7 +136,7 @@ public static partial class CoreManagedContainerModules
             new ManagedContainerRuntimeDefinition("n8n",
                 new ManagedContainerImagePolicy(N8nImageReference, false, N8nVersionPrefix, false), ["default"],
                 [5678, 5679],
-                supportingImages:
+                SupportingImages:
                 [
                     new ManagedContainerSupportingImage("task-runner", new ManagedContainerImagePolicy(
                         N8nRunnerImageReference, false, N8nVersionPrefix, true))

@@ -2,6 +2,9 @@ using Selrevia.Core.Containers;
 
 namespace Selrevia.Core.Deployment;
 
+/// <summary>
+/// Describes the optional document-conversion container and which resource settings it accepts.
+/// </summary>
 public static class DoclingManagedContainerModule
 {
     public const string ModuleId = "docling";

@@ -131,7 +131,7 @@ public static class InstallationCompositionConfigurationJson
         ValidateCaddy(configuration.Caddy);
 
         if (!BackupSchedulePolicy.IsValid(configuration.Backup.Schedule)
-            || !BackupRetentionPolicy.IsValid(configuration.Backup.Retention))
+            || !BackupRetentionPolicy.IsValid(configuration.Backup.Retention, InstallationConfiguration.CurrentSchemaVersion))
         {
             throw new InvalidOperationException(
                 "The backup schedule or retention policy is invalid.");

@@ -355,7 +355,7 @@ public static class InstallationConfigurationJson
                    .Any(segment => segment is "." or "..");
     }
 
-    private static bool IsValidSshFingerprint(string value)
+    private static bool IsValidSshFingerprint(string? value)
     {
         // A length above 7 guarantees at least one character after the 7-character "SHA256:"
         // prefix.

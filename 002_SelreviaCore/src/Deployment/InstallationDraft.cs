@@ -62,7 +62,7 @@ public sealed class InstallationDraft
     /// <summary>
     /// When set, this repository takes precedence over the S3 endpoint, bucket and region fields.
     /// </summary>
-    public BackupRepository BackupRepository { get; set; }
+    public BackupRepository? BackupRepository { get; set; }
 
     public string BackupSchedule { get; set; } = "03:30";
 
@@ -114,7 +114,7 @@ public sealed class InstallationDraft
             target,
             installation,
             backup,
-            new ValkeyConfiguration(UseValkey, ValkeyWorkerCount),
+            new ValkeyConfiguration(UseValkey, ValkeyWorkerCount, 5, false),
             Playwright,
             Monitoring,
             Qdrant,

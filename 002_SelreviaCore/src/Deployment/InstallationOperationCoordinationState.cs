@@ -22,6 +22,10 @@ public enum InstallationOperationCoordinationState
 /// Allows only the supported coordination transitions for resume, reconnect
 /// and cancellation.
 /// </summary>
+/// <summary>
+/// Guards the lifecycle of an installation operation. Any transition not listed in CanMove throws,
+/// and the state is left unchanged.
+/// </summary>
 public sealed class InstallationOperationCoordinationStateMachine
 {
     /// <summary>

@@ -130,8 +130,8 @@ public static class ValkeyManagedContainerModule
             true,
             true,
             true),
-        NameKey: "CompositionValkeyTitle",
+        DisplayNameKey: "CompositionValkeyTitle",
         DescriptionKey: "CompositionValkeyDescription",
         Role: ManagedContainerModuleRole.Optional,
-        SequenceWithinCupGroup: 100);
+        LegacyCpuLimitPercent: 100);
 }

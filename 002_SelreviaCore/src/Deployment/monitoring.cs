@@ -61,7 +61,7 @@ public static class MonitoringManagedContainerModule
                 [9090],
                 false,
                 false,
-                Supporting:
+                SupportingServices:
                 [
                     new(
                         "host-metrics",
@@ -507,7 +507,7 @@ public static class QdrantManagedContainerModule
             [
                 new(
                     BackupModeSettingKey,
-                    ManagedContainerSettingKind.Enumeration,
+                    ManagedContainerSettingKind.Choice,
                     true,
                     new(ManagedContainerSettingBindingKind.Runtime, "backupMode"),
                     BackupModeConfigurationAndData,
