@@ -1,32 +1,6 @@
 namespace Selrevia.App.ViewModels;
 
 
-using Selrevia.Core.Host;
-using Selrevia.Core.Intake;
-using Selrevia.Core.Mail;
-using Selrevia.Core.Processing;
-using Selrevia.Core.Security;
-
-/// <summary>
-/// UI phase marker for a host or bootstrap progress row.
-/// </summary>
-public enum InstallationPhaseState
-{
-	/// <summary>
-	/// Work has not started.
-	/// </summary>
-	Pending,
-
-	/// <summary>
-	/// Work is currently running.
-	/// </summary>
-	Current,
-
-	/// <summary>
-	/// Work completed successfully.
-	/// </summary>
-	Complete,
-}
 
 /// <summary>
 /// Display row for one installation phase.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reactive;
+using ReactiveUI.Primitives;
 using Selrevia.Core.Updates;
 using ReactiveUI;
 
@@ -65,7 +65,7 @@ public sealed class ComponentUpdateItemViewModel : ViewModelBase
 	public string HelpAccessibleName { get; }
 
 	/// <summary>Gets the command that opens update details.</summary>
-	public ReactiveCommand<Unit, Unit> ShowHelpCommand { get; }
+	public ReactiveCommand<RxVoid, RxVoid> ShowHelpCommand { get; }
 
 	/// <summary>Gets a value indicating whether the row can be selected.</summary>
 	public bool CanSelect => Update.CanSelect;

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reactive;
+using ReactiveUI.Primitives;
 using System.Threading.Tasks;
-using Selrevia.App.Resources;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.Services.Support;
 using Selrevia.App.Validation;
@@ -236,7 +235,7 @@ public sealed class FeedbackViewModel : ReactiveValidatableObject
 	public bool CanSubmit => IsConfigured && !IsBusy && (Validator?.IsValid ?? false);
 
 	/// <summary>Gets the submission command.</summary>
-	public ReactiveCommand<Unit, Unit> SubmitCommand { get; }
+	public ReactiveCommand<RxVoid, RxVoid> SubmitCommand { get; }
 
 	private IObjectValidator CreateValidator()
 	{

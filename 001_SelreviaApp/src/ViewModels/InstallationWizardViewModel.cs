@@ -1,5 +1,6 @@
 namespace Selrevia.App.ViewModels;
 
+using ReactiveValidation;
 using Selrevia.App.Validation;
 
 /// <summary>

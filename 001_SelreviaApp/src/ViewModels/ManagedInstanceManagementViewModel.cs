@@ -2,11 +2,9 @@
 #pragma warning disable SA1201
 
 using Selrevia.App.Services.Installation;
-using Selrevia.App.Services.Internet;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Storage;
-using Selrevia.App.Services.Time;
 using Selrevia.App.ViewModels.ManagedContainers;
 using Selrevia.Core.Availability;
 using Selrevia.Core.Containers;

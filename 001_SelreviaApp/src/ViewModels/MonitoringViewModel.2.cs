@@ -1,4 +1,4 @@
-using System.Reactive;
+using ReactiveUI.Primitives;
 using System.Reactive.Threading.Tasks;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -14,7 +14,6 @@ using LiveChartsCore.SkiaSharpView.Avalonia;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.VisualElements;
 using Material.Icons;
-using Selrevia.App.Resources;
 using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Storage;
 using ReactiveUI;
@@ -255,9 +254,9 @@ public sealed partial class MonitoringViewModel : ViewModelBase, IDisposable
 	/// loading does not show it.
 	/// </summary>
 	public bool ChartHasNoData => !ChartHasData && !IsBusy;
-	public ReactiveCommand<Unit, Unit> CloseCommand { get; }
-	public ReactiveCommand<Unit, Unit> RefreshCommand { get; }
-	public ReactiveCommand<string, Unit> SetChartModeCommand { get; }
+	public ReactiveCommand<RxVoid, RxVoid> CloseCommand { get; }
+	public ReactiveCommand<RxVoid, RxVoid> RefreshCommand { get; }
+	public ReactiveCommand<string, RxVoid> SetChartModeCommand { get; }
 	public async Task ActivateAsync(ManagedInstallation installation)
 	{
 		// Cancel and dispose the previous activation's token source before replacing it. Otherwise

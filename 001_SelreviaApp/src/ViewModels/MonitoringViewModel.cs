@@ -1,4 +1,4 @@
-using System.Reactive;
+using ReactiveUI.Primitives;
 
 using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
@@ -452,9 +452,9 @@ public sealed partial class MonitoringViewModel : ViewModelBase, IDisposable
 	/// </summary>
 	public bool ChartHasNoData => !ChartHasData && !IsBusy;
 
-	public ReactiveCommand<Unit, Unit> CloseCommand { get; }
-	public ReactiveCommand<Unit, Unit> RefreshCommand { get; }
-	public ReactiveCommand<string, Unit> SetChartModeCommand { get; }
+	public ReactiveCommand<RxVoid, RxVoid> CloseCommand { get; }
+	public ReactiveCommand<RxVoid, RxVoid> RefreshCommand { get; }
+	public ReactiveCommand<string, RxVoid> SetChartModeCommand { get; }
 
 	public async Task ActivateAsync(ManagedInstallation installation)
 	{
@@ -586,7 +586,7 @@ public sealed partial class MonitoringViewModel : ViewModelBase, IDisposable
 				profile.SshPort,
 				profile.User,
 				password,
-				profile.HostKeyAlgorithm);
+				KeyPath: null);
 			SshHostKey hostKey = await _connectionCheck.GetHostKeyAsync(connection, cancellationToken);
 			// Metrics are queried only when the presented key matches both the algorithm and the
 			// fingerprint stored in the profile. A mismatch is reported as HostKeyChanged and

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
-using System.Reactive;
+using ReactiveUI.Primitives;
 using System.Globalization;
 using System.Linq;
 using System.Threading;

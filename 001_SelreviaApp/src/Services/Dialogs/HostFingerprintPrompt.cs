@@ -1,9 +1,6 @@
-using Selrevia.App.Services.Settings;
 using Selrevia.App.ViewModels;
-using Selrevia.App.ViewModels.Backup;
 using Selrevia.App.ViewModels.ManagedContainers;
 using Selrevia.Core.Containers;
-using Selrevia.Core.Protocol;
 using Renci.SshNet.Common;
 
 namespace Selrevia.App.Services.Dialogs;

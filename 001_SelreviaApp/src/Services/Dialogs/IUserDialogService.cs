@@ -1,10 +1,7 @@
 using System.Threading.Tasks;
-using Selrevia.App.Services.Settings;
 using Selrevia.App.ViewModels;
-using Selrevia.App.ViewModels.Backup;
 using Selrevia.App.ViewModels.ManagedContainers;
 using Selrevia.Core.Containers;
-using Selrevia.Core.Protocol;
 
 namespace Selrevia.App.Services.Dialogs;
 

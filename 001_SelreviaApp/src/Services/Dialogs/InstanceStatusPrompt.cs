@@ -1,4 +1,3 @@
-using Selrevia.App.Services.Settings;
 using Selrevia.App.ViewModels;
 
 namespace Selrevia.App.Services.Dialogs;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.ViewModels.ManagedContainers;
-using Selrevia.App.Views.ManagedContainers;
 
 namespace Selrevia.App.Services.Dialogs;
 

@@ -1,4 +1,3 @@
-using Selrevia.Core.Contracts;
 using Selrevia.Core.Containers;
 using Selrevia.Core.Deployment;
 using System.Text;
@@ -111,7 +110,7 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
         // Payload order is engine, configuration, then secrets. The secrets payload is added only
         // when there are secrets, and its checksum is null otherwise.
         byte[]? secrets = BuildSecretsPayload(request);
-        EnginePayload? secretPayload = secrets is null ? null : EnginePayload.Base64Line(secrets, secret: true);
+        EnginePayload? secretPayload = secrets is null ? null : EnginePayload.Base64Line(secrets, isSensitive: true);
         var payloads = new List<EnginePayload> { engine, configuration };
         if (secretPayload is not null)
         {

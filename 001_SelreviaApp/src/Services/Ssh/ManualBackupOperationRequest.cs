@@ -1,4 +1,3 @@
-using Selrevia.App.Models;
 using Selrevia.App.Validation;
 
 namespace Selrevia.App.Services.Ssh;

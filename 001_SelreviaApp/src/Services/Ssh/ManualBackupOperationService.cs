@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Selrevia.App.Models;
 using Selrevia.App.Validation;
 
 namespace Selrevia.App.Services.Ssh;

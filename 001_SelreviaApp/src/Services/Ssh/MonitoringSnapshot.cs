@@ -1,4 +1,3 @@
-using Selrevia.App.Models;
 
 namespace Selrevia.App.Services.Ssh;
 

@@ -20,6 +20,10 @@ public sealed record AvailabilityHub(
 	IReadOnlyList<AvailabilityNotificationChannel>? Notifications = null,
 	AvailabilityAccessProtectionStatus AccessProtectionStatus = AvailabilityAccessProtectionStatus.NotChecked);
 
+/// <summary>
+/// Keeps the connected availability hub in app settings and raises HubChanged only after a
+/// successful write.
+/// </summary>
 internal sealed class AvailabilityHubStore(IAppSettingsStore settingsStore) : IAvailabilityHubStore
 {
 	private IAppSettingsStore SettingsStore { get; } = settingsStore;

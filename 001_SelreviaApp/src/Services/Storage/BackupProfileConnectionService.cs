@@ -11,6 +11,10 @@ using Selrevia.App.Services.Security;
 using Selrevia.App.Services.Ssh;
 using Selrevia.Core.Deployment;
 
+/// <summary>
+/// AcceptedHostKey is the host key the user already accepted, passed on so verification talks only
+/// to that server.
+/// </summary>
 public sealed record BackupProfileConnectionRequest(
 	BackupRepository Repository,
 	string InstallationDomain,
@@ -200,6 +204,9 @@ public sealed class BackupProfileConnectionService(
 				secrets),
 			cancellationToken);
 
+	/// <summary>
+	/// Every error uses the same localized title, and only the message key varies.
+	/// </summary>
 	private Task ShowErrorAsync(string messageKey) =>
 		this.Dialogs.ShowErrorAsync(
 			this.Localization["ManagementConnectBackupErrorTitle"],

@@ -18,6 +18,8 @@ public sealed class BackupStorageProfileInUseException : Exception
 internal static class BackupStorageProfileDeletionGuard
 {
 	/// <summary>
+	/// Throws when any managed installation still points at the profile, so deleting it cannot
+	/// leave dangling references.
 	/// Blocks deletion while any managed installation's BackupProfileId equals profileId (ordinal).
 	/// The exception lists them by domain, case-insensitively in the current culture, then by
 	/// endpoint ordinally, giving a deterministic order.

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using System.Reactive;
+using ReactiveUI.Primitives;
 using System.Windows.Input;
 using Selrevia.App.ViewModels.ManagedContainers;
 using ReactiveUI;

@@ -3,10 +3,7 @@
 #pragma warning disable S2326
 
 using System.ComponentModel;
-using Selrevia.App.Services.Totp;
-using Selrevia.App.Resources.Localization;
 using Selrevia.App.Services.Installation;
-using Selrevia.App.Services.Internet;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Storage;

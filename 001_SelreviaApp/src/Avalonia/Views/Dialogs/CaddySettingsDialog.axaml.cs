@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 
-namespace Selrevia.App.Avalonia.Views.Dialogs;
+namespace Selrevia.App.Views.Dialogs;
 
 public partial class CaddySettingsDialog : UserControl
 {
