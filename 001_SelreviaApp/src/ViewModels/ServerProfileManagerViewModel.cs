@@ -59,7 +59,8 @@ public sealed partial class ServerProfileManagerViewModel : ViewModelBase
 			localization,
 			dialogService,
 			sftpProfileService,
-			contextHelpService);
+			contextHelpService,
+			connectionCheckService);
 		SftpStorageSection.PropertyChanged += OnSftpStorageSectionPropertyChanged;
 		// This view model subscribes to the service and localization events and never unsubscribes
 		// in the code shown, so those services keep it reachable while they are alive.

@@ -12,7 +12,7 @@ namespace Selrevia.App.Views
     using Avalonia.Styling;
     using Material.Icons;
     using Material.Icons.Avalonia;
-    using Selrevia.App.Services.Storage;
+    using Selrevia.App.ViewModels;
 
     /// <summary>
     /// AvailabilityHubView
@@ -24,6 +24,14 @@ namespace Selrevia.App.Views
         /// values, so one theme entry recolours all of them.
         /// </summary>
         private const string SecondaryTextBrush = "SelreviaTextSecondaryBrush";
+
+        /// <summary>
+        /// Builds the page; its DataContext is the AvailabilityHubViewModel.
+        /// </summary>
+        public AvailabilityHubView()
+        {
+            InitializeComponent();
+        }
 
         /// <summary>
         /// Styles are added before any control is built, so every control created below matches
@@ -116,12 +124,12 @@ namespace Selrevia.App.Views
 
             // Each bulk button is disabled while IsBusy is true, so a second bulk run cannot start
             // during a running one.
-            var checkAllButton = new Button { Content = IconLabel((MaterialIconKind)933, "CheckAllText", 8, null) };
+            var checkAllButton = new Button { Content = IconLabel(MaterialIconKind.Refresh, "CheckAllText", 8, null) };
             checkAllButton.Bind(Button.CommandProperty, new Binding("CheckAllCommand"));
             checkAllButton.Bind(IsEnabledProperty, new Binding("!IsBusy"));
             actions.Children.Add(checkAllButton);
 
-            var pauseAllButton = new Button { Content = IconLabel((MaterialIconKind)5632, "PauseAllText", 8, null) };
+            var pauseAllButton = new Button { Content = IconLabel(MaterialIconKind.Pause, "PauseAllText", 8, null) };
             pauseAllButton.Bind(Button.CommandProperty, new Binding("PauseAllCommand"));
             pauseAllButton.Bind(IsEnabledProperty, new Binding("!IsBusy"));
             actions.Children.Add(pauseAllButton);
@@ -195,13 +203,14 @@ namespace Selrevia.App.Views
             listSummary.Bind(TextBlock.TextProperty, new Binding("TargetsSummary"));
             listHeader.Children.Add(listSummary);
             list.Children.Add(listHeader);
+            list.Children.Add(CreateAddTargetRow());
 
             // The template ignores the item and the parent and builds a fresh control each time.
-            // Each row then gets its values from the AvailabilityTargetState that the ItemsControl
-            // sets as its DataContext.
+            // Each row then gets its values from the AvailabilityTargetItemViewModel that the
+            // ItemsControl sets as its DataContext.
             var targets = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<AvailabilityTargetState>((_, _) => BuildAvailabilityTargetItem())
+                ItemTemplate = new FuncDataTemplate<AvailabilityTargetItemViewModel>((_, _) => BuildAvailabilityTargetItem())
             };
             targets.Bind(ItemsControl.ItemsSourceProperty, new Binding("Targets"));
             list.Children.Add(targets);
@@ -236,7 +245,7 @@ namespace Selrevia.App.Views
             card.Bind(IsVisibleProperty, new Binding("IsEmpty"));
 
             var content = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Spacing = 14 };
-            content.Children.Add(new MaterialIcon { Width = 54, Height = 54, Kind = (MaterialIconKind)3727 });
+            content.Children.Add(new MaterialIcon { Width = 54, Height = 54, Kind = MaterialIconKind.HeartPulse });
 
             var emptyTitle = new TextBlock
             {
@@ -265,16 +274,33 @@ namespace Selrevia.App.Views
                 Spacing = 10
             };
 
+            // Before the hub exists only its set-up shows; afterwards the address box and the add
+            // and import buttons take its place.
+            var setUpButton = new Button();
+            setUpButton.Classes.Add("accent");
+            setUpButton.Bind(Button.CommandProperty, new Binding("SetUpHubCommand"));
+            setUpButton.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+            setUpButton.Bind(IsVisibleProperty, new Binding("!HasHub"));
+            setUpButton.Bind(ContentControl.ContentProperty, new Binding("SetUpHubText"));
+            actions.Children.Add(setUpButton);
+
+            var address = CreateAddressBox();
+            address.Width = 300;
+            address.Bind(IsVisibleProperty, new Binding("HasHub"));
+            actions.Children.Add(address);
+
             var addButton = new Button();
             addButton.Classes.Add("accent");
             addButton.Bind(Button.CommandProperty, new Binding("AddTargetCommand"));
             addButton.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+            addButton.Bind(IsVisibleProperty, new Binding("HasHub"));
             addButton.Bind(ContentControl.ContentProperty, new Binding("AddTargetText"));
             actions.Children.Add(addButton);
 
             var importButton = new Button();
             importButton.Bind(Button.CommandProperty, new Binding("ImportTargetsCommand"));
             importButton.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+            importButton.Bind(IsVisibleProperty, new Binding("HasHub"));
             importButton.Bind(ContentControl.ContentProperty, new Binding("ImportTargetsText"));
             actions.Children.Add(importButton);
 
@@ -282,6 +308,50 @@ namespace Selrevia.App.Views
             card.Child = content;
             return card;
         }
+
+        /// <summary>
+        /// Address box and add/import buttons above the target cards, so targets can be added
+        /// once the list is no longer empty.
+        /// </summary>
+        private Grid CreateAddTargetRow()
+        {
+            var row = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
+                ColumnSpacing = 10
+            };
+            row.Children.Add(CreateAddressBox());
+
+            var addButton = new Button();
+            Grid.SetColumn(addButton, 1);
+            addButton.Bind(Button.CommandProperty, new Binding("AddTargetCommand"));
+            addButton.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+            addButton.Bind(ContentControl.ContentProperty, new Binding("AddTargetText"));
+            row.Children.Add(addButton);
+
+            var importButton = new Button();
+            Grid.SetColumn(importButton, 2);
+            importButton.Bind(Button.CommandProperty, new Binding("ImportTargetsCommand"));
+            importButton.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+            importButton.Bind(ContentControl.ContentProperty, new Binding("ImportTargetsText"));
+            row.Children.Add(importButton);
+
+            return row;
+        }
+
+        private static TextBox CreateAddressBox()
+        {
+            var address = new TextBox();
+            address.Bind(TextBox.TextProperty, new Binding("NewTargetAddress") { Mode = BindingMode.TwoWay });
+            address.Bind(TextBox.PlaceholderTextProperty, new Binding("NewTargetAddressPlaceholder"));
+            address.Bind(IsEnabledProperty, new Binding("!IsBusy"));
+            return address;
+        }
+
+        /// <summary>
+        /// One target card: AvailabilityTargetCard.axaml, bound to the item it is built for.
+        /// </summary>
+        private static Control BuildAvailabilityTargetItem() => new AvailabilityTargetCard();
 
         private StackPanel CreateFooter()
         {
@@ -293,7 +363,7 @@ namespace Selrevia.App.Views
             };
             Grid.SetRow(footer, 2);
 
-            var notificationsButton = new Button { Content = IconLabel((MaterialIconKind)2850, "ManageNotificationsText", 7, 18) };
+            var notificationsButton = new Button { Content = IconLabel(MaterialIconKind.BellOutline, "ManageNotificationsText", 7, 18) };
             notificationsButton.Bind(Button.CommandProperty, new Binding("ManageNotificationsCommand"));
             // Binding the same flag to IsEnabled and IsVisible hides the button entirely, instead
             // of showing it greyed out, when notifications cannot be managed.
@@ -304,7 +374,7 @@ namespace Selrevia.App.Views
             var closeButton = new Button
             {
                 MinWidth = 110,
-                Content = IconLabel((MaterialIconKind)1891, "CloseText", 7, 18)
+                Content = IconLabel(MaterialIconKind.Close, "CloseText", 7, 18)
             };
             closeButton.Bind(Button.CommandProperty, new Binding("CloseCommand"));
             footer.Children.Add(closeButton);

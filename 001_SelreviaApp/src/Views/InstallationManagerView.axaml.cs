@@ -12,8 +12,18 @@ using Material.Icons.Avalonia;
 
 namespace Selrevia.App.Views;
 
+/// <summary>
+/// The installations list of the main window.
+/// </summary>
 public partial class InstallationManagerView : UserControl
 {
+	public InstallationManagerView()
+	{
+		InitializeComponent();
+		InstallationsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Selrevia.App.ViewModels.InstallationItemViewModel>(
+			(_, _) => (Control)XamlClosure_12.Build_12(null!));
+	}
+
 	private partial class XamlClosure_12
 	{
 		/// <summary>

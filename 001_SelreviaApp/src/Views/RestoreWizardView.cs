@@ -3,6 +3,7 @@ namespace Selrevia.App.Views;
 using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Selrevia.App.ViewModels;
 
@@ -62,6 +63,7 @@ public partial class RestoreWizardView : UserControl
 		}
 
 		_observedViewModel = viewModel;
+		viewModel.PickLogFileAsync = PickLogFileAsync;
 		// Seeds the previous state so a catalog that is already visible is not treated as newly
 		// shown by the next notification.
 		_wasSnapshotCatalogVisible = viewModel.IsSnapshotCatalogVisible;
@@ -78,6 +80,7 @@ public partial class RestoreWizardView : UserControl
 		if (_observedViewModel is not null)
 		{
 			_observedViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+			_observedViewModel.PickLogFileAsync = null;
 			_observedViewModel = null;
 		}
 
@@ -100,6 +103,27 @@ public partial class RestoreWizardView : UserControl
 		}
 
 		_wasSnapshotCatalogVisible = isSnapshotCatalogVisible;
+	}
+
+	/// <summary>
+	/// Asks where to save the restore log; returns the opened file, or null when the dialog is
+	/// cancelled or the platform cannot save files.
+	/// </summary>
+	private async Task<Stream?> PickLogFileAsync(string suggestedFileName)
+	{
+		if (TopLevel.GetTopLevel(this)?.StorageProvider is not { CanSave: true } storage)
+		{
+			return null;
+		}
+
+		var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+		{
+			Title = _observedViewModel?.SaveRestoreLogText,
+			SuggestedFileName = suggestedFileName,
+			DefaultExtension = "log",
+			ShowOverwritePrompt = true,
+		});
+		return file is null ? null : await file.OpenWriteAsync();
 	}
 
 	private void ScrollToSnapshotCatalog(RestoreWizardViewModel viewModel)

@@ -1,6 +1,7 @@
 #pragma warning disable SA1402
 #pragma warning disable SA1649
 
+using System.Text.Json.Serialization;
 using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Theme;
 using Selrevia.App.Services.Updates;
@@ -60,6 +61,7 @@ public sealed record ManagedInstallation(
 	DateTimeOffset CompletedAt,
 	ManagedInstallationStatus Status = ManagedInstallationStatus.NotChecked)
 {
+	[JsonIgnore]
 	public string Endpoint => $"{Host}:{SshPort}";
 }
 
@@ -75,6 +77,7 @@ public sealed record RecentInstallationOperation(
 	string? BackupProfileId = null,
 	string? FailureCode = null)
 {
+	[JsonIgnore]
 	public string OperationId => Configuration.OperationId;
 }
 
@@ -120,8 +123,10 @@ public sealed record S3StorageProfileInfo(
 	bool HasSavedCredentials,
 	DateTimeOffset UpdatedAt) : IBackupStorageProfile
 {
+	[JsonIgnore]
 	public string StorageTypeId => BackupStorageTypeIds.S3;
 
+	[JsonIgnore]
 	public string Repository => $"{Endpoint.TrimEnd('/')}/{Bucket}";
 }
 
@@ -164,8 +169,10 @@ public sealed record SftpStorageProfileInfo(
 	bool HasSavedCredentials,
 	DateTimeOffset UpdatedAt) : IBackupStorageProfile
 {
+	[JsonIgnore]
 	public string StorageTypeId => BackupStorageTypeIds.Sftp;
 
+	[JsonIgnore]
 	public string Repository => $"sftp:{User}@{Host}:{Port}{Path}";
 }
 
@@ -200,8 +207,8 @@ public sealed record ProfileArchiveSummary(int ServerProfiles, int S3StorageProf
 /// <summary>What importing an archive would do.</summary>
 public sealed record ProfileArchivePreview(ProfileArchiveSummary Contents, DateTimeOffset CreatedAt, int NewProfiles, int UpdatedProfiles);
 
-/// <summary>What an import did.</summary>
-public sealed record ProfileArchiveImportResult(int ImportedProfiles, int NewProfiles, int UpdatedProfiles);
+/// <summary>What an import did: the profiles imported per kind, and how many were new or replaced one with the same id.</summary>
+public sealed record ProfileArchiveImportResult(ProfileArchiveSummary Imported, int NewProfiles, int UpdatedProfiles);
 
 /// <summary>Thrown when a profile archive cannot be exported, read or imported.</summary>
 internal sealed class ProfileArchiveException(ProfileArchiveFailure failure, Exception? innerException = null)
@@ -260,4 +267,10 @@ public interface IManagedInstallationService
 	IReadOnlyList<ManagedInstallation> GetAll();
 
 	bool SaveSuccessfulInstallation(InstallationConfiguration configuration, string backupProfileId, DateTimeOffset completedAt);
+
+	/// <summary>
+	/// Removes the installation from the list (nothing changes on the server). Returns false when
+	/// the list cannot be saved.
+	/// </summary>
+	bool Remove(string installationId);
 }

@@ -2,13 +2,13 @@ using Avalonia.Controls;
 
 namespace Selrevia.App.Views;
 
-public partial class AvailabilityHubView : UserControl
+public partial class AvailabilityTargetCard : UserControl
 {
 	/// <summary>
 	/// Card layout and bindings live in the XAML; compiled bindings check property names at build
 	/// time.
 	/// </summary>
-	public AvailabilityHubView()
+	public AvailabilityTargetCard()
 	{
 		InitializeComponent();
 	}

@@ -1,0 +1,235 @@
+namespace Selrevia.App.ViewModels;
+
+using System.Collections.ObjectModel;
+using System.Globalization;
+
+using Selrevia.App.Services.Dialogs;
+using Selrevia.App.Services.Help;
+using Selrevia.App.Services.Installation;
+using Selrevia.App.Services.Localization;
+using Selrevia.App.Services.Security;
+using Selrevia.App.Services.Ssh;
+using Selrevia.App.Services.Storage;
+using Selrevia.App.Services.Support;
+using Selrevia.App.Services.Theme;
+using Selrevia.Core.Product;
+
+using ReactiveUI;
+using ReactiveUI.SourceGenerators;
+
+/// <summary>
+/// The main window's view model: the managed installations and one command for each screen. A
+/// screen opens as the current page and returns to the list when it closes.
+/// </summary>
+public sealed partial class MainViewModel : ViewModelBase
+{
+	private readonly ILocalizationService _localization;
+	private readonly IThemeService _themeService;
+	private readonly IUserDialogService _dialogService;
+	private readonly ISshConnectionCheckService _connectionCheckService;
+	private readonly IServerReadinessService _readinessService;
+	private readonly IInstallationOperationCoordinator _installationCoordinator;
+	private readonly IServerProfileService _profileService;
+	private readonly IInstallationSettingsService _installationSettings;
+	private readonly IBackupSecretService _backupSecretService;
+	private readonly IS3StorageProfileService _s3ProfileService;
+	private readonly ISftpStorageProfileService _sftpProfileService;
+	private readonly IBackupStorageProfileRegistry _backupStorageProfiles;
+	private readonly IManagedInstallationService _managedInstallations;
+	private readonly IRestoreInspectionService _restoreInspectionService;
+	private readonly IRestoreOperationService _restoreOperationService;
+	private readonly IManualBackupOperationService _manualBackupOperationService;
+	private readonly IBackupManagementOperationService _backupManagementOperationService;
+	private readonly IInstallationUpdateOperationService _updateOperationService;
+	private readonly IInstallationDiagnosticService _diagnosticService;
+	private readonly IInstallationDiscoveryService _discoveryService;
+	private readonly IBackupRepositoryVerificationService _backupRepositoryVerificationService;
+	private readonly IInstallationCompositionOperationService _compositionOperationService;
+	private readonly IServerResourceMetricsProvider _resourceMetricsProvider;
+	private readonly IHelpContentService _helpContentService;
+	private readonly IFeedbackSubmissionService _feedbackSubmissionService;
+	private readonly IAssistantClient _assistantClient;
+	private readonly ISafeClientContextProvider _safeClientContextProvider;
+	private readonly ISupportClientIdentity _supportClientIdentity;
+	private readonly IWebsiteLauncher _websiteLauncher;
+	private readonly IAboutApplicationInfoProvider _aboutInfoProvider;
+	private readonly IContextHelpService _contextHelpService;
+	private readonly IManagedContainerModuleSecretService _managedContainerSecrets;
+	private readonly IMonitoringMetricsService _monitoringMetricsService;
+	private readonly IOperationUserActionCoordinator _operationUserActions;
+	private readonly IAppSettingsStore _appSettings;
+	private ViewModelBase? _currentPage;
+	private InstallationItemViewModel? _selectedInstallation;
+
+	internal MainViewModel(
+		ProductIdentity identity,
+		ILocalizationService localization,
+		IThemeService themeService,
+		IUserDialogService dialogService,
+		ISshConnectionCheckService connectionCheckService,
+		IServerReadinessService readinessService,
+		IInstallationOperationCoordinator installationCoordinator,
+		IServerProfileService profileService,
+		IInstallationSettingsService installationSettings,
+		IBackupSecretService backupSecretService,
+		IS3StorageProfileService s3ProfileService,
+		ISftpStorageProfileService sftpProfileService,
+		IBackupStorageProfileRegistry backupStorageProfiles,
+		IManagedInstallationService managedInstallations,
+		IRestoreInspectionService restoreInspectionService,
+		IRestoreOperationService restoreOperationService,
+		IManualBackupOperationService manualBackupOperationService,
+		IBackupManagementOperationService backupManagementOperationService,
+		IInstallationUpdateOperationService updateOperationService,
+		IInstallationDiagnosticService diagnosticService,
+		IInstallationDiscoveryService discoveryService,
+		IBackupRepositoryVerificationService backupRepositoryVerificationService,
+		IInstallationCompositionOperationService compositionOperationService,
+		IServerResourceMetricsProvider resourceMetricsProvider,
+		IHelpContentService helpContentService,
+		IFeedbackSubmissionService feedbackSubmissionService,
+		IAssistantClient assistantClient,
+		ISafeClientContextProvider safeClientContextProvider,
+		ISupportClientIdentity supportClientIdentity,
+		IWebsiteLauncher websiteLauncher,
+		IAboutApplicationInfoProvider aboutInfoProvider,
+		IContextHelpService contextHelpService,
+		IManagedContainerModuleSecretService managedContainerSecrets,
+		IMonitoringMetricsService monitoringMetricsService,
+		IOperationUserActionCoordinator operationUserActions,
+		IAppSettingsStore appSettings,
+		AvailabilityHubViewModel availabilityHub,
+		ApplicationUpdateViewModel applicationUpdates)
+	{
+		Identity = identity;
+		_localization = localization;
+		_themeService = themeService;
+		_dialogService = dialogService;
+		_connectionCheckService = connectionCheckService;
+		_readinessService = readinessService;
+		_installationCoordinator = installationCoordinator;
+		_profileService = profileService;
+		_installationSettings = installationSettings;
+		_backupSecretService = backupSecretService;
+		_s3ProfileService = s3ProfileService;
+		_sftpProfileService = sftpProfileService;
+		_backupStorageProfiles = backupStorageProfiles;
+		_managedInstallations = managedInstallations;
+		_restoreInspectionService = restoreInspectionService;
+		_restoreOperationService = restoreOperationService;
+		_manualBackupOperationService = manualBackupOperationService;
+		_backupManagementOperationService = backupManagementOperationService;
+		_updateOperationService = updateOperationService;
+		_diagnosticService = diagnosticService;
+		_discoveryService = discoveryService;
+		_backupRepositoryVerificationService = backupRepositoryVerificationService;
+		_compositionOperationService = compositionOperationService;
+		_resourceMetricsProvider = resourceMetricsProvider;
+		_helpContentService = helpContentService;
+		_feedbackSubmissionService = feedbackSubmissionService;
+		_assistantClient = assistantClient;
+		_safeClientContextProvider = safeClientContextProvider;
+		_supportClientIdentity = supportClientIdentity;
+		_websiteLauncher = websiteLauncher;
+		_aboutInfoProvider = aboutInfoProvider;
+		_contextHelpService = contextHelpService;
+		_managedContainerSecrets = managedContainerSecrets;
+		_monitoringMetricsService = monitoringMetricsService;
+		_operationUserActions = operationUserActions;
+		_appSettings = appSettings;
+		AvailabilityHub = availabilityHub;
+		ApplicationUpdates = applicationUpdates;
+		_managedInstallations.InstallationsChanged += (_, _) => RefreshInstallations();
+		_localization.CultureChanged += (_, _) =>
+		{
+			RefreshInstallations();
+			this.RaisePropertyChanged(string.Empty);
+		};
+		RefreshInstallations();
+	}
+
+	public ProductIdentity Identity { get; }
+
+	public AvailabilityHubViewModel AvailabilityHub { get; }
+
+	public ApplicationUpdateViewModel ApplicationUpdates { get; }
+
+	/// <summary>Gets the window title.</summary>
+	public string Title => Identity.Name + " – " + Identity.Tagline;
+
+	public string InstallationsTitle => _localization["MainInstallationsTitle"];
+
+	public string EmptyText => _localization["MainInstallationsEmpty"];
+
+	public string RemoveCardActionLabel => _localization["MainRemoveInstallation"];
+
+	public ObservableCollection<InstallationItemViewModel> Installations { get; } = [];
+
+	public bool HasInstallations => Installations.Count > 0;
+
+	public bool HasNoInstallations => Installations.Count == 0;
+
+	public InstallationItemViewModel? SelectedInstallation
+	{
+		get => _selectedInstallation;
+		set
+		{
+			this.RaiseAndSetIfChanged(ref _selectedInstallation, value);
+			this.RaisePropertyChanged(nameof(HasSelectedInstallation));
+		}
+	}
+
+	public bool HasSelectedInstallation => SelectedInstallation is not null;
+
+	/// <summary>Gets whether installations can be removed from the list now: not while a screen is open.</summary>
+	public bool CanDeleteInstallation => CurrentPage is null;
+
+	/// <summary>Gets the open screen, or null while the installations list shows.</summary>
+	public ViewModelBase? CurrentPage
+	{
+		get => _currentPage;
+		private set
+		{
+			this.RaiseAndSetIfChanged(ref _currentPage, value);
+			this.RaisePropertyChanged(nameof(IsHomeVisible));
+			this.RaisePropertyChanged(nameof(CanDeleteInstallation));
+		}
+	}
+
+	public bool IsHomeVisible => CurrentPage is null;
+
+	/// <summary>Closes the open screen and shows the installations list again.</summary>
+	internal void ShowHome() => CurrentPage = null;
+
+	/// <summary>Removes an installation from the list after the user confirms; the server is not touched.</summary>
+	[ReactiveCommand]
+	private async Task Delete(InstallationItemViewModel item)
+	{
+		if (!await _dialogService.ShowConfirmationAsync(
+			_localization["MainRemoveInstallationTitle"],
+			string.Format(CultureInfo.CurrentCulture, _localization["MainRemoveInstallationMessage"], item.DisplayName)))
+		{
+			return;
+		}
+
+		if (!_managedInstallations.Remove(item.Installation.InstallationId))
+		{
+			await _dialogService.ShowErrorAsync(_localization["MainRemoveInstallationTitle"], _localization["MainRemoveInstallationFailed"]);
+		}
+	}
+
+	private void RefreshInstallations()
+	{
+		string? selectedId = SelectedInstallation?.Installation.InstallationId;
+		Installations.Clear();
+		foreach (ManagedInstallation installation in _managedInstallations.GetAll())
+		{
+			Installations.Add(new InstallationItemViewModel(installation, _localization));
+		}
+
+		SelectedInstallation = Installations.FirstOrDefault(item => item.Installation.InstallationId == selectedId)
+			?? Installations.FirstOrDefault();
+		this.RaisePropertyChanged(nameof(HasInstallations));
+		this.RaisePropertyChanged(nameof(HasNoInstallations));
+	}
+}
