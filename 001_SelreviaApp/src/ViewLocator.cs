@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
-using Selrevia.App.ViewModels;
 
 namespace Selrevia.App;
 
@@ -25,5 +24,8 @@ public sealed class ViewLocator : IDataTemplate
 			: (Control)Activator.CreateInstance(type)!;
 	}
 
-	public bool Match(object? data) => data is ViewModelBase && data.GetType().Name.EndsWith("ViewModel", StringComparison.Ordinal);
+	public bool Match(object? data) =>
+		data is not null
+		&& data.GetType().Assembly == typeof(ViewLocator).Assembly
+		&& data.GetType().Name.EndsWith("ViewModel", StringComparison.Ordinal);
 }

@@ -413,9 +413,16 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
     /// Returns null when there are no secrets, so no secrets payload is sent. Example output:
     /// {"accessKeyId":…,"secretAccessKey":…,"repositoryPassword":…,"managedContainerModules":{"playwright":{"values":{…}}}}.
     /// </summary>
-    internal static byte[]? BuildSecretsPayload(InstallationCompositionOperationRequest request)
+    internal static byte[]? BuildSecretsPayload(InstallationCompositionOperationRequest request) =>
+        BuildSecretsPayload(request.BackupSecrets, request.PlaywrightSecrets is { } playwright ? new Dictionary<string, ManagedContainerModuleSecrets> { ["playwright"] = playwright } : null);
+
+    /// <summary>
+    /// The secrets line of the composition and installation launches; also used by
+    /// InstallationOperationService.
+    /// </summary>
+    internal static byte[]? BuildSecretsPayload(BackupSecrets? backupSecrets, IReadOnlyDictionary<string, ManagedContainerModuleSecrets>? moduleSecrets)
     {
-        if (request.BackupSecrets is null && request.PlaywrightSecrets is null)
+        if (backupSecrets is null && moduleSecrets is not { Count: > 0 })
         {
             return null;
         }
@@ -423,7 +430,7 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
         // The naming policy does not rename dictionary keys. These keys are written exactly as
         // typed, so they must already be camelCase.
         var payload = new Dictionary<string, object?>(StringComparer.Ordinal);
-        if (request.BackupSecrets is { } secrets)
+        if (backupSecrets is { } secrets)
         {
             // The S3 fields are always written, even for SFTP, where they may be null.
             // sftpPassword is written only when it is non-empty.
@@ -435,15 +442,9 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
                 payload["sftpPassword"] = secrets.SftpPassword;
             }
         }
-        if (request.PlaywrightSecrets is { } playwrightSecrets)
+        if (moduleSecrets is { Count: > 0 })
         {
-            payload["managedContainerModules"] = new Dictionary<string, object?>(StringComparer.Ordinal)
-            {
-                ["playwright"] = new
-                {
-                    values = playwrightSecrets.Values
-                },
-            };
+            payload["managedContainerModules"] = moduleSecrets.ToDictionary(module => module.Key, module => (object?)new { values = module.Value.Values }, StringComparer.Ordinal);
         }
 
         return JsonSerializer.SerializeToUtf8Bytes(payload, SecretOptions);

@@ -26,6 +26,9 @@
 //       ...
 //     ]
 //   }
+// Every member shown is always written; "threshold" and "thresholdExceededSeconds" are written as
+// null when the series has no threshold. intervalSeconds, observedSeconds and
+// thresholdExceededSeconds are whole numbers; times are ISO 8601 in UTC ("...Z").
 // units: count, percent, bytes, bytesPerSecond, countPerSecond, seconds.
 // Interval length per period: hour 60 s, day 900 s, week 3600 s, month 21600 s, year 86400 s.
 // Intervals are aligned to multiples of intervalSeconds (UTC), oldest first, and cover the period
@@ -36,7 +39,8 @@
 // the series has no threshold). The engine keeps its samples between calls (every call takes one
 // sample of each metric and stores it; samples older than a year are dropped).
 // A metric the engine cannot measure (its component is not installed or not running) is left out
-// of both lists; a rate (per second) is left out of "current" until a second sample exists.
+// of both lists. A rate (per second) comes from two readings of a counter, so it has no value (in
+// "current" or as a sample) before the second call.
 //
 // Metric ids (unit; C = in "current", S = has a series; threshold of the series):
 //   server.cpu                      percent         C S  80   busy share of all logical CPUs (/proc/stat)

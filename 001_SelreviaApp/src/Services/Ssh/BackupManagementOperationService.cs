@@ -1,0 +1,42 @@
+namespace Selrevia.App.Services.Ssh;
+
+/// <summary>
+/// Lists, makes, verifies and deletes an installation's backups as background engine operations
+/// (backup-list, backup, backup-verify, backup-delete) and follows their events: backup_snapshot
+/// {id, time, hostname, sizeBytes, fileCount, tags}, backup_completed, backup_verified and
+/// backup_deleted {snapshotId}.
+/// </summary>
+public sealed class BackupManagementOperationService(IEngineTransport transport) : IBackupManagementOperationService
+{
+	private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(45);
+
+	/// <inheritdoc />
+	public async Task StartAsync(BackupManagementOperationRequest request, CancellationToken cancellationToken = default)
+	{
+		OperationIdValidation.Validate(request.OperationId);
+		EnginePayload engine = EnginePayload.Base64Line(ServerReadinessService.LoadEngine());
+		// The launcher always reads a comment line after the engine; these actions send an empty one.
+		await EngineOperationCommands.RunAsync(
+			transport,
+			request.Connection,
+			request.AcceptedHostKey,
+			EngineRemoteCommandBuilder.BuildBackupManagement(request, engine.Checksum),
+			[engine, EnginePayload.Base64Line([], isSensitive: true)],
+			InstallationOperationFailure.Launch,
+			CommandTimeout,
+			cancellationToken);
+	}
+
+	/// <inheritdoc />
+	public Task<IReadOnlyList<InstallationOperationEvent>> ObserveAsync(
+		BackupManagementOperationRequest request,
+		long afterSequence,
+		CancellationToken cancellationToken = default) =>
+		EngineOperationCommands.ObserveAsync(
+			transport, request.Connection, request.AcceptedHostKey, request.OperationId, afterSequence, CommandTimeout, cancellationToken);
+
+	/// <inheritdoc />
+	public Task<string> ReadDiagnosticLogAsync(BackupManagementOperationRequest request, CancellationToken cancellationToken = default) =>
+		EngineOperationCommands.ReadDiagnosticLogAsync(
+			transport, request.Connection, request.AcceptedHostKey, request.OperationId, CommandTimeout, cancellationToken);
+}

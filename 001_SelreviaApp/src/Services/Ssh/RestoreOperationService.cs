@@ -1,0 +1,100 @@
+using System.Text;
+using Selrevia.Core.Recovery;
+
+namespace Selrevia.App.Services.Ssh;
+
+/// <summary>
+/// Runs a restore as two background engine operations under one operation id, each with the
+/// restore configuration and the secrets as payloads: restore-prepare (phases check_repository and
+/// download_snapshot, then restore_prepared) and restore (verify_backup, restore_stack,
+/// verify_stack and initial_backup when the restored installation backs up). A dry run passes
+/// --dry-run: after verify_backup the engine only reports restore_plan {snapshotId, target,
+/// fileCount, changedFiles} and changes nothing.
+/// </summary>
+public sealed class RestoreOperationService(IEngineTransport transport) : IRestoreOperationService
+{
+	private static readonly TimeSpan CommandTimeout = TimeSpan.FromMinutes(2);
+	private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
+
+	/// <summary>Exit 87 of the cancel command: no unit runs for the operation, so nothing is left to stop.</summary>
+	private static readonly IReadOnlySet<int> NoActiveUnit = new HashSet<int> { 87 };
+
+	/// <summary>
+	/// Returns once the preparation emitted restore_prepared; operation_failed and
+	/// operation_cancelled throw (Launch, Cancellation).
+	/// </summary>
+	public async Task PrepareRepositoryAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default)
+	{
+		await LaunchAsync(request, prepare: true, cancellationToken);
+		long cursor = 0;
+		while (true)
+		{
+			foreach (InstallationOperationEvent item in await ObserveAsync(request, cursor, cancellationToken))
+			{
+				cursor = item.Sequence;
+				switch (item.Type)
+				{
+					case "restore_prepared":
+						return;
+					case "operation_failed":
+						throw new InstallationOperationException(InstallationOperationFailure.Launch);
+					case "operation_cancelled":
+						throw new InstallationOperationException(InstallationOperationFailure.Cancellation);
+				}
+			}
+
+			await Task.Delay(PollInterval, cancellationToken);
+		}
+	}
+
+	/// <inheritdoc />
+	public Task StartAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) =>
+		LaunchAsync(request, prepare: false, cancellationToken);
+
+	/// <inheritdoc />
+	public async Task CancelAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default)
+	{
+		OperationIdValidation.Validate(request.OperationId);
+		await EngineOperationCommands.RunAsync(
+			transport,
+			request.Connection,
+			request.AcceptedHostKey,
+			EngineRemoteCommandBuilder.BuildCancel(request.OperationId),
+			[],
+			InstallationOperationFailure.Cancellation,
+			CommandTimeout,
+			cancellationToken,
+			NoActiveUnit);
+	}
+
+	/// <inheritdoc />
+	public Task<string> ReadDiagnosticLogAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) =>
+		EngineOperationCommands.ReadDiagnosticLogAsync(
+			transport, request.Connection, request.AcceptedHostKey, request.OperationId, CommandTimeout, cancellationToken);
+
+	/// <inheritdoc />
+	public Task<IReadOnlyList<InstallationOperationEvent>> ObserveAsync(
+		RestoreOperationRequest request,
+		long afterSequence,
+		CancellationToken cancellationToken = default) =>
+		EngineOperationCommands.ObserveAsync(
+			transport, request.Connection, request.AcceptedHostKey, request.OperationId, afterSequence, CommandTimeout, cancellationToken);
+
+	private async Task LaunchAsync(RestoreOperationRequest request, bool prepare, CancellationToken cancellationToken)
+	{
+		EnginePayload engine = EnginePayload.Base64Line(ServerReadinessService.LoadEngine());
+		EnginePayload configuration = EnginePayload.Base64Line(Encoding.UTF8.GetBytes(RestoreConfigurationJson.Serialize(request.Configuration)));
+		EnginePayload secrets = EnginePayload.Base64Line(EngineOperationCommands.SerializeSecrets(request.Secrets), isSensitive: true);
+		await EngineOperationCommands.RunAsync(
+			transport,
+			request.Connection,
+			request.AcceptedHostKey,
+			prepare
+				? EngineRemoteCommandBuilder.BuildRestorePreparationLaunch(request.OperationId, engine.Checksum, configuration.Checksum, secrets.Checksum)
+				: EngineRemoteCommandBuilder.BuildRestoreLaunch(request.OperationId, engine.Checksum, configuration.Checksum, secrets.Checksum, request.DryRun),
+			[engine, configuration, secrets],
+			InstallationOperationFailure.Launch,
+			CommandTimeout,
+			cancellationToken);
+	}
+}
