@@ -492,18 +492,10 @@ render_stack() {
 # configure_stack <config> <secrets-file|""> <components-json>: .env, the stack description and
 # each enabled module's settings (modules/<id>.json) and secrets (modules/<id>.secrets.json).
 configure_stack() {
-	local module
 	jq -r '.installation | "DOMAIN=\(.domain)", "BASE_DOMAIN=\(.baseDomain)", "GENERIC_TIMEZONE=\(.timezone)",
 		"CERTIFICATE_MODE=\(if .publiclyTrustedCertificate then "production" else "staging" end)"' "$1" >"$STACK_DIR/.env"
 	render_stack "$3"
-	rm -f -- "$STACK_DIR"/modules/*.json
-	jq -c "$JQ_MODULES"'enabled_modules[]' "$1" | while IFS= read -r module; do
-		printf '%s\n' "$module" >"$STACK_DIR/modules/$(jq -r .moduleId <<<"$module").json"
-	done
-	[ -z "$2" ] || jq -c '.managedContainerModules // {} | to_entries[]' "$2" | while IFS= read -r module; do
-		valid_id "$(jq -r .key <<<"$module")" || exit 1
-		jq '.value.values' <<<"$module" >"$STACK_DIR/modules/$(jq -r .key <<<"$module").secrets.json"
-	done
+	compose_modules "$1" "$2"
 }
 
 # pull_images <op> <phase-id> <components-json>: emits image_progress {phaseId, componentId,
@@ -1174,14 +1166,14 @@ readonly PLAYWRIGHT_DISABLED='{"schemaVersion":1,"moduleId":"playwright","enable
 # stack holds them; the Valkey worker limit follows Core's ServerResourceCalculator from nproc and
 # MemTotal. Exit 3: no installation.
 verb_composition_inspect() {
-	local op present secrets
+	local op present secrets data
 	op=$(id_opt operation-id)
 	require_manifest
 	ECHO_EVENTS=true
 	present=$(find "$STACK_DIR/modules" -maxdepth 1 -name '*.json' ! -name '*.secrets.json' -printf '%f\n' | jq -Rsc 'split("\n") | map(select(. != "") | rtrimstr(".json"))')
 	secrets=$(find "$STACK_DIR/modules" -maxdepth 1 -name '*.secrets.json' \
 		-exec jq -c '{(input_filename | sub(".*/"; "") | rtrimstr(".secrets.json")): keys}' {} + | jq -sc 'add // {}')
-	emit_event "$op" composition_state "$(jq -c --argjson present "$present" --argjson secrets "$secrets" \
+	data=$(jq -c --argjson present "$present" --argjson secrets "$secrets" \
 		--argjson cpus "$(nproc)" --argjson memory "$(awk '/^MemTotal:/ { print int($2 / 1024) }' /proc/meminfo)" \
 		--argjson playwright "$PLAYWRIGHT_DISABLED" --arg protection "$([ -s "$STACK_DIR/access-protection.nft" ] && echo healthy || echo missing)" \
 		--arg backup "$([ -f "$STACK_DIR/backup/repository.json" ] && echo healthy || echo incomplete)" "$JQ_SECTIONS"'
@@ -1199,7 +1191,8 @@ verb_composition_inspect() {
 		core: ({n8n: "n8n", postgresql: "postgresql", caddy: "caddy"} | map_values(if $stack | index(.) then "healthy" else "missing" end)),
 		accessProtectionStatus: $protection, availableManagedContainerModuleSecretKeys: $secrets}
 		+ ([sections[] | .[0] as $key | $c[$key] // empty | {($key): ., ($key + "Status"): health(.; .moduleId)}] | add // {})
-		+ (if $c.caddy then {caddy: $c.caddy} else {} end)' "$STACK_DIR/manifest.json")"
+		+ (if $c.caddy then {caddy: $c.caddy} else {} end)' "$STACK_DIR/manifest.json")
+	emit_event "$op" composition_state "$data"
 	emit_event "$op" composition_inspection_completed
 }
 
@@ -1319,7 +1312,7 @@ readonly JQ_HUB_CONFIG='.schemaVersion == 2 and .operationId == $op and all(.hub
 # {protocolVersion, engineVersion, disposition: ready|blocked, observedAt, checks [{id, status:
 # success|error, detail}], existingHubId}.
 verb_availability_preflight() {
-	local op config checks='[]' existing=null
+	local op config checks='[]' existing=null data
 	op=$(id_opt operation-id)
 	config=$(opt config)
 	jq -e --arg op "$op" "$JQ_HUB_CONFIG" "$config" >/dev/null 2>&1 || die "invalid hub configuration"
@@ -1335,10 +1328,11 @@ verb_availability_preflight() {
 	else
 		hub_check hub success "no hub is set up here"
 	fi
-	emit_event "$op" availability_preflight "$(jq -nc --argjson checks "$checks" --argjson existing "$existing" --arg at "$(now)" \
+	data=$(jq -nc --argjson checks "$checks" --argjson existing "$existing" --arg at "$(now)" \
 		--arg engine "stand-in-$(sha256sum -- "${BASH_SOURCE[0]}" | cut -c 1-12)" '{protocolVersion: 1, engineVersion: $engine,
 		disposition: (if any($checks[]; .status == "error") then "blocked" else "ready" end), observedAt: $at, checks: $checks,
-		existingHubId: $existing}')"
+		existingHubId: $existing}')
+	emit_event "$op" availability_preflight "$data"
 }
 
 # machine availability-apply --operation-id <op> --config <file> --secrets <file>: sets the hub up

@@ -162,7 +162,9 @@ internal sealed class MainViewModelFactory
 		IAvailabilityHubSecretService availabilityHubSecrets,
 		IAvailabilityHubOperationService availabilityHubOperations,
 		IAppSettingsStore appSettings,
-		IApplicationUpdateService applicationUpdateService)
+		IApplicationUpdateService applicationUpdateService,
+		Selrevia.Core.Containers.ManagedContainerModuleCatalog moduleCatalog,
+		IBackupProfileConnectionService backupProfileConnection)
 	{
 		// Assignments only; no argument is checked for null here, so a missing service shows up as
 		// a failure inside the view models that use it.
@@ -209,7 +211,13 @@ internal sealed class MainViewModelFactory
 		// adding a parameter means registering its service there first or resolution fails when
 		// the window is first requested.
 		ApplicationUpdateService = applicationUpdateService;
+		ModuleCatalog = moduleCatalog;
+		BackupProfileConnection = backupProfileConnection;
 	}
+
+	private Selrevia.Core.Containers.ManagedContainerModuleCatalog ModuleCatalog { get; }
+
+	private IBackupProfileConnectionService BackupProfileConnection { get; }
 
 	/// <summary>Creates the shell view model.</summary>
 	public MainViewModel Create() => new(
@@ -260,5 +268,7 @@ internal sealed class MainViewModelFactory
 				AvailabilityHubOperations,
 				AppSettings,
 				ContextHelpService),
-			new ApplicationUpdateViewModel(Localization, ApplicationUpdateService));
+			new ApplicationUpdateViewModel(Localization, ApplicationUpdateService),
+			ModuleCatalog,
+			BackupProfileConnection);
 }

@@ -126,6 +126,8 @@ internal sealed class ServicesModule : Module
 				.As<IBackupStorageProfileRegistry>()
 			.SingleInstance();
 
+		builder.RegisterType<BackupProfileConnectionService>().As<IBackupProfileConnectionService>().SingleInstance();
+
 		// No view model is given this service by the factory, so it is only reached through other
 		// services that ask for it.
 		builder.RegisterType<ProfileArchiveService>()

@@ -10,7 +10,6 @@ using ReactiveValidation.Extensions;
 using Selrevia.App.Services.Dialogs;
 using Selrevia.App.Services.Installation;
 using Selrevia.App.Services.Localization;
-using Selrevia.App.Services.Security;
 using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Storage;
 using Selrevia.Core.Containers;
@@ -79,7 +78,6 @@ public sealed partial class InstallationWizardViewModel : ReactiveValidatableObj
 	private readonly IInstallationOperationCoordinator _coordinator;
 	private readonly IInstallationSettingsService _installationSettings;
 	private readonly IBackupStorageProfileRegistry _backupProfiles;
-	private readonly IBackupSecretService _backupSecrets;
 	private readonly Action _close;
 	private readonly InstallationDraft _draft = new();
 	private IBackupStorageProfile? _selectedBackupProfile;
@@ -155,7 +153,6 @@ public sealed partial class InstallationWizardViewModel : ReactiveValidatableObj
 		IInstallationOperationCoordinator coordinator,
 		IInstallationSettingsService installationSettings,
 		IBackupStorageProfileRegistry backupProfiles,
-		IBackupSecretService backupSecrets,
 		ManagedContainerModuleCatalog moduleCatalog,
 		Action close)
 	{
@@ -166,7 +163,6 @@ public sealed partial class InstallationWizardViewModel : ReactiveValidatableObj
 		_coordinator = coordinator;
 		_installationSettings = installationSettings;
 		_backupProfiles = backupProfiles;
-		_backupSecrets = backupSecrets;
 		_close = close;
 		_domain = installationSettings.LastBaseDomain;
 		ServerProfiles = serverProfiles.GetAll();

@@ -12,6 +12,7 @@ using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Storage;
 using Selrevia.App.Services.Support;
 using Selrevia.App.Services.Theme;
+using Selrevia.Core.Containers;
 using Selrevia.Core.Product;
 
 using ReactiveUI;
@@ -58,7 +59,9 @@ public sealed partial class MainViewModel : ViewModelBase
 	private readonly IMonitoringMetricsService _monitoringMetricsService;
 	private readonly IOperationUserActionCoordinator _operationUserActions;
 	private readonly IAppSettingsStore _appSettings;
-	private ViewModelBase? _currentPage;
+	private readonly ManagedContainerModuleCatalog _moduleCatalog;
+	private readonly IBackupProfileConnectionService _backupProfileConnection;
+	private object? _currentPage;
 	private InstallationItemViewModel? _selectedInstallation;
 
 	internal MainViewModel(
@@ -99,7 +102,9 @@ public sealed partial class MainViewModel : ViewModelBase
 		IOperationUserActionCoordinator operationUserActions,
 		IAppSettingsStore appSettings,
 		AvailabilityHubViewModel availabilityHub,
-		ApplicationUpdateViewModel applicationUpdates)
+		ApplicationUpdateViewModel applicationUpdates,
+		ManagedContainerModuleCatalog moduleCatalog,
+		IBackupProfileConnectionService backupProfileConnection)
 	{
 		Identity = identity;
 		_localization = localization;
@@ -139,6 +144,9 @@ public sealed partial class MainViewModel : ViewModelBase
 		_appSettings = appSettings;
 		AvailabilityHub = availabilityHub;
 		ApplicationUpdates = applicationUpdates;
+		_moduleCatalog = moduleCatalog;
+		_backupProfileConnection = backupProfileConnection;
+		AvailabilityHub.CloseRequested += (_, _) => ShowHome();
 		_managedInstallations.InstallationsChanged += (_, _) => RefreshInstallations();
 		_localization.CultureChanged += (_, _) =>
 		{
@@ -185,7 +193,7 @@ public sealed partial class MainViewModel : ViewModelBase
 	public bool CanDeleteInstallation => CurrentPage is null;
 
 	/// <summary>Gets the open screen, or null while the installations list shows.</summary>
-	public ViewModelBase? CurrentPage
+	public object? CurrentPage
 	{
 		get => _currentPage;
 		private set
@@ -198,8 +206,89 @@ public sealed partial class MainViewModel : ViewModelBase
 
 	public bool IsHomeVisible => CurrentPage is null;
 
+	/// <summary>Gets the application version shown in reports and the about dialog.</summary>
+	public static string ApplicationVersion { get; } =
+		typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+	public string ServerProfilesLabel => _localization["MainServerProfiles"];
+
+	public string InstallLabel => _localization["MainInstall"];
+
+	public string ConnectLabel => _localization["MainConnectInstallation"];
+
+	public string ManageLabel => _localization["MainManageInstallation"];
+
+	public string MonitoringLabel => _localization["MainMonitoring"];
+
+	public string RestoreLabel => _localization["MainRestore"];
+
+	public string AvailabilityHubLabel => _localization["MainAvailabilityHub"];
+
+	public string FeedbackLabel => _localization["MainFeedback"];
+
+	public string BackLabel => _localization["MainBackToInstallations"];
+
 	/// <summary>Closes the open screen and shows the installations list again.</summary>
-	internal void ShowHome() => CurrentPage = null;
+	internal void ShowHome()
+	{
+		(CurrentPage as IDisposable)?.Dispose();
+		CurrentPage = null;
+	}
+
+	[ReactiveCommand]
+	private void Back() => ShowHome();
+
+	[ReactiveCommand]
+	private void OpenServerProfiles() => CurrentPage = new ServerProfileManagerViewModel(
+		_localization, _dialogService, _connectionCheckService, _profileService, ShowHome,
+		_s3ProfileService, _contextHelpService, _sftpProfileService);
+
+	[ReactiveCommand]
+	private void OpenInstallationWizard() => CurrentPage = new InstallationWizardViewModel(
+		_localization, _dialogService, _profileService, _readinessService, _installationCoordinator,
+		_installationSettings, _backupStorageProfiles, _moduleCatalog, ShowHome);
+
+	[ReactiveCommand]
+	private void OpenConnectInstallation() => CurrentPage = new ConnectInstallationViewModel(
+		_localization, _dialogService, _profileService, _discoveryService, _managedInstallations,
+		_backupProfileConnection, ShowHome);
+
+	[ReactiveCommand]
+	private void OpenManagement()
+	{
+		if (SelectedInstallation is { } item)
+		{
+			CurrentPage = new InstallationManagementViewModel(
+				item.Installation, _localization, _dialogService, _profileService, _diagnosticService,
+				_compositionOperationService, _moduleCatalog, _managedContainerSecrets, _backupStorageProfiles,
+				_managedInstallations, _manualBackupOperationService, _backupManagementOperationService,
+				_updateOperationService, _operationUserActions, ShowHome);
+		}
+	}
+
+	[ReactiveCommand]
+	private async Task OpenMonitoring()
+	{
+		if (SelectedInstallation is { } item)
+		{
+			MonitoringViewModel monitoring = new(_localization, _profileService, _connectionCheckService, _monitoringMetricsService, ShowHome);
+			CurrentPage = monitoring;
+			await monitoring.ActivateAsync(item.Installation);
+		}
+	}
+
+	[ReactiveCommand]
+	private void OpenRestore() => CurrentPage = new RestoreWizardViewModel(
+		_localization, _dialogService, _contextHelpService, _profileService, _managedInstallations,
+		_backupStorageProfiles, _restoreInspectionService, _restoreOperationService, ShowHome,
+		SelectedInstallation?.Installation);
+
+	[ReactiveCommand]
+	private void OpenAvailabilityHub() => CurrentPage = AvailabilityHub;
+
+	[ReactiveCommand]
+	private void OpenFeedback() => CurrentPage = new FeedbackViewModel(
+		_localization, _feedbackSubmissionService, _safeClientContextProvider, _supportClientIdentity, ApplicationVersion);
 
 	/// <summary>Removes an installation from the list after the user confirms; the server is not touched.</summary>
 	[ReactiveCommand]

@@ -124,7 +124,7 @@ internal static class OperationPhaseStatus
     /// Returns null when the property is absent or is not a string, so the switches above fall
     /// through to their default arm.
     /// </summary>
-    private static string? ReadString(JsonElement data, string property) =>
+    internal static string? ReadString(JsonElement data, string property) =>
         data.TryGetProperty(property, out var value) &&
         value.ValueKind is JsonValueKind.String
             ? value.GetString()

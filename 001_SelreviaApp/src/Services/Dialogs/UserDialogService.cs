@@ -104,6 +104,13 @@ public sealed class UserDialogService : IUserDialogService
 		return await ShowAsync(() => new HostFingerprintDialog { DataContext = viewModel }) is true;
 	}
 
+	/// <inheritdoc />
+	public async Task<BackupProfileSetupResult?> ShowBackupProfileSetupAsync(BackupProfileSetupPrompt prompt)
+	{
+		var viewModel = new BackupProfileSetupDialogViewModel(prompt, _localization);
+		return await ShowAsync(() => new BackupProfileSetupDialog { DataContext = viewModel }) as BackupProfileSetupResult;
+	}
+
 	/// <summary>
 	/// Hosts the module's own editor; throws <see cref="InvalidOperationException"/> when no editor is registered
 	/// for the module (see <see cref="IManagedContainerModuleSettingsEditorRegistry.HasEditor"/>).
@@ -140,6 +147,27 @@ public sealed class UserDialogService : IUserDialogService
 	{
 		var viewModel = new CaddySettingsDialogViewModel(prompt, _localization);
 		return await ShowAsync(() => new CaddySettingsDialog { DataContext = viewModel }) as CaddySettingsResult;
+	}
+
+	/// <inheritdoc />
+	public async Task<ManualBackupDialogResult?> ShowManualBackupPromptAsync(BackupCommentPrompt prompt)
+	{
+		var viewModel = new BackupCommentDialogViewModel(prompt, _localization);
+		return await ShowAsync(() => new BackupCommentDialog { DataContext = viewModel }) as ManualBackupDialogResult;
+	}
+
+	/// <inheritdoc />
+	public async Task<bool> ShowTypedConfirmationAsync(TypedConfirmationPrompt prompt)
+	{
+		var viewModel = new TypedConfirmationDialogViewModel(prompt, _localization);
+		return await ShowAsync(() => new TypedConfirmationDialog { DataContext = viewModel }) is true;
+	}
+
+	/// <inheritdoc />
+	public async Task<BackupModuleSettingsResult?> ShowBackupModuleSettingsAsync(BackupModuleSettingsPrompt prompt)
+	{
+		var viewModel = new BackupModuleSettingsDialogViewModel(prompt, _localization);
+		return await ShowAsync(() => new BackupModuleSettingsDialog { DataContext = viewModel }) as BackupModuleSettingsResult;
 	}
 
 	private Task ShowNotificationAsync(NotificationDialogViewModel viewModel) =>

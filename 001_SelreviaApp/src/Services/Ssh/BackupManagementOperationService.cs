@@ -8,22 +8,18 @@ namespace Selrevia.App.Services.Ssh;
 /// </summary>
 public sealed class BackupManagementOperationService(IEngineTransport transport) : IBackupManagementOperationService
 {
-	private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(45);
-
 	/// <inheritdoc />
 	public async Task StartAsync(BackupManagementOperationRequest request, CancellationToken cancellationToken = default)
 	{
 		OperationIdValidation.Validate(request.OperationId);
 		EnginePayload engine = EnginePayload.Base64Line(ServerReadinessService.LoadEngine());
 		// The launcher always reads a comment line after the engine; these actions send an empty one.
-		await EngineOperationCommands.RunAsync(
-			transport,
+		await transport.RunAsync(
 			request.Connection,
 			request.AcceptedHostKey,
 			EngineRemoteCommandBuilder.BuildBackupManagement(request, engine.Checksum),
 			[engine, EnginePayload.Base64Line([], isSensitive: true)],
 			InstallationOperationFailure.Launch,
-			CommandTimeout,
 			cancellationToken);
 	}
 
@@ -32,11 +28,9 @@ public sealed class BackupManagementOperationService(IEngineTransport transport)
 		BackupManagementOperationRequest request,
 		long afterSequence,
 		CancellationToken cancellationToken = default) =>
-		EngineOperationCommands.ObserveAsync(
-			transport, request.Connection, request.AcceptedHostKey, request.OperationId, afterSequence, CommandTimeout, cancellationToken);
+		transport.ObserveAsync(request.Connection, request.AcceptedHostKey, request.OperationId, afterSequence, cancellationToken);
 
 	/// <inheritdoc />
 	public Task<string> ReadDiagnosticLogAsync(BackupManagementOperationRequest request, CancellationToken cancellationToken = default) =>
-		EngineOperationCommands.ReadDiagnosticLogAsync(
-			transport, request.Connection, request.AcceptedHostKey, request.OperationId, CommandTimeout, cancellationToken);
+		transport.ReadDiagnosticLogAsync(request.Connection, request.AcceptedHostKey, request.OperationId, cancellationToken);
 }

@@ -11,8 +11,7 @@ public sealed class BackupRepositoryVerificationService(IEngineTransport transpo
 {
 	/// <inheritdoc />
 	public Task VerifyAsync(BackupRepositoryVerificationRequest request, CancellationToken cancellationToken = default) =>
-		EngineOperationCommands.InspectAsync<BackupRepositoryVerificationFailure>(
-			transport,
+		transport.InspectAsync<BackupRepositoryVerificationFailure>(
 			request.Connection,
 			request.AcceptedHostKey,
 			request.OperationId,

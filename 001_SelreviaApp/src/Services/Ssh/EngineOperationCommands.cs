@@ -3,18 +3,20 @@ using System.Text.Json;
 namespace Selrevia.App.Services.Ssh;
 
 /// <summary>
-/// The engine commands that the backup, restore and operation-action services share: one call
-/// through the transport with its failures mapped, observation polls, the diagnostic log and the
-/// synchronous three-payload inspections.
+/// The engine calls the operation services share: one command through the transport with its
+/// failures mapped, synchronous verbs that answer with event lines, observation polls, the
+/// diagnostic log and the three-payload inspections of backup repositories.
 /// </summary>
 internal static class EngineOperationCommands
 {
+	/// <summary>One limit for every call, observation polls included.</summary>
+	private static readonly TimeSpan CommandTimeout = TimeSpan.FromMinutes(5);
+
 	/// <summary>The exit code of a synchronous verb that reported operation_failed {code, message}.</summary>
 	private static readonly IReadOnlySet<int> FailedExitCode = new HashSet<int> { 1 };
-	private static readonly TimeSpan InspectionTimeout = TimeSpan.FromMinutes(5);
 	private static readonly JsonSerializerOptions SecretsOptions = new(JsonSerializerDefaults.Web);
 
-	/// <summary>The secrets as the engine reads them: camelCase JSON.</summary>
+	/// <summary>Backup secrets as the engine reads them: camelCase JSON.</summary>
 	public static byte[] SerializeSecrets(BackupSecrets secrets) => JsonSerializer.SerializeToUtf8Bytes(secrets, SecretsOptions);
 
 	/// <summary>
@@ -22,20 +24,19 @@ internal static class EngineOperationCommands
 	/// remote command the given failure.
 	/// </summary>
 	public static async Task<EngineTransportResult> RunAsync(
-		IEngineTransport transport,
+		this IEngineTransport transport,
 		SshConnectionRequest connection,
 		SshHostKey acceptedHostKey,
 		string commandText,
 		IReadOnlyList<EnginePayload> payloads,
 		InstallationOperationFailure failure,
-		TimeSpan timeout,
 		CancellationToken cancellationToken,
 		IReadOnlySet<int>? acceptedExitCodes = null)
 	{
 		try
 		{
 			return await transport.ExecuteAsync(
-				new EngineTransportRequest(connection, acceptedHostKey, commandText, timeout, payloads, acceptedExitCodes),
+				new EngineTransportRequest(connection, acceptedHostKey, commandText, CommandTimeout, payloads, acceptedExitCodes),
 				cancellationToken);
 		}
 		catch (EngineTransportException exception)
@@ -44,64 +45,86 @@ internal static class EngineOperationCommands
 		}
 	}
 
-	/// <summary>Parses event lines; malformed output is a Protocol failure.</summary>
-	public static IReadOnlyList<InstallationOperationEvent> Parse(string output, string operationId, long afterSequence)
+	/// <summary>
+	/// Runs a synchronous engine verb: the command built for the engine's checksum, with the engine
+	/// and then the given payloads. Its events must include completedType.
+	/// </summary>
+	public static async Task<IReadOnlyList<InstallationOperationEvent>> RunEngineVerbAsync(
+		this IEngineTransport transport,
+		SshConnectionRequest connection,
+		SshHostKey acceptedHostKey,
+		string operationId,
+		Func<string, string> buildCommand,
+		string completedType,
+		CancellationToken cancellationToken,
+		params EnginePayload[] payloads)
 	{
-		try
-		{
-			return InstallationOperationProtocolParser.Parse(output, operationId, afterSequence);
-		}
-		catch (Exception exception) when (exception is JsonException or FormatException or InvalidOperationException)
-		{
-			throw new InstallationOperationException(InstallationOperationFailure.Protocol, exception);
-		}
+		OperationIdValidation.Validate(operationId);
+		EnginePayload engine = EnginePayload.Base64Line(ServerReadinessService.LoadEngine());
+		EngineTransportResult result = await transport.RunAsync(
+			connection, acceptedHostKey, buildCommand(engine.Checksum), [engine, .. payloads], InstallationOperationFailure.Launch, cancellationToken);
+		IReadOnlyList<InstallationOperationEvent> events = Parse(result.StandardOutput, operationId, 0);
+		return events.Any(item => item.Type == completedType)
+			? events
+			: throw new InstallationOperationException(InstallationOperationFailure.Protocol);
 	}
 
 	/// <summary>Reads the operation's events after the given sequence (zero: all).</summary>
 	public static async Task<IReadOnlyList<InstallationOperationEvent>> ObserveAsync(
-		IEngineTransport transport,
+		this IEngineTransport transport,
 		SshConnectionRequest connection,
 		SshHostKey acceptedHostKey,
 		string operationId,
 		long afterSequence,
-		TimeSpan timeout,
 		CancellationToken cancellationToken)
 	{
 		OperationIdValidation.Validate(operationId);
 		ArgumentOutOfRangeException.ThrowIfNegative(afterSequence);
-		EngineTransportResult result = await RunAsync(
-			transport,
+		EngineTransportResult result = await transport.RunAsync(
 			connection,
 			acceptedHostKey,
 			EngineRemoteCommandBuilder.BuildObserve(operationId, afterSequence),
 			[],
 			InstallationOperationFailure.Observation,
-			timeout,
 			cancellationToken);
 		return Parse(result.StandardOutput, operationId, afterSequence);
 	}
 
 	/// <summary>The operation's state and engine log as the server prints them.</summary>
 	public static async Task<string> ReadDiagnosticLogAsync(
-		IEngineTransport transport,
+		this IEngineTransport transport,
 		SshConnectionRequest connection,
 		SshHostKey acceptedHostKey,
 		string operationId,
-		TimeSpan timeout,
 		CancellationToken cancellationToken)
 	{
 		OperationIdValidation.Validate(operationId);
-		EngineTransportResult result = await RunAsync(
-			transport,
-			connection,
-			acceptedHostKey,
-			EngineRemoteCommandBuilder.BuildDiagnosticLog(operationId),
-			[],
-			InstallationOperationFailure.Observation,
-			timeout,
-			cancellationToken);
+		EngineTransportResult result = await transport.RunAsync(
+			connection, acceptedHostKey, EngineRemoteCommandBuilder.BuildDiagnosticLog(operationId), [], InstallationOperationFailure.Observation, cancellationToken);
 		return result.StandardOutput;
 	}
+
+	/// <summary>Parses event lines; malformed output is a Protocol failure.</summary>
+	public static IReadOnlyList<InstallationOperationEvent> Parse(string output, string operationId, long afterSequence) =>
+		Read(() => InstallationOperationProtocolParser.Parse(output, operationId, afterSequence));
+
+	/// <summary>Reads a result from event data; data that does not fit is a Protocol failure.</summary>
+	public static T Read<T>(Func<T> read)
+	{
+		try
+		{
+			return read();
+		}
+		catch (Exception exception)
+			when (exception is JsonException or FormatException or InvalidOperationException or KeyNotFoundException or ArgumentException)
+		{
+			throw new InstallationOperationException(InstallationOperationFailure.Protocol, exception);
+		}
+	}
+
+	/// <summary>The string property of event data; a missing or null one is a FormatException.</summary>
+	public static string Text(this JsonElement element, string name) =>
+		element.GetProperty(name).GetString() ?? throw new FormatException($"The event data has no {name}.");
 
 	/// <summary>
 	/// Runs `machine &lt;action&gt;` with the engine, the configuration and the secrets as the three
@@ -111,7 +134,7 @@ internal static class EngineOperationCommands
 	/// Connection), malformed output Protocol, anything else Execution.
 	/// </summary>
 	public static async Task<IReadOnlyList<InstallationOperationEvent>> InspectAsync<TFailure>(
-		IEngineTransport transport,
+		this IEngineTransport transport,
 		SshConnectionRequest connection,
 		SshHostKey acceptedHostKey,
 		string operationId,
@@ -135,13 +158,8 @@ internal static class EngineOperationCommands
 					connection,
 					acceptedHostKey,
 					EngineRemoteCommandBuilder.BuildThreePayloadInspection(
-						$"/tmp/selrevia-{action}-{operationId}",
-						operationId,
-						engine.Checksum,
-						configurationPayload.Checksum,
-						secretsPayload.Checksum,
-						action),
-					InspectionTimeout,
+						$"/tmp/selrevia-{action}-{operationId}", operationId, engine.Checksum, configurationPayload.Checksum, secretsPayload.Checksum, action),
+					CommandTimeout,
 					[engine, configurationPayload, secretsPayload],
 					FailedExitCode),
 				cancellationToken);

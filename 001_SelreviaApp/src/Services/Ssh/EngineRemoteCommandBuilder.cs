@@ -503,12 +503,15 @@ internal static class EngineRemoteCommandBuilder
 
     /// <summary>
     /// All three stdin lines are required. No file is installed until all three checksums match.
+    /// A dry run adds --dry-run: the engine checks the snapshot and reports what it would restore
+    /// without changing anything.
     /// </summary>
     public static string BuildRestoreLaunch(
         string operationId,
         string engineChecksum,
         string configurationChecksum,
-        string secretsChecksum)
+        string secretsChecksum,
+        bool dryRun = false)
     {
         string unit = "selrevia-operation-" + operationId;
         string incoming = "/var/lib/selrevia/incoming/" + operationId + ".json";
@@ -538,7 +541,7 @@ internal static class EngineRemoteCommandBuilder
             $"--unit={Quote(unit)}",
             "/bin/bash --", Quote(EnginePath),
             "machine restore --operation-id", Quote(operationId),
-            "--config", Quote(incoming), "--secrets", Quote(secretsIncoming));
+            "--config", Quote(incoming), "--secrets", Quote(secretsIncoming) + (dryRun ? " --dry-run" : string.Empty));
     }
 
     public static string BuildRestorePreparationLaunch(

@@ -51,6 +51,7 @@
 //   server.cpu.count                count           C         logical CPUs (nproc)
 //   server.memory.total             bytes           C         MemTotal
 //   server.disk.total               bytes           C         size of the filesystem of /
+//   server.disk.available           bytes           C         space of / free for use (df "Available")
 //   n8n.executions.active           count           C S  -    running executions
 //   n8n.executions.waiting          count           C S  -    queued executions
 //   n8n.executions.errors           countPerSecond  C S  -    failed executions

@@ -18,8 +18,6 @@ public sealed class OperationUserActionCoordinator(
 	ILocalizationService localization,
 	ISftpStorageProfileService sftpProfiles) : IOperationUserActionCoordinator
 {
-	private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(45);
-
 	/// <inheritdoc />
 	public async Task HandleAsync(
 		InstallationOperationEvent operationEvent,
@@ -34,37 +32,34 @@ public sealed class OperationUserActionCoordinator(
 		}
 
 		string operationId = operationEvent.OperationId;
-		string actionId;
-		JsonElement action;
-		try
+		string actionId = EngineOperationCommands.Read(() => operationEvent.Data.Text("actionId"));
+		EngineTransportResult read = await Run(EngineRemoteCommandBuilder.BuildOperationActionRead(operationId, actionId));
+		JsonElement action = EngineOperationCommands.Read(
+			() => EngineOperationCommands.Parse(read.StandardOutput, operationId, 0).Single(item => item.Type == "operation_action").Data);
+		// An action answered before (its decision is set) is left as it is.
+		if (EngineOperationCommands.Read(() => action.GetProperty("decision").ValueKind != JsonValueKind.Null))
 		{
-			actionId = operationEvent.Data.GetProperty("actionId").GetString()!;
-			EngineTransportResult read = await Run(EngineRemoteCommandBuilder.BuildOperationActionRead(operationId, actionId));
-			action = EngineOperationCommands.Parse(read.StandardOutput, operationId, 0).Single(item => item.Type == "operation_action").Data;
-			if (action.GetProperty("decision").ValueKind != JsonValueKind.Null)
-			{
-				return;
-			}
-		}
-		catch (Exception exception) when (exception is KeyNotFoundException or InvalidOperationException)
-		{
-			throw new InstallationOperationException(InstallationOperationFailure.Protocol, exception);
+			return;
 		}
 
-		bool accept = action.GetProperty("kind").GetString() == "sftp_host_key" && await ConfirmHostKeyAsync(action.GetProperty("details"), storageProfile);
+		bool accept = EngineOperationCommands.Read(() => action.Text("kind")) == "sftp_host_key"
+			&& await ConfirmHostKeyAsync(action, storageProfile);
 		await Run(EngineRemoteCommandBuilder.BuildOperationActionResponse(operationId, actionId, accept ? "accept" : "reject"));
 
-		Task<EngineTransportResult> Run(string commandText) => EngineOperationCommands.RunAsync(
-			transport, connection, acceptedHostKey, commandText, [], InstallationOperationFailure.Observation, CommandTimeout, cancellationToken);
+		Task<EngineTransportResult> Run(string commandText) =>
+			transport.RunAsync(connection, acceptedHostKey, commandText, [], InstallationOperationFailure.Observation, cancellationToken);
 	}
 
-	private async Task<bool> ConfirmHostKeyAsync(JsonElement details, SftpStorageProfileInfo? storageProfile)
+	private async Task<bool> ConfirmHostKeyAsync(JsonElement action, SftpStorageProfileInfo? storageProfile)
 	{
-		string algorithm = details.GetProperty("algorithm").GetString()!;
-		string fingerprint = details.GetProperty("fingerprint").GetString()!;
+		(string address, string algorithm, string fingerprint) = EngineOperationCommands.Read(() =>
+		{
+			JsonElement details = action.GetProperty("details");
+			return ($"{details.Text("host")}:{details.GetProperty("port").GetInt32()}", details.Text("algorithm"), details.Text("fingerprint"));
+		});
 		bool accepted = await dialogs.ShowHostFingerprintConfirmationAsync(new HostFingerprintPrompt(
 			localization["SftpHostFingerprintTitle"],
-			$"{details.GetProperty("host").GetString()}:{details.GetProperty("port").GetInt32()}",
+			address,
 			algorithm,
 			fingerprint,
 			localization["SftpHostFingerprintExplanation"],

@@ -18,8 +18,7 @@ public sealed class RestoreInspectionService(IEngineTransport transport) : IRest
 	/// <inheritdoc />
 	public async Task<RestoreInspectionResult> InspectAsync(RestoreInspectionRequest request, CancellationToken cancellationToken = default)
 	{
-		IReadOnlyList<InstallationOperationEvent> events = await EngineOperationCommands.InspectAsync<RestoreInspectionFailure>(
-			transport,
+		IReadOnlyList<InstallationOperationEvent> events = await transport.InspectAsync<RestoreInspectionFailure>(
 			request.Connection,
 			request.AcceptedHostKey,
 			request.OperationId,

@@ -13,7 +13,6 @@ namespace Selrevia.App.Services.Ssh;
 /// </summary>
 public sealed class RestoreOperationService(IEngineTransport transport) : IRestoreOperationService
 {
-	private static readonly TimeSpan CommandTimeout = TimeSpan.FromMinutes(2);
 	private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
 
 	/// <summary>Exit 87 of the cancel command: no unit runs for the operation, so nothing is left to stop.</summary>
@@ -55,38 +54,33 @@ public sealed class RestoreOperationService(IEngineTransport transport) : IResto
 	public async Task CancelAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default)
 	{
 		OperationIdValidation.Validate(request.OperationId);
-		await EngineOperationCommands.RunAsync(
-			transport,
+		await transport.RunAsync(
 			request.Connection,
 			request.AcceptedHostKey,
 			EngineRemoteCommandBuilder.BuildCancel(request.OperationId),
 			[],
 			InstallationOperationFailure.Cancellation,
-			CommandTimeout,
 			cancellationToken,
 			NoActiveUnit);
 	}
 
 	/// <inheritdoc />
 	public Task<string> ReadDiagnosticLogAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) =>
-		EngineOperationCommands.ReadDiagnosticLogAsync(
-			transport, request.Connection, request.AcceptedHostKey, request.OperationId, CommandTimeout, cancellationToken);
+		transport.ReadDiagnosticLogAsync(request.Connection, request.AcceptedHostKey, request.OperationId, cancellationToken);
 
 	/// <inheritdoc />
 	public Task<IReadOnlyList<InstallationOperationEvent>> ObserveAsync(
 		RestoreOperationRequest request,
 		long afterSequence,
 		CancellationToken cancellationToken = default) =>
-		EngineOperationCommands.ObserveAsync(
-			transport, request.Connection, request.AcceptedHostKey, request.OperationId, afterSequence, CommandTimeout, cancellationToken);
+		transport.ObserveAsync(request.Connection, request.AcceptedHostKey, request.OperationId, afterSequence, cancellationToken);
 
 	private async Task LaunchAsync(RestoreOperationRequest request, bool prepare, CancellationToken cancellationToken)
 	{
 		EnginePayload engine = EnginePayload.Base64Line(ServerReadinessService.LoadEngine());
 		EnginePayload configuration = EnginePayload.Base64Line(Encoding.UTF8.GetBytes(RestoreConfigurationJson.Serialize(request.Configuration)));
 		EnginePayload secrets = EnginePayload.Base64Line(EngineOperationCommands.SerializeSecrets(request.Secrets), isSensitive: true);
-		await EngineOperationCommands.RunAsync(
-			transport,
+		await transport.RunAsync(
 			request.Connection,
 			request.AcceptedHostKey,
 			prepare
@@ -94,7 +88,6 @@ public sealed class RestoreOperationService(IEngineTransport transport) : IResto
 				: EngineRemoteCommandBuilder.BuildRestoreLaunch(request.OperationId, engine.Checksum, configuration.Checksum, secrets.Checksum, request.DryRun),
 			[engine, configuration, secrets],
 			InstallationOperationFailure.Launch,
-			CommandTimeout,
 			cancellationToken);
 	}
 }

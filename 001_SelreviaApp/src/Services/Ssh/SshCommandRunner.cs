@@ -9,7 +9,7 @@ public sealed record InstallationCompositionOperationRequest(
     SshConnectionRequest Connection,
     SshHostKey AcceptedHostKey,
     Selrevia.Core.Deployment.InstallationCompositionConfiguration Configuration,
-    BackupSecrets BackupSecrets,
+    BackupSecrets? BackupSecrets,
     Selrevia.Core.Containers.ManagedContainerModuleSecrets? PlaywrightSecrets = null);
 
 /// <summary>
