@@ -925,6 +925,7 @@ verb_backup_run() {
 	[ "$status" -ne 3 ] || { repo_init; status=0; }
 	[ "$status" -eq 0 ] || return 1
 	backup_create "$1" "${2:-}"
+	rm -f -- "$STACK_DIR/backup/initial-backup.pending"
 	rm -rf -- "$W"
 }
 

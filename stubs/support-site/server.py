@@ -46,7 +46,7 @@ class Handler(BaseHTTPRequestHandler):
             self.send_error(404)
             return
         try:
-            report = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))))
+            report = json.loads(self.body())
         except (ValueError, UnicodeDecodeError):
             report = None
         problem = check(report)
@@ -58,6 +58,17 @@ class Handler(BaseHTTPRequestHandler):
         with open(os.path.join(self.server.data, "reports.jsonl"), "a", encoding="utf-8") as file:
             file.write(json.dumps(stored) + "\n")
         self.answer(200, {"reference": reference})
+
+    def body(self):
+        """The request body, sent with a length or in chunks (as .NET's JSON content is)."""
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        data = b""
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            data += self.rfile.read(size)
+            self.rfile.readline()
+        self.rfile.readline()
+        return data
 
     def answer(self, status, body):
         data = json.dumps(body).encode()

@@ -39,6 +39,8 @@ public sealed partial class ApplicationUpdateViewModel : ViewModelBase
 
 	public string ApplyText => _localization["ApplicationUpdateApply"];
 
+	public string CloseText => _localization["CommonClose"];
+
 	public bool IsSupported => _updates.IsSupported;
 
 	public string Status

@@ -254,6 +254,11 @@ public sealed class FeedbackViewModel : ReactiveValidatableObject
 
 	private void SetValidatedField(ref string field, string value, string propertyName)
 	{
+		if (field == value)
+		{
+			return;
+		}
+
 		_ = this.RaiseAndSetIfChanged(ref field, value, propertyName);
 		// Every edit clears the previous result, so an old success or failure message never stays
 		// under changed input.

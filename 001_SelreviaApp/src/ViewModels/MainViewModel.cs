@@ -12,6 +12,7 @@ using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Storage;
 using Selrevia.App.Services.Support;
 using Selrevia.App.Services.Theme;
+using Selrevia.App.Services.Updates;
 using Selrevia.Core.Containers;
 using Selrevia.Core.Product;
 
@@ -146,6 +147,7 @@ public sealed partial class MainViewModel : ViewModelBase
 		ApplicationUpdates = applicationUpdates;
 		_moduleCatalog = moduleCatalog;
 		_backupProfileConnection = backupProfileConnection;
+		ApplyCulture(localization, appSettings.Current.Culture);
 		AvailabilityHub.CloseRequested += (_, _) => ShowHome();
 		_managedInstallations.InstallationsChanged += (_, _) => RefreshInstallations();
 		_localization.CultureChanged += (_, _) =>
@@ -201,8 +203,12 @@ public sealed partial class MainViewModel : ViewModelBase
 			this.RaiseAndSetIfChanged(ref _currentPage, value);
 			this.RaisePropertyChanged(nameof(IsHomeVisible));
 			this.RaisePropertyChanged(nameof(CanDeleteInstallation));
+			this.RaisePropertyChanged(nameof(IsServerProfilesOpen));
 		}
 	}
+
+	/// <summary>Gets whether the server profile manager is open; the profile archive commands show with it.</summary>
+	public bool IsServerProfilesOpen => CurrentPage is ServerProfileManagerViewModel;
 
 	public bool IsHomeVisible => CurrentPage is null;
 
@@ -227,6 +233,55 @@ public sealed partial class MainViewModel : ViewModelBase
 	public string FeedbackLabel => _localization["MainFeedback"];
 
 	public string BackLabel => _localization["MainBackToInstallations"];
+
+	public string SettingsLabel => _localization["MainSettings"];
+
+	public string AboutLabel => _localization["MainAbout"];
+
+	public string ApplicationUpdateLabel => _localization["ApplicationUpdateTitle"];
+
+	public string ExportProfilesLabel => _localization["MainExportProfiles"];
+
+	public string ImportProfilesLabel => _localization["MainImportProfiles"];
+
+	/// <summary>Gets whether closing the main window must be confirmed first.</summary>
+	internal bool ConfirmsExit => _appSettings.Current.ConfirmApplicationExit;
+
+	/// <summary>
+	/// Applies chosen settings: the theme and culture at once, and all of them saved. Returns false when the
+	/// settings could not be saved.
+	/// </summary>
+	internal static bool ApplySettings(
+		ApplicationSettingsPrompt chosen, IThemeService themeService, ILocalizationService localization, IAppSettingsStore appSettings)
+	{
+		themeService.SetTheme(chosen.Theme);
+		ApplyCulture(localization, chosen.Culture);
+		return appSettings.Update(settings => settings with
+		{
+			Theme = chosen.Theme,
+			Culture = chosen.Culture,
+			CheckForUpdatesOnStartup = chosen.CheckForUpdatesOnStartup,
+			ConfirmApplicationExit = chosen.ConfirmApplicationExit,
+			UpdateNotificationMode = chosen.UpdateNotificationMode,
+		});
+	}
+
+	internal Task<bool> ConfirmExitAsync() =>
+		_dialogService.ShowConfirmationAsync(_localization["MainExitTitle"], _localization["MainExitMessage"]);
+
+	/// <summary>
+	/// Checks once for an application update when the settings ask for it, and tells about a found one as the
+	/// settings say: with the update dialog, or only with the main window's indicator.
+	/// </summary>
+	internal async Task CheckForUpdatesAtStartAsync()
+	{
+		AppSettings settings = _appSettings.Current;
+		if (settings.CheckForUpdatesOnStartup && ApplicationUpdates.IsSupported && await ApplicationUpdates.CheckAsync()
+			&& settings.UpdateNotificationMode == ApplicationUpdateNotificationMode.Dialog)
+		{
+			await _dialogService.ShowApplicationUpdateAsync(ApplicationUpdates);
+		}
+	}
 
 	/// <summary>Closes the open screen and shows the installations list again.</summary>
 	internal void ShowHome()
@@ -289,6 +344,99 @@ public sealed partial class MainViewModel : ViewModelBase
 	[ReactiveCommand]
 	private void OpenFeedback() => CurrentPage = new FeedbackViewModel(
 		_localization, _feedbackSubmissionService, _safeClientContextProvider, _supportClientIdentity, ApplicationVersion);
+
+	[ReactiveCommand]
+	private async Task OpenSettings()
+	{
+		AppSettings current = _appSettings.Current;
+		ApplicationSettingsPrompt? chosen = await _dialogService.ShowApplicationSettingsAsync(new ApplicationSettingsPrompt(
+			_themeService.CurrentTheme, current.Culture, current.CheckForUpdatesOnStartup, current.ConfirmApplicationExit, current.UpdateNotificationMode));
+		if (chosen is not null && !ApplySettings(chosen, _themeService, _localization, _appSettings))
+		{
+			await _dialogService.ShowErrorAsync(SettingsLabel, _localization["MainSettingsSaveFailed"]);
+		}
+	}
+
+	[ReactiveCommand]
+	private Task OpenApplicationUpdate() => _dialogService.ShowApplicationUpdateAsync(ApplicationUpdates);
+
+	[ReactiveCommand]
+	private async Task OpenAbout()
+	{
+		AboutApplicationInfo info = _aboutInfoProvider.Get(ApplicationVersion);
+		AboutInformationItem[] items =
+		[
+			new(_localization["AboutVersion"], info.Version),
+			new(_localization["AboutOperatingSystem"], info.Client.OperatingSystem),
+			new(_localization["AboutArchitecture"], info.Client.Architecture),
+			new(_localization["AboutCulture"], info.Client.Culture),
+			new(_localization["AboutRuntime"], info.Runtime),
+		];
+		string version = string.Format(CultureInfo.CurrentCulture, _localization["AboutVersionText"], info.Version);
+		AboutDialogResult result = await _dialogService.ShowAboutAsync(new AboutDialogPrompt(
+			AboutLabel, info.ProductName, info.Tagline, version, version, _localization["AboutDescription"],
+			_websiteLauncher.IsConfigured, _localization["AboutWebsite"], _localization["AboutHelpCenter"], FeedbackLabel,
+			_localization["AboutSystemInformation"], items,
+			string.Join(Environment.NewLine, items.Select(item => item.Label + ": " + item.Value)),
+			_localization["AboutCopy"], _localization["AboutCopied"], _localization["AboutLegalTitle"],
+			_localization["AboutLegalInformation"], _localization["CommonClose"]));
+		switch (result)
+		{
+			case AboutDialogResult.Website when !await _websiteLauncher.OpenAsync():
+				await _dialogService.ShowErrorAsync(_localization["AboutWebsite"], _localization["AboutWebsiteFailed"]);
+				break;
+			case AboutDialogResult.HelpCenter:
+				await _contextHelpService.ShowAsync(HelpTopicIds.GettingStarted);
+				break;
+			case AboutDialogResult.Feedback:
+				OpenFeedback();
+				break;
+		}
+	}
+
+	[ReactiveCommand]
+	private async Task ExportProfiles()
+	{
+		if (await _dialogService.ShowProfileArchiveExportAsync() is { } result)
+		{
+			await ShowArchiveSuccessAsync("ProfileArchiveExported", result.FilePath, result.ServerProfiles, result.S3Profiles, result.SftpProfiles);
+		}
+	}
+
+	[ReactiveCommand]
+	private async Task ImportProfiles()
+	{
+		if (await _dialogService.ShowProfileArchiveImportAsync() is { } result)
+		{
+			(CurrentPage as ServerProfileManagerViewModel)?.RefreshAfterArchiveImport();
+			await ShowArchiveSuccessAsync(
+				"ProfileArchiveImported", result.FilePath, result.ServerProfiles, result.S3Profiles, result.SftpProfiles,
+				string.Format(CultureInfo.CurrentCulture, _localization["ProfileArchiveImportedChanges"], result.NewProfiles, result.UpdatedProfiles, result.SkippedProfiles));
+		}
+	}
+
+	/// <summary>Reports a finished export or import in the server profile manager and in the success dialog.</summary>
+	private Task ShowArchiveSuccessAsync(string key, string? filePath, int servers, int s3, int sftp, params string[] more)
+	{
+		string message = string.Format(CultureInfo.CurrentCulture, _localization[key + "Message"], servers + s3 + sftp);
+		(CurrentPage as ServerProfileManagerViewModel)?.SetArchiveStatus(message);
+		return _dialogService.ShowProfileArchiveSuccessAsync(new ProfileArchiveSuccessPrompt(
+			_localization[key + "Title"],
+			message,
+			filePath ?? string.Empty,
+			[
+				string.Format(CultureInfo.CurrentCulture, _localization["ProfileArchiveCounts"], servers, s3, sftp),
+				.. more,
+			],
+			_localization["ProfileArchiveFileLabel"],
+			_localization["ProfileArchiveCopyPath"],
+			_localization["ProfileArchiveOpenFolder"],
+			_localization["CommonClose"]));
+	}
+
+	/// <summary>Uses the saved culture, or the system's when none is saved.</summary>
+	private static void ApplyCulture(ILocalizationService localization, string culture) =>
+		localization.SetCulture(culture.Length == 0 ? CultureInfo.CurrentUICulture : CultureInfo.GetCultureInfo(culture));
 
 	/// <summary>Removes an installation from the list after the user confirms; the server is not touched.</summary>
 	[ReactiveCommand]

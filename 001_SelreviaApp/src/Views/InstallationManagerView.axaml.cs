@@ -28,7 +28,7 @@ public partial class InstallationManagerView : UserControl
 	{
 		/// <summary>
 		/// Builds one installation row; the row's DataContext is the installation item, while
-		/// page-level values are reached through the element named "Root".
+		/// page-level values are reached through the enclosing view.
 		/// </summary>
 		public static object Build_12(IServiceProvider serviceProvider)
 		{
@@ -89,17 +89,19 @@ public partial class InstallationManagerView : UserControl
 			grid.Children.Add(statusIcon);
 
 			var removeButton = new Button();
+			// Code-built rows have no name scope, so the page is found as the ancestor view.
+			var page = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(InstallationManagerView) };
 			Grid.SetColumn(removeButton, 2);
 			// Name, command, enablement and tooltip come from Root's DataContext, so every row
 			// shares one delete command and one label.
-			removeButton.Bind(AutomationProperties.NameProperty, new Binding("DataContext.RemoveCardActionLabel") { ElementName = "Root" });
+			removeButton.Bind(AutomationProperties.NameProperty, new Binding("DataContext.RemoveCardActionLabel") { RelativeSource = page });
 			removeButton.Classes.Add("management-list-remove");
-			removeButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteCommand") { ElementName = "Root" });
+			removeButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteCommand") { RelativeSource = page });
 			// An empty binding passes the row's own item, which tells the shared command which
 			// installation to delete.
 			removeButton.Bind(Button.CommandParameterProperty, new Binding());
-			removeButton.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.CanDeleteInstallation") { ElementName = "Root" });
-			removeButton.Bind(ToolTip.TipProperty, new Binding("DataContext.RemoveCardActionLabel") { ElementName = "Root" });
+			removeButton.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.CanDeleteInstallation") { RelativeSource = page });
+			removeButton.Bind(ToolTip.TipProperty, new Binding("DataContext.RemoveCardActionLabel") { RelativeSource = page });
 
 			var deleteIcon = new MaterialIcon
 			{

@@ -1,7 +1,12 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using DialogHostAvalonia;
 using Selrevia.App.Services.Localization;
+using Selrevia.App.Services.Storage;
+using Selrevia.App.ViewModels;
 using Selrevia.App.ViewModels.Dialogs;
 using Selrevia.App.ViewModels.ManagedContainers;
 using Selrevia.App.Views.Dialogs;
@@ -20,20 +25,26 @@ public sealed class UserDialogService : IUserDialogService
 	/// </summary>
 	public const string HostIdentifier = "MainDialogHost";
 
+	private const string ProfileArchiveExtension = "selrevia-profiles";
+
 	private readonly ILocalizationService _localization;
 	private readonly IManagedContainerModuleSettingsEditorRegistry _moduleSettingsEditors;
+	private readonly IProfileArchiveService _profileArchive;
 
 	/// <summary>
 	/// Initializes a new instance of the <see cref="UserDialogService"/> class.
 	/// </summary>
 	/// <param name="localization">Supplies the button and label texts.</param>
 	/// <param name="moduleSettingsEditors">Creates the settings editor of a managed container module.</param>
+	/// <param name="profileArchive">Exports and imports the profile archive.</param>
 	public UserDialogService(
 		ILocalizationService localization,
-		IManagedContainerModuleSettingsEditorRegistry moduleSettingsEditors)
+		IManagedContainerModuleSettingsEditorRegistry moduleSettingsEditors,
+		IProfileArchiveService profileArchive)
 	{
 		_localization = localization;
 		_moduleSettingsEditors = moduleSettingsEditors;
+		_profileArchive = profileArchive;
 	}
 
 	/// <inheritdoc />
@@ -168,6 +179,65 @@ public sealed class UserDialogService : IUserDialogService
 	{
 		var viewModel = new BackupModuleSettingsDialogViewModel(prompt, _localization);
 		return await ShowAsync(() => new BackupModuleSettingsDialog { DataContext = viewModel }) as BackupModuleSettingsResult;
+	}
+
+	/// <inheritdoc />
+	public async Task<AboutDialogResult> ShowAboutAsync(AboutDialogPrompt prompt) =>
+		await ShowAsync(() => new AboutDialog { DataContext = prompt }) is AboutDialogResult result ? result : AboutDialogResult.Closed;
+
+	/// <inheritdoc />
+	public async Task<ApplicationSettingsPrompt?> ShowApplicationSettingsAsync(ApplicationSettingsPrompt prompt)
+	{
+		var viewModel = new ApplicationSettingsDialogViewModel(prompt, _localization);
+		return await ShowAsync(() => new ApplicationSettingsDialog { DataContext = viewModel }) is ApplicationSettingsDialogViewModel chosen
+			? chosen.Result
+			: null;
+	}
+
+	/// <inheritdoc />
+	public Task ShowApplicationUpdateAsync(ApplicationUpdateViewModel viewModel) =>
+		ShowAsync(() => new ApplicationUpdateDialog { DataContext = viewModel });
+
+	/// <inheritdoc />
+	public async Task<ProfileArchiveExportDialogResult?> ShowProfileArchiveExportAsync() =>
+		await ShowProfileArchiveAsync(isExport: true) as ProfileArchiveExportDialogResult;
+
+	/// <inheritdoc />
+	public async Task<ProfileArchiveImportDialogResult?> ShowProfileArchiveImportAsync() =>
+		await ShowProfileArchiveAsync(isExport: false) as ProfileArchiveImportDialogResult;
+
+	/// <inheritdoc />
+	public Task ShowProfileArchiveSuccessAsync(ProfileArchiveSuccessPrompt prompt) =>
+		ShowAsync(() => new ProfileArchiveSuccessDialog { DataContext = prompt });
+
+	private Task<object?> ShowProfileArchiveAsync(bool isExport)
+	{
+		DialogSession? session = null;
+		var viewModel = new ProfileArchiveDialogViewModel(
+			isExport, _localization, _profileArchive, () => PickArchiveFileAsync(isExport), result => session?.Close(result));
+		return ShowAsync(() => new ProfileArchiveDialog { DataContext = viewModel }, opened => session = opened);
+	}
+
+	/// <summary>Asks for the archive file with the main window's file picker; null when none was chosen.</summary>
+	private async Task<IStorageFile?> PickArchiveFileAsync(bool save)
+	{
+		IStorageProvider? storage = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.StorageProvider;
+		if (storage is null)
+		{
+			return null;
+		}
+
+		FilePickerFileType type = new(_localization["ProfileArchiveFileType"]) { Patterns = ["*." + ProfileArchiveExtension] };
+		string title = _localization[save ? "ProfileArchiveExportTitle" : "ProfileArchiveImportTitle"];
+		return save
+			? await storage.SaveFilePickerAsync(new FilePickerSaveOptions
+			{
+				Title = title,
+				SuggestedFileName = "selrevia-profiles." + ProfileArchiveExtension,
+				DefaultExtension = ProfileArchiveExtension,
+				FileTypeChoices = [type],
+			})
+			: (await storage.OpenFilePickerAsync(new FilePickerOpenOptions { Title = title, FileTypeFilter = [type] })).FirstOrDefault();
 	}
 
 	private Task ShowNotificationAsync(NotificationDialogViewModel viewModel) =>

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Selrevia.App.Views.Dialogs;
+
+public partial class ApplicationUpdateDialog : UserControl
+{
+	public ApplicationUpdateDialog()
+	{
+		InitializeComponent();
+	}
+}
