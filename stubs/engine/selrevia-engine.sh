@@ -579,6 +579,8 @@ install_stack() {
 	if [ "$(jq '.backup.enabled // false' "$config")" = true ]; then
 		run_phase "$op" configure_backup configure_backup "$config" "$secrets"
 		run_phase "$op" initial_backup initial_backup "$op"
+	else
+		rm -f -- "$STACK_DIR/backup/repository.json" "$STACK_DIR/backup/credentials.env"
 	fi
 	[ -z "$secrets" ] || rm -f -- "$secrets"
 }
@@ -771,6 +773,8 @@ repo_connect() {
 
 # installation_repository <op>: repo_connect for the installed stack's repository and secrets.
 installation_repository() {
+	[ -f "$STACK_DIR/backup/repository.json" ] && [ -f "$STACK_DIR/backup/credentials.env" ] \
+		|| { echo "backups are not set up for this installation" >&2; return 1; }
 	repo_connect "$1" "$STACK_DIR/backup/repository.json" <(jq -Rn '[inputs | capture("^(?<key>[A-Z_]+)=(?<value>.*)$")]
 		| from_entries | {repositoryPassword: .RESTIC_PASSWORD, accessKeyId: .AWS_ACCESS_KEY_ID,
 		secretAccessKey: .AWS_SECRET_ACCESS_KEY, sftpPassword: .SFTP_PASSWORD}' "$STACK_DIR/backup/credentials.env")

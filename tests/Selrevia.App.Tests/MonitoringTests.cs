@@ -1,7 +1,9 @@
 using System.Globalization;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.Services.Ssh;
+using Selrevia.App.Services.Storage;
 using Selrevia.App.ViewModels;
+using Selrevia.Core.Deployment;
 
 namespace Selrevia.App.Tests;
 
@@ -96,6 +98,46 @@ public sealed class MonitoringTests
 
         Assert.Equal(InstallationOperationFailure.HostKeyChanged, hostKey.Failure);
         Assert.Equal(InstallationOperationFailure.Protocol, protocol.Failure);
+    }
+
+    [Fact]
+    public async Task AChangedHostKeyStopsTheRefreshWithThePinningMessage()
+    {
+        var queried = false;
+        var profile = new ServerProfileInfo("server", "Server", "127.0.0.1", 22, "root", "ssh-ed25519", "SHA256:pinned", true);
+        using var model = new MonitoringViewModel(
+            new KeyLocalization(),
+            InstallationWizardTests.Fake.Of<IServerProfileService>(("GetAll", _ => new[] { profile }), ("TryGetSecret", args =>
+            {
+                args[1] = "secret";
+                return true;
+            })),
+            InstallationWizardTests.Fake.Of<ISshConnectionCheckService>(("GetHostKeyAsync", _ => Task.FromResult(new SshHostKey("ssh-ed25519", "SHA256:changed")))),
+            new MonitoringMetricsService(new Transport(_ =>
+            {
+                queried = true;
+                return new EngineTransportResult(1, string.Empty, string.Empty);
+            })),
+            () => { });
+
+        await model.ActivateAsync(new ManagedInstallation(
+            "inst-1",
+            "server",
+            "n8n.example.com",
+            "127.0.0.1",
+            22,
+            null,
+            new InstallationConfiguration(
+                14,
+                "install-1",
+                "inst-1",
+                new ServerTarget("127.0.0.1", 22, "root", "SHA256:pinned"),
+                new N8nInstallation("example.com", "n8n.example.com", null, "UTC", ["n8n", "postgresql", "caddy"]),
+                new BackupConfiguration(false, null, "03:30", new BackupRetention(7, 30, 12))),
+            DateTimeOffset.UnixEpoch));
+
+        Assert.Equal("ProfileVerifyHostKeyChanged", model.Status);
+        Assert.False(queried);
     }
 
     private static MonitoringViewModel CreateViewModel() => new(new KeyLocalization(), null!, null!, null!, () => { });

@@ -1055,7 +1055,9 @@ public sealed partial class MonitoringViewModel : ViewModelBase, IDisposable
 			// The cap of 7 keeps the counter from growing without bound. It also lands the count
 			// just outside the 1 to 6 retry range used by PollAsync.
 			_consecutiveRefreshFailures = Math.Min(_consecutiveRefreshFailures + 1, 7);
-			Status = _localization["MonitoringLoadFailed"];
+			Status = _localization[exception is SshConnectionCheckException { Failure: SshConnectionFailure.HostKeyChanged }
+				? "ProfileVerifyHostKeyChanged"
+				: "MonitoringLoadFailed"];
 		}
 		catch (OperationCanceledException)
 		{

@@ -116,6 +116,18 @@ public sealed class UserDialogService : IUserDialogService
 	}
 
 	/// <inheritdoc />
+	public async Task<ServerProfileSelectionResult?> ShowServerProfileSelectionAsync(ServerProfileSelectionPrompt prompt)
+	{
+		var viewModel = new ServerProfileSelectionDialogViewModel(prompt, _localization["MainServerProfiles"], _localization["CommonCancel"]);
+		return await ShowAsync(() => new ServerProfileSelectionDialog { DataContext = viewModel }) switch
+		{
+			ServerProfileInfo profile => new ServerProfileSelectionResult(ServerProfileSelectionAction.Selected, profile.Id),
+			ServerProfileSelectionResult result => result,
+			_ => viewModel.CancelResult,
+		};
+	}
+
+	/// <inheritdoc />
 	public async Task<BackupProfileSetupResult?> ShowBackupProfileSetupAsync(BackupProfileSetupPrompt prompt)
 	{
 		var viewModel = new BackupProfileSetupDialogViewModel(prompt, _localization);

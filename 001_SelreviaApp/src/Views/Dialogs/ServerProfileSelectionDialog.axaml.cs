@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Selrevia.App.Views.Dialogs;
+
+public partial class ServerProfileSelectionDialog : UserControl
+{
+	public ServerProfileSelectionDialog()
+	{
+		InitializeComponent();
+	}
+}
