@@ -148,6 +148,20 @@ public sealed class InstallationManagementTests
     }
 
     [Fact]
+    public async Task BackupOperationsAreRefusedWhileTheServerHasNoBackupsSetUp()
+    {
+        _server.BackupEnabled = false;
+        _dialogs.ManualBackup = new ManualBackupDialogResult("comment", false);
+        await _screen.LoadComponentsCommand.Execute().ToTask();
+        await _screen.ListBackupsCommand.Execute().ToTask();
+        await _screen.BackUpCommand.Execute().ToTask();
+
+        Assert.Empty(_server.Management);
+        Assert.Empty(_server.Backups);
+        Assert.Equal("ManagementBackupsOff", _screen.StatusMessage);
+    }
+
+    [Fact]
     public async Task UpdatesGroupComponentsAndSendOnlySelectedUpdatableOnesAfterTypedConfirmation()
     {
         await _screen.LoadUpdatesCommand.Execute().ToTask();
@@ -351,6 +365,8 @@ public sealed class InstallationManagementTests
 
         public string? RollbackSnapshotId { get; private set; }
 
+        public bool BackupEnabled { get; set; } = true;
+
         public Task<InstallationDiagnosticResult> InspectAsync(InstallationDiagnosticRequest request, CancellationToken cancellationToken = default)
         {
             Diagnostic = request;
@@ -370,7 +386,7 @@ public sealed class InstallationManagementTests
                 "inst-1",
                 "n8n.example.com",
                 ["n8n", "postgresql", "caddy"],
-                new BackupConfiguration(true, Repository, "03:00", new BackupRetention(7, 30, 12)),
+                new BackupConfiguration(BackupEnabled, Repository, "03:00", new BackupRetention(7, 30, 12)),
                 healthy,
                 ValkeyConfiguration.Disabled,
                 disabled,

@@ -353,6 +353,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 	private async Task BackUp()
 	{
 		if (IsBusy
+			|| RefuseWithoutBackups()
 			|| await _dialogs.ShowManualBackupPromptAsync(new BackupCommentPrompt(
 				BackUpLabel,
 				_localization["ManagementBackupMessage"],
@@ -487,11 +488,23 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		});
 	}
 
+	/// <summary>Says so instead of starting a backup operation when the installation has no backups set up.</summary>
+	private bool RefuseWithoutBackups()
+	{
+		if ((_state?.Backup ?? _installation.Configuration.Backup)?.Enabled == true)
+		{
+			return false;
+		}
+
+		StatusMessage = _localization["ManagementBackupsOff"];
+		return true;
+	}
+
 	/// <summary>
 	/// Lists or verifies the backups in the installation's repository: listing fills
 	/// <see cref="Backups"/> from backup_snapshot events, verifying counts backup_verified events.
 	/// </summary>
-	private Task ManageBackupsAsync(BackupManagementAction action, string runningKey, string doneKey) => RunAsync(runningKey, async login =>
+	private Task ManageBackupsAsync(BackupManagementAction action, string runningKey, string doneKey) => RefuseWithoutBackups() ? Task.CompletedTask : RunAsync(runningKey, async login =>
 	{
 		var request = new BackupManagementOperationRequest(NewOperationId("backup-" + action.ToString().ToLowerInvariant()), login.Connection, login.HostKey, action, []);
 		if (action == BackupManagementAction.List)
