@@ -18,34 +18,9 @@ public sealed class RestoreWizardTests
     [Fact]
     public async Task LoadDryRunAndStartAreAllowedOnlyWithCompleteInputsAndASelectedSnapshot()
     {
-        var installation = new ManagedInstallation(
-            "inst-1",
-            "source",
-            "n8n.example.com",
-            "198.51.100.7",
-            22,
-            "s3-1",
-            new InstallationConfiguration(
-                14,
-                "install-1",
-                "source",
-                new ServerTarget("198.51.100.7", 22, "root", "SHA256:src"),
-                new N8nInstallation("example.com", "n8n.example.com", "admin@example.com", "UTC", []),
-                new BackupConfiguration(true, Repository, "0 3 * * *", null)),
-            DateTimeOffset.UnixEpoch);
         var inspection = new Inspection();
         var operations = new Operations();
-        var wizard = new RestoreWizardViewModel(
-            new Localization(),
-            new Dialogs(),
-            new Help(),
-            new ServerProfiles(),
-            new Installations(installation),
-            new StorageProfiles(),
-            inspection,
-            operations,
-            () => { },
-            installation);
+        var wizard = CreateWizard(inspection, operations);
 
         // The storage profile has no repository password, and no target is given yet.
         Assert.True(wizard.IsPasswordRequired);
@@ -82,6 +57,57 @@ public sealed class RestoreWizardTests
         wizard.Password = "another-password";
         Assert.Empty(wizard.Snapshots);
         Assert.False(wizard.CanDryRun || wizard.CanStartRestore);
+    }
+
+    [Fact]
+    public async Task ACancelWhilePreparingKeepsTheRestoreFromStarting()
+    {
+        var operations = new Operations { Preparing = new TaskCompletionSource() };
+        var wizard = CreateWizard(new Inspection(), operations);
+        wizard.TargetHost = "203.0.113.5";
+        wizard.Password = "repository-password";
+        await wizard.LoadSnapshotsCommand.Execute().ToTask();
+        wizard.SelectedSnapshot = wizard.Snapshots[0];
+
+        // The run ends before the cancel command returns, as when no unit was left to stop.
+        var run = wizard.StartRestoreCommand.Execute().ToTask();
+        var cancel = wizard.CancelRestoreCommand.Execute().ToTask();
+        operations.Preparing.SetResult();
+        await run;
+        operations.Cancelling.SetResult();
+        await cancel;
+        Assert.Empty(operations.Started);
+        Assert.Equal("RestoreCancelled", wizard.RestoreStatusMessage);
+    }
+
+    private static RestoreWizardViewModel CreateWizard(Inspection inspection, Operations operations)
+    {
+        var installation = new ManagedInstallation(
+            "inst-1",
+            "source",
+            "n8n.example.com",
+            "198.51.100.7",
+            22,
+            "s3-1",
+            new InstallationConfiguration(
+                14,
+                "install-1",
+                "source",
+                new ServerTarget("198.51.100.7", 22, "root", "SHA256:src"),
+                new N8nInstallation("example.com", "n8n.example.com", "admin@example.com", "UTC", []),
+                new BackupConfiguration(true, Repository, "0 3 * * *", null)),
+            DateTimeOffset.UnixEpoch);
+        return new RestoreWizardViewModel(
+            new Localization(),
+            new Dialogs(),
+            new Help(),
+            new ServerProfiles(),
+            new Installations(installation),
+            new StorageProfiles(),
+            inspection,
+            operations,
+            () => { },
+            installation);
     }
 
     private sealed class Localization : ILocalizationService
@@ -194,7 +220,10 @@ public sealed class RestoreWizardTests
     {
         public List<RestoreOperationRequest> Started { get; } = [];
 
-        public Task PrepareRepositoryAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public TaskCompletionSource? Preparing { get; init; }
+
+        public Task PrepareRepositoryAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) =>
+            Preparing?.Task ?? Task.CompletedTask;
 
         public Task StartAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default)
         {
@@ -202,7 +231,9 @@ public sealed class RestoreWizardTests
             return Task.CompletedTask;
         }
 
-        public Task CancelAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public TaskCompletionSource Cancelling { get; } = new();
+
+        public Task CancelAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) => Cancelling.Task;
 
         public Task<string> ReadDiagnosticLogAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) =>
             throw new NotSupportedException();

@@ -650,9 +650,10 @@ public sealed partial class RestoreWizardViewModel : ViewModelBase
 		RaiseStateProperties();
 		try
 		{
+			// Set before the call: the run may end first, and its final message must stay.
+			RestoreStatusMessage = _localization["RestoreCancelling"];
 			// The run keeps observing until the engine reports the cancellation.
 			await _operations.CancelAsync(request);
-			RestoreStatusMessage = _localization["RestoreCancelling"];
 		}
 		catch (InstallationOperationException)
 		{
@@ -763,6 +764,12 @@ public sealed partial class RestoreWizardViewModel : ViewModelBase
 			// PrepareRepositoryAsync returns once the repository is ready on the target; its
 			// phases share the operation's event stream, which is read from the start below.
 			await _operations.PrepareRepositoryAsync(request);
+			if (_isCancelRequested)
+			{
+				// A cancel between the two units found none running; the restore must not start.
+				throw new InstallationOperationException(InstallationOperationFailure.Cancellation);
+			}
+
 			await _operations.StartAsync(request);
 			started = true;
 			long cursor = 0;
@@ -786,8 +793,8 @@ public sealed partial class RestoreWizardViewModel : ViewModelBase
 		}
 		catch (InstallationOperationException exception)
 		{
-			outcome = RunOutcome.Failed;
-			failureKey = exception.Failure == InstallationOperationFailure.HostKeyChanged
+			outcome = exception.Failure == InstallationOperationFailure.Cancellation ? RunOutcome.Cancelled : RunOutcome.Failed;
+			failureKey = outcome == RunOutcome.Cancelled ? null : exception.Failure == InstallationOperationFailure.HostKeyChanged
 				? "RestoreHostKeyChanged"
 				: started ? "RestoreObservationFailed" : "RestoreStartFailed";
 		}
