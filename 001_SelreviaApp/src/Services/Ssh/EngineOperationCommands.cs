@@ -104,6 +104,21 @@ internal static class EngineOperationCommands
 		return result.StandardOutput;
 	}
 
+	/// <summary>Stops the operation's unit and records the cancellation; exit 87 (no running unit) is accepted.</summary>
+	public static Task CancelAsync(
+		this IEngineTransport transport,
+		SshConnectionRequest connection,
+		SshHostKey acceptedHostKey,
+		string operationId,
+		CancellationToken cancellationToken)
+	{
+		OperationIdValidation.Validate(operationId);
+		return transport.RunAsync(
+			connection, acceptedHostKey, EngineRemoteCommandBuilder.BuildCancel(operationId), [], InstallationOperationFailure.Cancellation, cancellationToken, NoActiveUnit);
+	}
+
+	private static readonly IReadOnlySet<int> NoActiveUnit = new HashSet<int> { 87 };
+
 	/// <summary>Parses event lines; malformed output is a Protocol failure.</summary>
 	public static IReadOnlyList<InstallationOperationEvent> Parse(string output, string operationId, long afterSequence) =>
 		Read(() => InstallationOperationProtocolParser.Parse(output, operationId, afterSequence));

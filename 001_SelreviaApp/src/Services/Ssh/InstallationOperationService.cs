@@ -10,7 +10,6 @@ namespace Selrevia.App.Services.Ssh;
 public sealed class InstallationOperationService(IEngineTransport transport) : IInstallationOperationService
 {
 	/// <summary>Exit 87 of the cancel command: no unit runs the operation any more.</summary>
-	private static readonly IReadOnlySet<int> NoActiveUnit = new HashSet<int> { 87 };
 
 	/// <inheritdoc />
 	public async Task StartAsync(InstallationOperationRequest request, CancellationToken cancellationToken = default)
@@ -30,18 +29,8 @@ public sealed class InstallationOperationService(IEngineTransport transport) : I
 	}
 
 	/// <summary>Stops the operation's unit and records the cancellation; no running unit is accepted.</summary>
-	public async Task CancelAsync(InstallationOperationRequest request, CancellationToken cancellationToken = default)
-	{
-		OperationIdValidation.Validate(request.OperationId);
-		await transport.RunAsync(
-			request.Connection,
-			request.AcceptedHostKey,
-			EngineRemoteCommandBuilder.BuildCancel(request.OperationId),
-			[],
-			InstallationOperationFailure.Cancellation,
-			cancellationToken,
-			NoActiveUnit);
-	}
+	public Task CancelAsync(InstallationOperationRequest request, CancellationToken cancellationToken = default) =>
+		transport.CancelAsync(request.Connection, request.AcceptedHostKey, request.OperationId, cancellationToken);
 
 	/// <inheritdoc />
 	public Task<string> ReadDiagnosticLogAsync(InstallationOperationRequest request, CancellationToken cancellationToken = default) =>

@@ -16,7 +16,6 @@ public sealed class RestoreOperationService(IEngineTransport transport) : IResto
 	private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
 
 	/// <summary>Exit 87 of the cancel command: no unit runs for the operation, so nothing is left to stop.</summary>
-	private static readonly IReadOnlySet<int> NoActiveUnit = new HashSet<int> { 87 };
 
 	/// <summary>
 	/// Returns once the preparation emitted restore_prepared; operation_failed and
@@ -51,18 +50,8 @@ public sealed class RestoreOperationService(IEngineTransport transport) : IResto
 		LaunchAsync(request, prepare: false, cancellationToken);
 
 	/// <inheritdoc />
-	public async Task CancelAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default)
-	{
-		OperationIdValidation.Validate(request.OperationId);
-		await transport.RunAsync(
-			request.Connection,
-			request.AcceptedHostKey,
-			EngineRemoteCommandBuilder.BuildCancel(request.OperationId),
-			[],
-			InstallationOperationFailure.Cancellation,
-			cancellationToken,
-			NoActiveUnit);
-	}
+	public Task CancelAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) =>
+		transport.CancelAsync(request.Connection, request.AcceptedHostKey, request.OperationId, cancellationToken);
 
 	/// <inheritdoc />
 	public Task<string> ReadDiagnosticLogAsync(RestoreOperationRequest request, CancellationToken cancellationToken = default) =>
