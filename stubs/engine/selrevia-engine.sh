@@ -1007,13 +1007,15 @@ verb_repository_verify() {
 # machine restore-inspect --operation-id <op> --config <restore-config> --secrets <file>: prints
 # restore_snapshot {id, time, hostname, sizeBytes, fileCount, tags} per snapshot, newest first,
 # then restore_inspection_completed; operation_failed {code: "repository"} as repository-verify,
-# {code: "snapshot_missing"} when the configuration names a snapshot the repository lacks.
+# {code: "snapshot_missing"} when the configuration names a snapshot the repository lacks,
+# {code: "target_not_clean"} when this server already holds an installation ($STACK_DIR/manifest.json).
 verb_restore_inspect() {
 	local op config secrets snapshots wanted line
 	op=$(id_opt operation-id)
 	config=$(opt config)
 	secrets=$(opt secrets)
 	ECHO_EVENTS=true
+	[ ! -e "$STACK_DIR/manifest.json" ] || fail_operation "$op" target_not_clean "The target server already has an installation in $STACK_DIR."
 	repository_open "$op" "$config" "$secrets"
 	snapshots=$(repo_snapshots)
 	wanted=$(jq -r '.snapshotId // empty' "$config")

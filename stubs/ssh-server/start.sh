@@ -12,7 +12,6 @@
 set -euo pipefail
 
 dir=${SELREVIA_SSHD_DIR:-/tmp/selrevia-sshd}
-shims=$(cd "$(dirname "$0")/shims" && pwd)
 env_file="$dir/server.env"
 
 if [ "$(id -u)" -ne 0 ]; then
@@ -23,6 +22,10 @@ fi
 install -d -m 700 "$dir"
 exec 9>"$dir/.start.lock"
 flock 9
+
+# The shims are copied on every start, so that the server's PATH does not depend on this checkout.
+shims="$dir/shims"
+rm -rf "$shims" && cp -r "$(dirname "$0")/shims" "$shims"
 
 running() {
 	[ -f "$dir/sshd.pid" ] && kill -0 "$(cat "$dir/sshd.pid")" 2>/dev/null

@@ -15,20 +15,38 @@ public sealed class BackupRestoreTests(BackupRestoreTests.BackedUpStack stack) :
 	private static readonly SshEngineTransport Transport = new(new SshNetPinnedCommandRunner());
 
 	[Fact]
-	public async Task ManualBackupIsListedAndARestoreBringsBackAChangedFile()
+	public async Task ARestoreIsRefusedOverAnInstallationAndBringsTheBackupOntoAServerWithoutOne()
 	{
-		RestoreInspectionResult inspection = await new RestoreInspectionService(Transport).InspectAsync(
-			new RestoreInspectionRequest(stack.Server.PasswordLogin, stack.Server.HostKey, stack.Configuration(null), stack.Secrets));
-		File.WriteAllText(BackedUpStack.Marker, "changed");
+		var inspection = new RestoreInspectionService(Transport);
+		var notClean = await Assert.ThrowsAsync<RestoreInspectionException>(() => inspection.InspectAsync(Request(stack.Secrets)));
+		string moved = $"/opt/selrevia-moved-{Guid.NewGuid():N}";
+		Directory.Move("/opt/selrevia", moved);
+		try
+		{
+			var wrongPassword = await Assert.ThrowsAsync<RestoreInspectionException>(
+				() => inspection.InspectAsync(Request(stack.Secrets with { RepositoryPassword = "Wrong-Password-1" })));
+			RestoreInspectionResult snapshots = await inspection.InspectAsync(Request(stack.Secrets));
+			var dryRun = await RestoreAsync(dryRun: true);
+			bool writtenByDryRun = Directory.Exists("/opt/selrevia");
+			var restore = await RestoreAsync(dryRun: false);
 
-		var dryRun = await RestoreAsync(dryRun: true);
-		string contentAfterDryRun = File.ReadAllText(BackedUpStack.Marker);
-		var restore = await RestoreAsync(dryRun: false);
+			Assert.Equal((RestoreInspectionFailure.TargetNotClean, RestoreInspectionFailure.Repository), (notClean.Failure, wrongPassword.Failure));
+			Assert.Equal(["before the change"], snapshots.Snapshots.Single(snapshot => snapshot.Id == stack.SnapshotId).Tags);
+			Assert.False(writtenByDryRun);
+			Assert.Contains(BackedUpStack.Marker, dryRun.Single(item => item.Type == "restore_plan").Data.GetProperty("changedFiles").EnumerateArray().Select(file => file.GetString()));
+			Assert.Equal(("operation_succeeded", "original"), (restore[^1].Type, File.ReadAllText(BackedUpStack.Marker)));
+		}
+		finally
+		{
+			if (Directory.Exists("/opt/selrevia"))
+			{
+				Directory.Delete("/opt/selrevia", recursive: true);
+			}
 
-		Assert.Equal(["before the change"], inspection.Snapshots.Single(snapshot => snapshot.Id == stack.SnapshotId).Tags);
-		Assert.Equal("changed", contentAfterDryRun);
-		Assert.Contains(BackedUpStack.Marker, dryRun.Single(item => item.Type == "restore_plan").Data.GetProperty("changedFiles").EnumerateArray().Select(file => file.GetString()));
-		Assert.Equal(("operation_succeeded", "original"), (restore[^1].Type, File.ReadAllText(BackedUpStack.Marker)));
+			Directory.Move(moved, "/opt/selrevia");
+		}
+
+		RestoreInspectionRequest Request(BackupSecrets secrets) => new(stack.Server.PasswordLogin, stack.Server.HostKey, stack.Configuration(null), secrets);
 	}
 
 	[Fact]
@@ -41,12 +59,9 @@ public sealed class BackupRestoreTests(BackupRestoreTests.BackedUpStack stack) :
 		var wrong = await Assert.ThrowsAsync<BackupRepositoryVerificationException>(() => verification.VerifyAsync(Request(stack.Repository, wrongPassword)));
 		var missing = await Assert.ThrowsAsync<BackupRepositoryVerificationException>(
 			() => verification.VerifyAsync(Request(stack.Repository with { Path = stack.Repository.Path + "-missing" }, stack.Secrets)));
-		var inspection = await Assert.ThrowsAsync<RestoreInspectionException>(() => new RestoreInspectionService(Transport).InspectAsync(
-			new RestoreInspectionRequest(stack.Server.PasswordLogin, stack.Server.HostKey, stack.Configuration(null), wrongPassword)));
 
 		Assert.Equal(BackupRepositoryVerificationFailure.Repository, wrong.Failure);
 		Assert.Equal(BackupRepositoryVerificationFailure.Repository, missing.Failure);
-		Assert.Equal(RestoreInspectionFailure.Repository, inspection.Failure);
 
 		BackupRepositoryVerificationRequest Request(SftpBackupRepository repository, BackupSecrets secrets) =>
 			new($"repository-verify-{Guid.NewGuid():N}", stack.Server.PasswordLogin, stack.Server.HostKey, repository, secrets);
