@@ -8,6 +8,7 @@ using Selrevia.App.Services.Theme;
 using Selrevia.App.Services.Updates;
 using Selrevia.App.ViewModels;
 using Selrevia.App.ViewModels.Dialogs;
+using ReactiveUI.Primitives.Signals;
 
 namespace Selrevia.App.Tests;
 
@@ -39,18 +40,22 @@ public sealed class SupportAndSettingsTests : IDisposable
 		Uri website = new(site["SELREVIA_WEBSITE_URL"]);
 		using HttpSupportClient client = new(
 			new SupportEndpointOptions(website, SupportEndpointOptions.CreateWebsiteFeedbackUrl(website), null), new HttpClient(handler));
-		FeedbackSubmission report = new(
-			Guid.NewGuid(), "client-1", FeedbackKind.Error, "backup", "The backup stops at half way.", null, new SafeClientContextProvider().Get("1.2.3"));
+		FeedbackViewModel feedback = new(new LocalizationService(), client, new SafeClientContextProvider(), InMemorySupportClientIdentity.Create(), "1.2.3");
+		feedback.SelectedErrorArea = feedback.ErrorAreas[0];
+		feedback.Description = "The backup stops at half way.";
 
-		FeedbackReceipt receipt = await client.SubmitAsync(report);
+		await feedback.SubmitCommand.Execute();
+		// The view's area list writes back the cleared selection.
+		feedback.SelectedErrorArea = null;
 
 		JsonElement stored = File.ReadLines(Path.Combine(folder, "data", "reports.jsonl"))
 			.Select(line => JsonDocument.Parse(line).RootElement)
-			.Single(entry => entry.GetProperty("reference").GetString() == receipt.Reference)
-			.GetProperty("report");
-		Assert.Equal(report.ClientReportId, stored.GetProperty("clientReportId").GetGuid());
-		Assert.Equal("error", stored.GetProperty("kind").GetString());
-		Assert.Equal("1.2.3", stored.GetProperty("context").GetProperty("applicationVersion").GetString());
+			.Last();
+		Assert.Contains($"(reference {stored.GetProperty("reference").GetString()})", feedback.Status);
+		Assert.Equal("error", stored.GetProperty("report").GetProperty("kind").GetString());
+		Assert.Equal("1.2.3", stored.GetProperty("report").GetProperty("context").GetProperty("applicationVersion").GetString());
+		FeedbackSubmission report = new(
+			Guid.NewGuid(), "client-1", FeedbackKind.Error, "backup", "The backup stops at half way.", null, new SafeClientContextProvider().Get("1.2.3"));
 		await Assert.ThrowsAsync<SupportServiceException>(() => client.SubmitAsync(report with { Description = "short" }));
 	}
 

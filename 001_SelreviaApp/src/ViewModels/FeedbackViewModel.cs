@@ -179,6 +179,11 @@ public sealed class FeedbackViewModel : ReactiveValidatableObject
 		get => _selectedErrorArea;
 		set
 		{
+			if (Equals(_selectedErrorArea, value))
+			{
+				return;
+			}
+
 			_ = this.RaiseAndSetIfChanged(ref _selectedErrorArea, value);
 			Validator?.Revalidate();
 			ResetResult();
