@@ -108,6 +108,7 @@ public sealed class InstallationManagementTests
         Assert.Equal(["environment:API_TOKEN"], request.PlaywrightSecrets!.Values.Keys);
         Assert.Equal("repository-password", request.BackupSecrets!.RepositoryPassword);
         Assert.Equal("ManagementApplied", _screen.StatusMessage);
+        Assert.Equal((true, true, "s3-1"), (_installations.SavedConfiguration!.Qdrant!.Enabled, _installations.SavedConfiguration.Playwright!.Enabled, _installations.SavedBackupProfileId));
     }
 
     [Fact]
@@ -177,9 +178,11 @@ public sealed class InstallationManagementTests
         _dialogs.TypedConfirmation = true;
         await _screen.ApplyUpdatesCommand.Execute().ToTask();
         Assert.Equal(["n8n"], _server.UpdatesStarted.Single().ComponentIds);
+        Assert.False(_screen.Updates[0].CanSelect);
 
         await _screen.RollBackCommand.Execute().ToTask();
         Assert.Equal("restore-point-1", _server.RollbackSnapshotId);
+        Assert.True(_screen.Updates[0].CanSelect);
     }
 
     private static InstallationOperationEvent Event(string operationId, long sequence, string type, string data = "{}") =>
@@ -281,6 +284,8 @@ public sealed class InstallationManagementTests
     {
         public string? SavedBackupProfileId { get; private set; }
 
+        public InstallationConfiguration? SavedConfiguration { get; private set; }
+
         public event EventHandler? InstallationsChanged { add { } remove { } }
 
         public IReadOnlyList<ManagedInstallation> GetAll() => throw new NotSupportedException();
@@ -288,6 +293,7 @@ public sealed class InstallationManagementTests
         public bool SaveSuccessfulInstallation(InstallationConfiguration configuration, string backupProfileId, DateTimeOffset completedAt)
         {
             SavedBackupProfileId = backupProfileId;
+            SavedConfiguration = configuration;
             return true;
         }
 
@@ -453,7 +459,8 @@ public sealed class InstallationManagementTests
         public Task<InstallationUpdateInspectionResult> InspectAsync(InstallationUpdateOperationRequest request, CancellationToken cancellationToken = default) =>
             Task.FromResult(new InstallationUpdateInspectionResult(
                 [
-                    Update("n8n", ComponentUpdateAvailability.Available),
+                    // n8n is current from its update until the roll back.
+                    Update("n8n", UpdatesStarted.Count == 0 || RollbackSnapshotId is not null ? ComponentUpdateAvailability.Available : ComponentUpdateAvailability.UpToDate),
                     Update("n8n-runner", ComponentUpdateAvailability.UpToDate),
                     Update("prometheus", ComponentUpdateAvailability.Available),
                     Update("cadvisor", ComponentUpdateAvailability.UpToDate),

@@ -428,7 +428,10 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 	}
 
 	[ReactiveCommand]
-	private Task LoadUpdates() => RunAsync("ManagementUpdatesLoading", async login =>
+	private Task LoadUpdates() => RunAsync("ManagementUpdatesLoading", ReadUpdatesAsync);
+
+	/// <summary>Reads the available updates and the restore point into the list and returns the count text.</summary>
+	private async Task<string> ReadUpdatesAsync(Login login)
 	{
 		InstallationUpdateInspectionResult result = await _updates.InspectAsync(UpdateRequest("update-inspect", login, []), _closing.Token);
 		_restorePoint = result.RecoveryPoint;
@@ -451,7 +454,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		this.RaisePropertyChanged(nameof(CanApplyUpdates));
 		this.RaisePropertyChanged(nameof(CanRollBack));
 		return string.Format(CultureInfo.CurrentCulture, _localization["ManagementUpdatesFound"], Updates.Count(row => row.CanSelect));
-	});
+	}
 
 	/// <summary>Updates the components of the selected rows after a typed confirmation.</summary>
 	[ReactiveCommand]
@@ -467,7 +470,13 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		{
 			InstallationUpdateOperationRequest request = UpdateRequest("update", login, componentIds);
 			await _updates.StartAsync(request, _closing.Token);
-			return Outcome(await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token)), _localization["ManagementUpdated"]);
+			string outcome = await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token));
+			if (outcome == "operation_succeeded")
+			{
+				await ReadUpdatesAsync(login);
+			}
+
+			return Outcome(outcome, _localization["ManagementUpdated"]);
 		});
 	}
 
@@ -484,7 +493,13 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		{
 			InstallationUpdateOperationRequest request = UpdateRequest("update-rollback", login, []);
 			await _updates.StartRollbackAsync(request, point.SnapshotId, _closing.Token);
-			return Outcome(await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token)), _localization["ManagementRolledBack"]);
+			string outcome = await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token));
+			if (outcome == "operation_succeeded")
+			{
+				await ReadUpdatesAsync(login);
+			}
+
+			return Outcome(outcome, _localization["ManagementRolledBack"]);
 		});
 	}
 
@@ -540,23 +555,34 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 					&& _storageProfiles.TryResolve(profileId, repository, out BackupStorageSelection selection)
 						? selection.Secrets
 						: null);
+			InstallationCompositionConfiguration composition = BuildComposition(backup, caddy);
 			var request = new InstallationCompositionOperationRequest(
 				NewOperationId("composition"),
 				login.Connection,
 				login.HostKey,
-				BuildComposition(backup, caddy),
+				composition,
 				backupSecrets,
 				_moduleSecrets.TryGet(_installation.InstallationId, PlaywrightManagedContainerModule.ModuleId, out ManagedContainerModuleSecrets playwright) ? playwright : null);
 			await _composition.StartAsync(request, _closing.Token);
 			string outcome = await ObserveAsync(login, after => _composition.ObserveAsync(request, after, _closing.Token));
-			if (outcome == "operation_succeeded" && storage is not null)
+			if (outcome == "operation_succeeded")
 			{
 				ManagedInstallation changed = _installation with
 				{
-					BackupProfileId = storage.Profile.Id,
-					Configuration = _installation.Configuration with { Backup = backup },
+					BackupProfileId = storage?.Profile.Id ?? _installation.BackupProfileId,
+					Configuration = _installation.Configuration with
+					{
+						Backup = backup,
+						Valkey = composition.Valkey,
+						Playwright = composition.Playwright,
+						Monitoring = composition.Monitoring,
+						Qdrant = composition.Qdrant,
+						Caddy = caddy,
+						Docling = composition.Docling,
+						Gotenberg = composition.Gotenberg,
+					},
 				};
-				if (!_installations.SaveSuccessfulInstallation(changed.Configuration, storage.Profile.Id, changed.CompletedAt))
+				if (!_installations.SaveSuccessfulInstallation(changed.Configuration, changed.BackupProfileId ?? string.Empty, changed.CompletedAt))
 				{
 					return _localization["MainRemoveInstallationFailed"];
 				}

@@ -397,7 +397,9 @@ public sealed partial class InstallationWizardViewModel
 			// The coordinator has recorded the failure (a launch failure becomes a retryable recent
 			// operation); what remains is to say so instead of ending the command with it.
 			IsRunning = false;
-			InstallStatus = Format("InstallStartFailed", (exception as InstallationOperationException)?.Failure.ToString() ?? exception.Message);
+			InstallStatus = Format("InstallStartFailed", exception is InstallationOperationException { Failure: var failure }
+				? _localization["InstallationOperationFailure" + failure]
+				: exception.Message);
 		}
 	}
 
