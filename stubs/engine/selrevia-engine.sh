@@ -1312,6 +1312,10 @@ verb_composition_secret_read() {
 # lastCheckedAt, failureDetail) and notification-tests.jsonl. Uptime Kuma does not run here: the
 # engine checks the targets itself with curl and reports the Kuma release the real hub runs.
 readonly HUB_DIR=/var/lib/selrevia/availability KUMA_VERSION=2.3.2
+# ready($secrets): the channel has what it sends with: its token or SMTP password, or it is an SMTP
+# channel without login (no user name), which needs none.
+readonly JQ_CHANNEL_READY='def ready($s): .id as $id | (.provider == "smtp" and (.smtp.username // "") == "")
+	or any($s[]; .channelId == $id and (.telegramBotToken // .smtpPassword) != null);'
 readonly JQ_HUB_CONFIG='.schemaVersion == 2 and .operationId == $op and all(.hubId, .controllerId; test("^[A-Za-z0-9_-]{1,128}$"))'
 
 # machine availability-preflight --operation-id <op> --config <file>: checks that this machine can
@@ -1347,10 +1351,11 @@ verb_availability_preflight() {
 # secrets, records a TestNotification action in notification-tests.jsonl, checks every target that
 # is not paused with curl (up: an HTTP status below 400; down: another status, no answer or a
 # certificate error) and prints availability_result {hubId, controllerGeneration, kumaVersion,
-# status: operational|warning (an enabled channel without its secret), accessProtectionStatus,
+# status: operational|warning (an enabled channel without its secret; an SMTP channel without
+# login needs none), accessProtectionStatus,
 # targets [{targetId, name, url, status: up|down|paused|pending, upPercent, downEventCount,
 # lastCheckedAt, failureDetail}], observedAt}. Exit 1: the test channel is unknown, disabled or
-# has no secret.
+# lacks its secret.
 verb_availability_apply() {
 	local op config secrets id url paused code checks= results='{}' protection=incomplete data
 	op=$(id_opt operation-id)
@@ -1366,9 +1371,8 @@ verb_availability_apply() {
 	exec 9>>"$HUB_DIR/.lock"
 	flock 9
 	if [ "$(jq -r .action "$config")" = testNotification ]; then
-		data=$(jq -c --slurpfile s "$secrets" --arg at "$(now)" '.testNotificationId as $id | first(.notifications[]
-			| select(.id == $id and .enabled and any($s[0].notificationSecrets[]?; .channelId == $id
-			and (.telegramBotToken // .smtpPassword) != null))) | {channelId: .id, name, provider, testedAt: $at}' "$config")
+		data=$(jq -c --slurpfile s "$secrets" --arg at "$(now)" "$JQ_CHANNEL_READY"'.testNotificationId as $id | first(.notifications[]
+			| select(.id == $id and .enabled and ready([$s[0].notificationSecrets[]?]))) | {channelId: .id, name, provider, testedAt: $at}' "$config")
 		[ -n "$data" ] || { echo "selrevia-engine: the test channel is unknown, disabled or has no secret" >&2; exit 1; }
 		printf '%s\n' "$data" >>"$HUB_DIR/notification-tests.jsonl"
 	fi
@@ -1389,15 +1393,14 @@ verb_availability_apply() {
 	rm -f -- "$HUB_DIR/curl.err"
 	[ -f "$HUB_DIR/results.json" ] && results=$(cat "$HUB_DIR/results.json")
 	data=$(jq -c --argjson old "$results" --argjson checks "$(jq -sc 'INDEX(.id)' <<<"$checks")" --slurpfile s "$secrets" \
-		--arg at "$(now)" --arg k "$KUMA_VERSION" --arg protection "$protection" '.pausedTargetIds as $paused
+		--arg at "$(now)" --arg k "$KUMA_VERSION" --arg protection "$protection" "$JQ_CHANNEL_READY"'.pausedTargetIds as $paused
 		| ([.targets[].installationId | . as $id | ($old[$id] // {upCount: 0, downCount: 0, downEvents: 0}) as $o
 			| {key: $id, value: (if $checks[$id] then $checks[$id].status as $st | $o + {upCount: ($o.upCount + if $st == "up" then 1 else 0 end),
 				downCount: ($o.downCount + if $st == "down" then 1 else 0 end),
 				downEvents: ($o.downEvents + if $st == "down" and $o.lastStatus != "down" then 1 else 0 end),
 				lastStatus: $st, lastCheckedAt: $at, failureDetail: $checks[$id].detail} else $o end)}] | from_entries) as $results
 		| {results: $results, result: {hubId, controllerGeneration, kumaVersion: $k,
-			status: (if [.notifications[] | select(.enabled) | .id] - [$s[0].notificationSecrets[]?
-				| select((.telegramBotToken // .smtpPassword) != null) | .channelId] == [] then "operational" else "warning" end),
+			status: (if all(.notifications[] | select(.enabled); ready([$s[0].notificationSecrets[]?])) then "operational" else "warning" end),
 			accessProtectionStatus: $protection, observedAt: $at, targets: [.targets[] | $results[.installationId] as $r
 				| {targetId: .installationId, name, url, status: (if .installationId | IN($paused[]) then "paused" else $r.lastStatus // "pending" end),
 				upPercent: (if $r.upCount + $r.downCount > 0 then 100 * $r.upCount / ($r.upCount + $r.downCount) else null end),

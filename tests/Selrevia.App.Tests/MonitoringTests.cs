@@ -1,4 +1,6 @@
 using System.Globalization;
+using LiveChartsCore.Defaults;
+using LiveChartsCore.SkiaSharpView;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.Services.Ssh;
 using Selrevia.App.Services.Storage;
@@ -20,6 +22,8 @@ public sealed class MonitoringTests
 
         Assert.True(model.ChartHasData);
         Assert.Equal(["MonitoringCpu", "MonitoringMemory"], model.ChartSeries.Select(item => item.Name));
+        // Each series has one interval, which shows as a point.
+        Assert.All(model.ChartSeries, item => Assert.True(((LineSeries<DateTimePoint>)item).GeometrySize > 0));
         Assert.Equal("MonitoringOverallHealthy", model.OverallTitle);
     }
 

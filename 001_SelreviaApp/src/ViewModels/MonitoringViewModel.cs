@@ -1558,7 +1558,8 @@ public sealed partial class MonitoringViewModel : ViewModelBase, IDisposable
 				Name = name,
 				ScalesYAt = axis,
 				Fill = null,
-				GeometrySize = 0,
+				// A line needs two points; a lone one shows as a dot.
+				GeometrySize = points.Length == 1 ? 8 : 0,
 				LineSmoothness = 0,
 				YToolTipLabelFormatter = point => FormatValue(unit, point.Coordinate.PrimaryValue),
 			};
