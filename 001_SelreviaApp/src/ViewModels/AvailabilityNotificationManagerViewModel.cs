@@ -75,6 +75,7 @@ public sealed partial class AvailabilityNotificationManagerViewModel : ViewModel
 		_localization.CultureChanged += (_, _) =>
 		{
 			CreateOptions();
+			Channels.Clear();
 			Refresh();
 			this.RaisePropertyChanged(string.Empty);
 		};
@@ -276,8 +277,16 @@ public sealed partial class AvailabilityNotificationManagerViewModel : ViewModel
 	/// <summary>Reloads the channels from the stored hub.</summary>
 	public void Refresh()
 	{
+		IReadOnlyList<AvailabilityNotificationChannel> channels = _hubStore.Current?.Notifications ?? [];
+		// A hub change that leaves the channels as they are keeps their items: a test that saves
+		// the hub while it runs would otherwise leave the new items' Send test buttons disabled.
+		if (channels.SequenceEqual(Channels.Select(item => item.Channel)))
+		{
+			return;
+		}
+
 		Channels.Clear();
-		foreach (AvailabilityNotificationChannel channel in _hubStore.Current?.Notifications ?? [])
+		foreach (AvailabilityNotificationChannel channel in channels)
 		{
 			Channels.Add(CreateItem(channel));
 		}
