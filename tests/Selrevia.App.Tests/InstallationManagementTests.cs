@@ -466,7 +466,7 @@ public sealed class InstallationManagementTests
                     Update("cadvisor", ComponentUpdateAvailability.UpToDate),
                     Update("caddy", ComponentUpdateAvailability.UpToDate),
                 ],
-                new InstallationUpdateRestorePoint("restore-point-1", DateTimeOffset.UnixEpoch)));
+                new InstallationUpdateRestorePoint($"restore-point-{UpdatesStarted.Count + 1}", DateTimeOffset.UnixEpoch)));
 
         public Task StartAsync(InstallationUpdateOperationRequest request, CancellationToken cancellationToken = default)
         {

@@ -428,13 +428,17 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 	}
 
 	[ReactiveCommand]
-	private Task LoadUpdates() => RunAsync("ManagementUpdatesLoading", ReadUpdatesAsync);
+	private Task LoadUpdates() => RunAsync("ManagementUpdatesLoading", login => ReadUpdatesAsync(login, keepRestorePoint: false));
 
-	/// <summary>Reads the available updates and the restore point into the list and returns the count text.</summary>
-	private async Task<string> ReadUpdatesAsync(Login login)
+	/// <summary>
+	/// Reads the available updates into the list and returns the count text. Each check keeps a
+	/// restore point; after an update or a roll back the point of the last "Check for updates"
+	/// stays, so that a roll back returns to the state before the update.
+	/// </summary>
+	private async Task<string> ReadUpdatesAsync(Login login, bool keepRestorePoint)
 	{
 		InstallationUpdateInspectionResult result = await _updates.InspectAsync(UpdateRequest("update-inspect", login, []), _closing.Token);
-		_restorePoint = result.RecoveryPoint;
+		_restorePoint = keepRestorePoint ? _restorePoint : result.RecoveryPoint;
 		Updates.Clear();
 		foreach (ComponentUpdateGroup group in GroupUpdates(result.Components))
 		{
@@ -473,7 +477,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 			string outcome = await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token));
 			if (outcome == "operation_succeeded")
 			{
-				await ReadUpdatesAsync(login);
+				await ReadUpdatesAsync(login, keepRestorePoint: true);
 			}
 
 			return Outcome(outcome, _localization["ManagementUpdated"]);
@@ -496,7 +500,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 			string outcome = await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token));
 			if (outcome == "operation_succeeded")
 			{
-				await ReadUpdatesAsync(login);
+				await ReadUpdatesAsync(login, keepRestorePoint: true);
 			}
 
 			return Outcome(outcome, _localization["ManagementRolledBack"]);
