@@ -29,7 +29,7 @@ public sealed class InstallationWizardTests
                 args[1] = new BackupStorageSelection(s3, new S3BackupRepository("http://s3.example.com", "backups", "eu-central-1"), new("key-id", "secret", "repository-password"));
                 return Equals(args[0], s3);
             }));
-        var wizard = CreateWizard(registry, Fake.Of<IInstallationOperationCoordinator>(), recent: null);
+        var wizard = CreateWizard(registry, Fake.Of<IInstallationOperationCoordinator>(), recent: null, Fake.Of<IOperationUserActionCoordinator>());
         wizard.StepIndex = 3;
         Assert.True(wizard.CanGoNext);
 
@@ -77,7 +77,13 @@ public sealed class InstallationWizardTests
                 (request, handler) = ((InstallationOperationRequest)args[0]!, (InstallationOperationEventHandler)args[1]!);
                 return replay.Task;
             }));
-        var wizard = CreateWizard(Fake.Of<IBackupStorageProfileRegistry>(("GetAll", _ => Array.Empty<IBackupStorageProfile>())), coordinator, recent);
+        List<(string Type, string Password)> handed = [];
+        var userActions = Fake.Of<IOperationUserActionCoordinator>(("HandleAsync", args =>
+        {
+            handed.Add((((InstallationOperationEvent)args[0]!).Type, ((SshConnectionRequest)args[1]!).Password));
+            return Task.CompletedTask;
+        }));
+        var wizard = CreateWizard(Fake.Of<IBackupStorageProfileRegistry>(("GetAll", _ => Array.Empty<IBackupStorageProfile>())), coordinator, recent, userActions);
         Assert.True(wizard.HasResumeOffer);
         Assert.Equal(10, wizard.Phases.Count);
 
@@ -90,7 +96,10 @@ public sealed class InstallationWizardTests
         await Send("phase_completed", """{"phaseId":"prepare_workspace"}""");
         await Send("phase_started", """{"phaseId":"pull_images"}""");
         await Send("image_progress", """{"phaseId":"pull_images","status":"downloading","componentId":"n8n","completed":1,"total":3}""");
+        await Send("action_required", """{"actionId":"sftp-host-key","kind":"sftp_host_key"}""");
         Assert.Equal("OperationImageDownloading", wizard.Phases[5].Status);
+        // A question of the engine goes to the user with the operation's login.
+        Assert.Contains(("action_required", "secret"), handed);
         Assert.True(wizard.IsRunning);
 
         // The running phase fails with the operation; later phases stay pending.
@@ -107,7 +116,8 @@ public sealed class InstallationWizardTests
     private static InstallationWizardViewModel CreateWizard(
         IBackupStorageProfileRegistry backupProfiles,
         IInstallationOperationCoordinator coordinator,
-        RecentInstallationOperation? recent) =>
+        RecentInstallationOperation? recent,
+        IOperationUserActionCoordinator userActions) =>
         new(
             Fake.Of<ILocalizationService>(("get_Item", args => args[0])),
             Fake.Of<IUserDialogService>(),
@@ -123,6 +133,7 @@ public sealed class InstallationWizardTests
             Fake.Of<IInstallationSettingsService>(("get_LastBaseDomain", _ => "example.com"), ("get_RecentOperation", _ => recent)),
             backupProfiles,
             new ManagedContainerModuleCatalog([]),
+            userActions,
             () => { });
 
     private static string[] Invalid(InstallationWizardViewModel wizard) =>

@@ -27,6 +27,8 @@ public sealed partial class InstallationWizardViewModel
 	private SshHostKey? _hostKey;
 	private ActiveInstallationOperation? _interruptedOperation;
 	private RecentInstallationOperation? _failedOperation;
+	private InstallationOperationRequest? _operationRequest;
+	private string? _operationBackupProfileId;
 	private string _operationDomain = string.Empty;
 	private bool _isSucceeded;
 
@@ -242,7 +244,8 @@ public sealed partial class InstallationWizardViewModel
 		_operationDomain = configuration.Installation.Domain;
 		ResetPhases(UseBackup);
 		var request = new InstallationOperationRequest(_connection!, _hostKey!, configuration, secrets);
-		await RunOperationAsync(() => _coordinator.StartAsync(request, UseBackup ? SelectedBackupProfile?.Id : null, OnOperationEventAsync));
+		(_operationRequest, _operationBackupProfileId) = (request, UseBackup ? SelectedBackupProfile?.Id : null);
+		await RunOperationAsync(() => _coordinator.StartAsync(request, _operationBackupProfileId, OnOperationEventAsync));
 	}
 
 	/// <summary>Resumes the interrupted operation from its first event, or replays the failed one.</summary>
@@ -264,6 +267,7 @@ public sealed partial class InstallationWizardViewModel
 
 		// The coordinator reads the backup secrets it kept for the operation; a resume only observes.
 		var request = new InstallationOperationRequest(connection, hostKey, configuration);
+		(_operationRequest, _operationBackupProfileId) = (request, _interruptedOperation?.BackupProfileId ?? _failedOperation?.BackupProfileId);
 		_operationDomain = configuration.Installation.Domain;
 		ResumeMessage = null;
 		ResetPhases(configuration.Backup?.Enabled == true);
@@ -377,10 +381,16 @@ public sealed partial class InstallationWizardViewModel
 	/// The coordinator awaits without leaving the caller's context, so events arrive on the UI
 	/// thread that started the operation.
 	/// </summary>
+	/// <summary>Shows the event in the phases; a question of the engine (an SFTP server's host key) goes to the user.</summary>
 	private Task OnOperationEventAsync(InstallationOperationEvent operationEvent, CancellationToken cancellationToken)
 	{
 		Apply(operationEvent);
-		return Task.CompletedTask;
+		return _userActions.HandleAsync(
+			operationEvent,
+			_operationRequest!.Connection,
+			_operationRequest.AcceptedHostKey,
+			_operationBackupProfileId is { } id ? _backupProfiles.FindById(id) as SftpStorageProfileInfo : null,
+			cancellationToken);
 	}
 
 	private async Task RunOperationAsync(Func<Task> operation)

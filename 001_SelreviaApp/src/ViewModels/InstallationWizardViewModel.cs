@@ -78,6 +78,7 @@ public sealed partial class InstallationWizardViewModel : ReactiveValidatableObj
 	private readonly IInstallationOperationCoordinator _coordinator;
 	private readonly IInstallationSettingsService _installationSettings;
 	private readonly IBackupStorageProfileRegistry _backupProfiles;
+	private readonly IOperationUserActionCoordinator _userActions;
 	private readonly Action _close;
 	private readonly InstallationDraft _draft = new();
 	private IBackupStorageProfile? _selectedBackupProfile;
@@ -154,6 +155,7 @@ public sealed partial class InstallationWizardViewModel : ReactiveValidatableObj
 		IInstallationSettingsService installationSettings,
 		IBackupStorageProfileRegistry backupProfiles,
 		ManagedContainerModuleCatalog moduleCatalog,
+		IOperationUserActionCoordinator userActions,
 		Action close)
 	{
 		_localization = localization;
@@ -163,6 +165,7 @@ public sealed partial class InstallationWizardViewModel : ReactiveValidatableObj
 		_coordinator = coordinator;
 		_installationSettings = installationSettings;
 		_backupProfiles = backupProfiles;
+		_userActions = userActions;
 		_close = close;
 		_domain = installationSettings.LastBaseDomain;
 		ServerProfiles = serverProfiles.GetAll();

@@ -301,7 +301,7 @@ public sealed partial class MainViewModel : ViewModelBase
 	[ReactiveCommand]
 	private void OpenInstallationWizard() => CurrentPage = new InstallationWizardViewModel(
 		_localization, _dialogService, _profileService, _readinessService, _installationCoordinator,
-		_installationSettings, _backupStorageProfiles, _moduleCatalog, ShowHome);
+		_installationSettings, _backupStorageProfiles, _moduleCatalog, _operationUserActions, ShowHome);
 
 	[ReactiveCommand]
 	private void OpenConnectInstallation() => CurrentPage = new ConnectInstallationViewModel(
