@@ -379,9 +379,9 @@ public sealed partial class InstallationWizardViewModel
 
 	/// <summary>
 	/// The coordinator awaits without leaving the caller's context, so events arrive on the UI
-	/// thread that started the operation.
+	/// thread that started the operation. A question of the engine (an SFTP server's host key)
+	/// goes to the user.
 	/// </summary>
-	/// <summary>Shows the event in the phases; a question of the engine (an SFTP server's host key) goes to the user.</summary>
 	private Task OnOperationEventAsync(InstallationOperationEvent operationEvent, CancellationToken cancellationToken)
 	{
 		Apply(operationEvent);
