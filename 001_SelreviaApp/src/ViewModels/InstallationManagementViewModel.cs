@@ -474,13 +474,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		{
 			InstallationUpdateOperationRequest request = UpdateRequest("update", login, componentIds);
 			await _updates.StartAsync(request, _closing.Token);
-			string outcome = await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token));
-			if (outcome == "operation_succeeded")
-			{
-				await ReadUpdatesAsync(login, keepRestorePoint: true);
-			}
-
-			return Outcome(outcome, _localization["ManagementUpdated"]);
+			return await FinishUpdateAsync(login, request, "ManagementUpdated");
 		});
 	}
 
@@ -497,14 +491,20 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		{
 			InstallationUpdateOperationRequest request = UpdateRequest("update-rollback", login, []);
 			await _updates.StartRollbackAsync(request, point.SnapshotId, _closing.Token);
-			string outcome = await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token));
-			if (outcome == "operation_succeeded")
-			{
-				await ReadUpdatesAsync(login, keepRestorePoint: true);
-			}
-
-			return Outcome(outcome, _localization["ManagementRolledBack"]);
+			return await FinishUpdateAsync(login, request, "ManagementRolledBack");
 		});
+	}
+
+	/// <summary>Follows an update or a roll back to its end; after a successful one the updates are read again.</summary>
+	private async Task<string> FinishUpdateAsync(Login login, InstallationUpdateOperationRequest request, string doneKey)
+	{
+		string outcome = await ObserveAsync(login, after => _updates.ObserveAsync(request, after, _closing.Token));
+		if (outcome == "operation_succeeded")
+		{
+			await ReadUpdatesAsync(login, keepRestorePoint: true);
+		}
+
+		return Outcome(outcome, _localization[doneKey]);
 	}
 
 	/// <summary>Says so instead of starting a backup operation when the installation has no backups set up.</summary>
