@@ -44,6 +44,20 @@ public sealed class ManagedContainerModuleTests
     }
 
     [Fact]
+    public void EnvironmentVariableNameEndingInALineFeedIsRefused()
+    {
+        var definition = CreateApplicationCatalog().GetRequired(PlaywrightManagedContainerModule.ModuleId);
+        var configuration = PlaywrightManagedContainerModule.Create(true) with
+        {
+            EnvironmentVariables = [new ManagedContainerEnvironmentVariable("PATH\n", "/tmp")]
+        };
+
+        Assert.Equal(
+            ["Invalid environment variable name: PATH\n."],
+            ManagedContainerModuleValidation.ValidateConfiguration(definition, configuration));
+    }
+
+    [Fact]
     public void ResolverTakesASecretSettingFromTheSecretStore()
     {
         var definition = new ManagedContainerModuleDefinition(

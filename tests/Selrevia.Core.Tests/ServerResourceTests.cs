@@ -51,4 +51,19 @@ public sealed class ServerResourceTests
         Assert.False(sixDays.SufficientHistoryExists);
         Assert.Null(sixDays.RecommendedLogicalCpu);
     }
+
+    [Fact]
+    public void DiskAt90PercentRecommendsTheDiskThatBringsUsageTo70Percent()
+    {
+        var quiet = new ResourceHistorySeries(40, 80, []);
+        var full = new ResourceHistorySeries(90, 80, []);
+        var none = new ResourceHistorySeries(0, 0, []);
+
+        var analysis = ServerResourceHistoryAnalyzer.Analyze(
+            new ServerResourceHistoryInput(4, 8192, 102_400, quiet, quiet, full, none, none, 10));
+
+        // 100 GiB at 90% holds 90 GiB, which is 70% of 128.6 GiB: 129 GiB in all, 29 GiB more.
+        Assert.Equal(132_096, analysis.RecommendedDiskTotalMib);
+        Assert.Equal(29_696, analysis.RecommendedDiskDeltaMib);
+    }
 }

@@ -481,9 +481,10 @@ public static partial class ManagedContainerModuleValidation
     private static partial Regex SettingKeyPattern();
 
     /// <summary>
-    /// Names start with a letter or underscore and are at most 128 characters long.
+    /// Names start with a letter or underscore and are at most 128 characters long; \z, unlike $,
+    /// does not match before a final line feed.
     /// </summary>
-    [GeneratedRegex("^[A-Za-z_][A-Za-z0-9_]{0,127}$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^[A-Za-z_][A-Za-z0-9_]{0,127}\z", RegexOptions.CultureInvariant)]
     private static partial Regex EnvironmentVariableNamePattern();
 
     /// <summary>

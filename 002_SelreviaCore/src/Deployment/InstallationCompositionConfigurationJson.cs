@@ -79,7 +79,7 @@ public static class InstallationCompositionConfigurationJson
 
         // The version is raised only after all steps, since each step checks the version as read
         // from the file.
-        if (configuration.SchemaVersion < 10)
+        if (configuration.SchemaVersion is >= 1 and < 10)
         {
             configuration = configuration with { SchemaVersion = 10 };
         }

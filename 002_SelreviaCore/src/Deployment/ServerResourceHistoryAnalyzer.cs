@@ -71,9 +71,10 @@ public static class ServerResourceHistoryAnalyzer
         var diskTarget = diskPressure
             ? RoundUpGibibytes(Math.Max(input.DiskTotalMib + 1.0, input.DiskTotalMib * RelevantPercent(input.Disk) / DiskTargetPercent))
             : (long?)null;
-        // The delta is the MiB above the 70% mark, rounded up to whole GiB, and is never negative.
+        // The delta is the MiB to add so the used space lands at 70%, rounded up to whole GiB, and
+        // is never negative.
         var diskDeltaFromCurrent = diskPressure
-            ? RoundUpGibibytes(Math.Max(0.0, input.DiskTotalMib * (RelevantPercent(input.Disk) - DiskTargetPercent) / 100.0))
+            ? RoundUpGibibytes(Math.Max(0.0, input.DiskTotalMib * (RelevantPercent(input.Disk) - DiskTargetPercent) / DiskTargetPercent))
             : (long?)null;
 
         // This counts intervals rather than seconds; an interval counts when it shows any waiting
