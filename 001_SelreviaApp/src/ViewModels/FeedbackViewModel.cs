@@ -290,6 +290,8 @@ public sealed class FeedbackViewModel : ReactiveValidatableObject
 			return;
 		}
 
+		// The tab can change while the report is sent; the draft that was sent is the one cleared.
+		var kind = Kind;
 		SetBusy(true);
 		_isSuccess = false;
 		_status = _localization["HelpFeedbackSending"];
@@ -313,7 +315,7 @@ public sealed class FeedbackViewModel : ReactiveValidatableObject
 				context));
 			_isSuccess = true;
 			_status = string.Format(CultureInfo.CurrentCulture, _localization["HelpFeedbackSent"], receipt.Reference);
-			ClearAfterSuccess();
+			ClearAfterSuccess(kind);
 		}
 		catch (SupportServiceException)
 		{
@@ -326,10 +328,10 @@ public sealed class FeedbackViewModel : ReactiveValidatableObject
 		}
 	}
 
-	private void ClearAfterSuccess()
+	private void ClearAfterSuccess(FeedbackKind kind)
 	{
 		// Only the tab that was submitted is cleared, so the draft on the other tab is kept.
-		if (Kind == FeedbackKind.Error)
+		if (kind == FeedbackKind.Error)
 		{
 			_errorDescription = string.Empty;
 			_errorContact = string.Empty;

@@ -942,12 +942,14 @@ public sealed partial class MonitoringViewModel : ViewModelBase, IDisposable
 		this.RaisePropertyChanged(nameof(InstanceName));
 		this.RaisePropertyChanged(nameof(ServerEndpoint));
 		// The first refresh is awaited before polling starts, so the screen has data (or an error
-		// status) before the caller continues. The loop delays before each refresh,
-		// so activation does not trigger two back-to-back queries.
-		await RefreshAsync();
-		// The poll loop is not awaited. It ends through the activation token and swallows its own
-		// cancellation.
-		_ = PollAsync(_activation.Token);
+		// status) before the caller continues. It waits for a refresh still running for the previous
+		// installation. The loop delays before each refresh, so activation does not trigger two
+		// back-to-back queries.
+		CancellationToken activationToken = _activation.Token;
+		await RefreshAsync(waitForRunningRefresh: true);
+		// The poll loop is not awaited. It ends through this activation's token, which a later
+		// activation cancels, and swallows its own cancellation.
+		_ = PollAsync(activationToken);
 	}
 
 	private void Close()
@@ -984,12 +986,12 @@ public sealed partial class MonitoringViewModel : ViewModelBase, IDisposable
 		}
 	}
 
-	private async Task RefreshAsync(bool forceRecommendationRefresh = false)
+	private async Task RefreshAsync(bool forceRecommendationRefresh = false, bool waitForRunningRefresh = false)
 	{
 		// WaitAsync(0) does not block. If a poll and a manual refresh overlap, the later call
-		// returns at once and is dropped, not queued. Nothing is fetched while no installation or
-		// period is selected.
-		if (_installation is null || _selectedPeriod is null || !await _refreshLock.WaitAsync(0))
+		// returns at once and is dropped, not queued; an activation's refresh waits instead. Nothing
+		// is fetched while no installation or period is selected.
+		if (_installation is null || _selectedPeriod is null || !await _refreshLock.WaitAsync(waitForRunningRefresh ? Timeout.Infinite : 0))
 		{
 			return;
 		}

@@ -250,7 +250,7 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
                 GotenbergHealth = gotenbergHealth,
             };
         }
-        catch (Exception exception) when (exception is JsonException or InvalidOperationException or KeyNotFoundException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException or KeyNotFoundException or FormatException or ArgumentException)
         {
             throw new InstallationOperationException(InstallationOperationFailure.Protocol, exception);
         }
