@@ -5,7 +5,7 @@ namespace Selrevia.Core.Tests;
 
 public sealed class ManagedContainerModuleTests
 {
-    // The same list, in the same order, as 001_SelreviaApp/src/DI/ServicesModule.cs registers.
+    // The same list, in the same order, as Selrevia.App/src/DI/ServicesModule.cs registers.
     private static ManagedContainerModuleCatalog CreateApplicationCatalog() => new([
         ..CoreManagedContainerModules.Definitions,
         ValkeyManagedContainerModule.Definition,
