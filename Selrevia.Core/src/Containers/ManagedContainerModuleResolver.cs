@@ -26,7 +26,7 @@ public static class ManagedContainerModuleResolver
         ArgumentNullException.ThrowIfNull(secrets);
         ManagedContainerModuleValidation.EnsureValidConfiguration(definition, configuration);
         var settings = new Dictionary<string, string>(StringComparer.Ordinal);
-        var entrypoint = new Dictionary<string, string>(StringComparer.Ordinal);
+        var environmentVariables = new Dictionary<string, string>(StringComparer.Ordinal);
         // Ordinal keys match the comparer of the result dictionaries, and a duplicate key in the
         // saved settings makes ToDictionary throw.
         var configured = configuration.Settings.ToDictionary(value => value.Key, StringComparer.Ordinal);
@@ -37,14 +37,14 @@ public static class ManagedContainerModuleResolver
             // comes from the store under the setting's secret key.
             var resolved = ResolveValue(setting.Binding.ContainsSecret, value?.Value ?? setting.DefaultValue,
                 ManagedContainerModuleSecrets.SettingKey(setting.Key), secrets, setting.Required,
-                8192);
+                ManagedContainerModuleValidation.MaximumSettingValueLength);
             // A null result means an optional secret was absent, so the setting and its variable
             // are left out.
             if (resolved is not null)
             {
                 settings[setting.Key] = resolved;
                 if (setting.Binding.Kind == ManagedContainerSettingBindingKind.EnvironmentVariable)
-                    entrypoint[setting.Binding.Target] = resolved;
+                    environmentVariables[setting.Binding.Target] = resolved;
             }
         }
         // Explicit variables run after setting bindings, so a variable with the same name as a
@@ -53,10 +53,10 @@ public static class ManagedContainerModuleResolver
         {
             var value = ResolveValue(variable.IsSecret, variable.Value,
                 ManagedContainerModuleSecrets.EnvironmentVariableKey(variable.Name), secrets, true,
-                8192)!;
-            entrypoint[variable.Name] = value;
+                ManagedContainerModuleValidation.MaximumEnvironmentVariableValueLength)!;
+            environmentVariables[variable.Name] = value;
         }
-        return new(configuration, settings, entrypoint);
+        return new(configuration, settings, environmentVariables);
     }
 
     static string? ResolveValue(bool isSecret, string declaredValue, string secretKey,

@@ -173,14 +173,14 @@ public static partial class ManagedContainerModuleValidation
         // The tag colon must come after the last slash, so that a registry port is not taken as a
         // tag. "registry:5000/app" has no tag and is rejected, while "registry:5000/app:1.4"
         // yields the tag "1.4".
-        int tagSeparator = reference.LastIndexOf('/');
-        int tag = reference.LastIndexOf(':');
-        if (tag <= tagSeparator || tag >= reference.Length - 1) return false;
-        string value = reference[(tag + 1)..];
+        int lastSlash = reference.LastIndexOf('/');
+        int lastColon = reference.LastIndexOf(':');
+        if (lastColon <= lastSlash || lastColon >= reference.Length - 1) return false;
+        string tag = reference[(lastColon + 1)..];
         // The tag must contain at least one digit and must not be one of the listed floating
         // names. "v2" passes; "latest" and "stable" fail.
-        return value.Any(char.IsAsciiDigit)
-            && value is not "latest" and not "stable" and not "main" and not "master" and not "edge" and not "nightly" and not "production";
+        return tag.Any(char.IsAsciiDigit)
+            && tag is not "latest" and not "stable" and not "main" and not "master" and not "edge" and not "nightly" and not "production";
     }
 
     private static void ValidateImagePolicy(
@@ -210,12 +210,12 @@ public static partial class ManagedContainerModuleValidation
     {
         if (string.IsNullOrWhiteSpace(reference) || reference.Any(char.IsWhiteSpace) ||
             reference.Contains('@', StringComparison.Ordinal)) return false;
-        int tagSeparator = reference.LastIndexOf('/');
-        int tag = reference.LastIndexOf(':');
+        int lastSlash = reference.LastIndexOf('/');
+        int lastColon = reference.LastIndexOf(':');
         // With no colon after the last slash, the whole reference is the repository and
         // suppliedTag stays null.
-        string repository = tag > tagSeparator ? reference[..tag] : reference;
-        string? suppliedTag = tag > tagSeparator ? reference[(tag + 1)..] : null;
+        string repository = lastColon > lastSlash ? reference[..lastColon] : reference;
+        string? suppliedTag = lastColon > lastSlash ? reference[(lastColon + 1)..] : null;
         return repository.Length > 0 && repository.Split('/').All(part => Regex.IsMatch(part, @"^[A-Za-z0-9._-]+$")) &&
             (suppliedTag == null || Regex.IsMatch(suppliedTag, @"^[A-Za-z0-9._-]+$"));
     }

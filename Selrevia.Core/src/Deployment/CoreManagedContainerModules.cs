@@ -117,7 +117,7 @@ public static partial class CoreManagedContainerModules
     {
         // The health check connects as selrevia_admin to the postgres database, so that role and
         // database must exist in the container.
-        PostgreSqlDefinition = new ManagedContainerModuleDefinition(PostgreSqlModuleId, 1,
+        PostgreSqlDefinition = new ManagedContainerModuleDefinition(PostgreSqlModuleId, SchemaVersion,
             new ManagedContainerRuntimeDefinition("postgres",
                 new ManagedContainerImagePolicy(PostgreSqlImageReference, false, PostgreSqlVersionPrefix, false),
                 ["default"], [5432]),
@@ -132,7 +132,7 @@ public static partial class CoreManagedContainerModules
         // The runner support image uses the same version prefix, 2, as the main n8n image so the
         // two stay on one major version. n8n depends on PostgreSQL, and its health check calls
         // port 5678 over loopback.
-        N8nDefinition = new ManagedContainerModuleDefinition(N8nModuleId, 1,
+        N8nDefinition = new ManagedContainerModuleDefinition(N8nModuleId, SchemaVersion,
             new ManagedContainerRuntimeDefinition("n8n",
                 new ManagedContainerImagePolicy(N8nImageReference, false, N8nVersionPrefix, false), ["default"],
                 [5678, 5679],
@@ -160,7 +160,7 @@ public static partial class CoreManagedContainerModules
         // Caddy checks health through the public HTTPS domain. The {domain} placeholder must be
         // filled in from the domain setting, and the check passes only once the certificate and
         // DNS work. It depends on n8n and needs only 128 of memory.
-        CaddyDefinition = new ManagedContainerModuleDefinition(CaddyModuleId, 1,
+        CaddyDefinition = new ManagedContainerModuleDefinition(CaddyModuleId, SchemaVersion,
             new ManagedContainerRuntimeDefinition("caddy",
                 new ManagedContainerImagePolicy(CaddyImageReference, false, CaddyVersionPrefix, false), ["default"],
                 [80, 443]),

@@ -24,7 +24,7 @@ public static class DoclingManagedContainerModule
             new ManagedContainerImagePolicy(ImageReference, false, VersionPrefix, false),
             ["default"], [5001], false, true,
             null, null),
-        new ManagedContainerResourceLimits(0, MinimumMemoryMib, 1024),
+        new ManagedContainerResourceLimits(0, DefaultMemoryMib, 1024),
         [],
         new HashSet<string>(StringComparer.Ordinal)
         {
@@ -36,7 +36,7 @@ public static class DoclingManagedContainerModule
             ManagedContainerHealthCheckKind.Tcp, "docling:5001", 10)],
         new ManagedContainerLifecycleDefinition(
             ManagedContainerBackupDisposition.Reconstructible,
-            ["core.n8n"], [], true, true, true, true),
+            [CoreManagedContainerModules.N8nModuleId], [], true, true, true, true),
         "CompositionDoclingTitle", "CompositionDoclingDescription",
         ManagedContainerModuleRole.Optional, 200);
 
@@ -64,11 +64,11 @@ public static class DoclingManagedContainerModule
     {
         // The shared checks run before the Docling-specific limits.
         ManagedContainerModuleValidation.EnsureValidConfiguration(Definition, configuration);
-        var r = configuration.Resources;
+        var resources = configuration.Resources;
         // CPU must be 0 or 200, shared memory exactly 1024, and memory a multiple of 1024 from
         // 4096 to 16384. For example, 6144 passes, while 5000 or 17408 throws.
-        if ((r.CpuLimitPercent is not (0 or 200)) || r.SharedMemoryMib != 1024 ||
-            r.MemoryMib is < MinimumMemoryMib or > MaximumMemoryMib || r.MemoryMib % 1024 != 0)
+        if ((resources.CpuLimitPercent is not (0 or 200)) || resources.SharedMemoryMib != 1024 ||
+            resources.MemoryMib is < MinimumMemoryMib or > MaximumMemoryMib || resources.MemoryMib % 1024 != 0)
         {
             throw new InvalidOperationException("Docling resource limits are invalid.");
         }

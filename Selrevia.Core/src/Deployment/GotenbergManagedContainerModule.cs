@@ -31,7 +31,7 @@ public static class GotenbergManagedContainerModule
             ManagedContainerHealthCheckKind.Tcp, "gotenberg:3000", 5)],
         new ManagedContainerLifecycleDefinition(
             ManagedContainerBackupDisposition.Reconstructible,
-            ["core.n8n"], [], true, true, true, true),
+            [CoreManagedContainerModules.N8nModuleId], [], true, true, true, true),
         "CompositionGotenbergTitle", "CompositionGotenbergDescription",
         ManagedContainerModuleRole.Optional, 100);
 
@@ -55,11 +55,11 @@ public static class GotenbergManagedContainerModule
     public static void EnsureValid(ManagedContainerModuleConfiguration configuration)
     {
         ManagedContainerModuleValidation.EnsureValidConfiguration(Definition, configuration);
-        var r = configuration.Resources;
+        var resources = configuration.Resources;
         // CPU must be 0 or 100, shared memory exactly 1024, and memory a multiple of 1024 from
         // 1024 to 8192, the range ServerResourceCalculator accepts.
-        if ((r.CpuLimitPercent is not (0 or 100)) || r.SharedMemoryMib != 1024 ||
-            r.MemoryMib is < MinimumMemoryMib or > MaximumMemoryMib || r.MemoryMib % 1024 != 0)
+        if ((resources.CpuLimitPercent is not (0 or 100)) || resources.SharedMemoryMib != 1024 ||
+            resources.MemoryMib is < MinimumMemoryMib or > MaximumMemoryMib || resources.MemoryMib % 1024 != 0)
         {
             throw new InvalidOperationException("Gotenberg resource limits are invalid.");
         }

@@ -79,9 +79,9 @@ public static class InstallationCompositionConfigurationJson
 
         // The version is raised only after all steps, since each step checks the version as read
         // from the file.
-        if (configuration.SchemaVersion is >= 1 and < 10)
+        if (configuration.SchemaVersion is >= 1 and < InstallationCompositionConfiguration.CurrentSchemaVersion)
         {
-            configuration = configuration with { SchemaVersion = 10 };
+            configuration = configuration with { SchemaVersion = InstallationCompositionConfiguration.CurrentSchemaVersion };
         }
 
         // A file with version 0, a negative version or one above 10 skips every upgrade and is
@@ -96,7 +96,7 @@ public static class InstallationCompositionConfigurationJson
         ArgumentNullException.ThrowIfNull(configuration);
         // Only the current version is accepted; older versions must pass through Deserialize to be
         // upgraded first.
-        if (configuration.SchemaVersion != 10)
+        if (configuration.SchemaVersion != InstallationCompositionConfiguration.CurrentSchemaVersion)
         {
             throw new InvalidOperationException(
                 "Unsupported composition configuration version.");

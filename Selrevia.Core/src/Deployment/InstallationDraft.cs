@@ -78,9 +78,9 @@ public sealed class InstallationDraft
     /// </summary>
     public InstallationConfiguration CreateConfiguration(string operationId, string profileId)
     {
-        // 14 is the newest version Validate accepts. Valkey, Playwright, Monitoring, Caddy,
-        // Docling, Gotenberg and backup must therefore all be non-null.
-        const int SchemaVersion = 14;
+        // The newest version Validate accepts. Valkey, Playwright, Monitoring, Caddy, Docling,
+        // Gotenberg and backup must therefore all be non-null.
+        const int SchemaVersion = InstallationConfiguration.CurrentSchemaVersion;
         var target = new ServerTarget(Host.Trim(), SshPort, User, AcceptedHostFingerprint);
         // Both domains are derived from the same normalization, which keeps them consistent with
         // the domain rule in Validate.

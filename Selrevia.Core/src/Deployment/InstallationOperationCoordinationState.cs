@@ -21,8 +21,6 @@ public enum InstallationOperationCoordinationState
 /// <summary>
 /// Allows only the supported coordination transitions for resume, reconnect
 /// and cancellation.
-/// </summary>
-/// <summary>
 /// Guards the lifecycle of an installation operation. Any transition not listed in CanMove throws,
 /// and the state is left unchanged.
 /// </summary>

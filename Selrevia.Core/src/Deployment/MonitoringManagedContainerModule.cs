@@ -208,7 +208,7 @@ public static class MonitoringManagedContainerModule
             ],
             new(
                 ManagedContainerBackupDisposition.EphemeralTelemetry,
-                ["core.n8n"],
+                [CoreManagedContainerModules.N8nModuleId],
                 [],
                 true,
                 true,

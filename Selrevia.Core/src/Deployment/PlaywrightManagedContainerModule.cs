@@ -80,7 +80,7 @@ public static class PlaywrightManagedContainerModule
             ],
             new(
                 ManagedContainerBackupDisposition.Reconstructible,
-                ["core.n8n"],
+                [CoreManagedContainerModules.N8nModuleId],
                 [],
                 true,
                 true,

@@ -80,7 +80,7 @@ public static class QdrantManagedContainerModule
             ],
             new(
                 ManagedContainerBackupDisposition.OnlineData,
-                ["core.n8n"],
+                [CoreManagedContainerModules.N8nModuleId],
                 [],
                 true,
                 true,

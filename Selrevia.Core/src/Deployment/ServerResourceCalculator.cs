@@ -98,12 +98,12 @@ public static class ServerResourceCalculator
         bool qdrantEnabled = false,
         long qdrantMemoryMib = WorkerMemoryMib,
         bool doclingEnabled = false,
-        long doclingMemoryMib = 4096,
+        long doclingMemoryMib = DoclingManagedContainerModule.DefaultMemoryMib,
         bool gotenbergEnabled = false,
         long gotenbergMemoryMib = WorkerMemoryMib)
     {
         // Worker counts outside one through eight throw before any requirement is worked out.
-        if (workerCount < 1 || workerCount > 8)
+        if (workerCount < ValkeyConfiguration.MinimumWorkerCount || workerCount > ValkeyConfiguration.MaximumWorkerCount)
         {
             throw new ArgumentOutOfRangeException(nameof(workerCount));
         }
@@ -234,7 +234,7 @@ public static class ServerResourceCalculator
         bool qdrantEnabled = false,
         long qdrantMemoryMib = WorkerMemoryMib,
         bool doclingEnabled = false,
-        long doclingMemoryMib = 4096,
+        long doclingMemoryMib = DoclingManagedContainerModule.DefaultMemoryMib,
         bool gotenbergEnabled = false,
         long gotenbergMemoryMib = WorkerMemoryMib)
     {
@@ -279,10 +279,10 @@ public static class ServerResourceCalculator
         int memoryLimited = memoryPool <= 0 ? 0 : (int)(memoryPool / WorkerMemoryMib);
         // The lower of the CPU and memory limits applies, capped at the eight workers Calculate
         // accepts.
-        int result = Math.Min(8, Math.Min(cpuPool, memoryLimited));
+        int result = Math.Min(ValkeyConfiguration.MaximumWorkerCount, Math.Min(cpuPool, memoryLimited));
         // The result is floored at 1 even when CPU or memory allows none, so the returned count
         // can still fail Assess as Insufficient.
-        return Math.Max(1, result);
+        return Math.Max(ValkeyConfiguration.MinimumWorkerCount, result);
     }
 
     private static bool Meets(ServerResourceCapacity capacity, ServerResourceRequirement requirement) =>
@@ -322,7 +322,7 @@ public static class ServerResourceCalculator
         // Memory limits must be whole multiples of 1024 MiB within their range, otherwise they
         // throw. Qdrant, Playwright and Gotenberg accept 1024 to 8192 MiB, and Docling-Serve
         // accepts 4096 to 16384 MiB.
-        if (memoryMib < WorkerMemoryMib || memoryMib > 8192 || memoryMib % WorkerMemoryMib != 0)
+        if (memoryMib < PlaywrightManagedContainerModule.MinimumMemoryMib || memoryMib > PlaywrightManagedContainerModule.MaximumMemoryMib || memoryMib % WorkerMemoryMib != 0)
         {
             throw new ArgumentOutOfRangeException(nameof(memoryMib));
         }
@@ -330,7 +330,7 @@ public static class ServerResourceCalculator
 
     private static void ValidateQdrantMemory(long memoryMib)
     {
-        if (memoryMib < QdrantMinimumMemoryMib || memoryMib > 8192 || memoryMib % WorkerMemoryMib != 0)
+        if (memoryMib < QdrantMinimumMemoryMib || memoryMib > QdrantManagedContainerModule.MaximumMemoryMib || memoryMib % WorkerMemoryMib != 0)
         {
             throw new ArgumentOutOfRangeException(nameof(memoryMib));
         }
@@ -338,7 +338,7 @@ public static class ServerResourceCalculator
 
     private static void ValidateDoclingMemory(long memoryMib)
     {
-        if (memoryMib < 4096 || memoryMib > 16384 ||
+        if (memoryMib < DoclingManagedContainerModule.MinimumMemoryMib || memoryMib > DoclingManagedContainerModule.MaximumMemoryMib ||
             memoryMib % WorkerMemoryMib != 0)
         {
             throw new ArgumentOutOfRangeException(nameof(memoryMib));
@@ -347,7 +347,7 @@ public static class ServerResourceCalculator
 
     private static void ValidateGotenbergMemory(long memoryMib)
     {
-        if (memoryMib < WorkerMemoryMib || memoryMib > 8192 || memoryMib % WorkerMemoryMib != 0)
+        if (memoryMib < GotenbergManagedContainerModule.MinimumMemoryMib || memoryMib > GotenbergManagedContainerModule.MaximumMemoryMib || memoryMib % WorkerMemoryMib != 0)
         {
             throw new ArgumentOutOfRangeException(nameof(memoryMib));
         }

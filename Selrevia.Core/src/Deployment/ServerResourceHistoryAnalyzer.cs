@@ -79,12 +79,12 @@ public static class ServerResourceHistoryAnalyzer
 
         // This counts intervals rather than seconds; an interval counts when it shows any waiting
         // execution.
-        var waitingObservedSeconds = input.WaitingExecutions.Intervals.Count(item => item.Average > 0 || item.Maximum > 0);
+        var waitingIntervalCount = input.WaitingExecutions.Intervals.Count(item => item.Average > 0 || item.Maximum > 0);
         var activePeak = input.ActiveExecutions.Intervals.Count == 0 ? 0 : input.ActiveExecutions.Intervals.Max(item => item.Maximum);
         // Capacity is saturated when waiting appears in two or more intervals and the active peak
         // reaches 90% of the configured concurrency.
         var saturatedWorkerCapacity = input.WorkerConcurrency > 0
-            && waitingObservedSeconds >= 2
+            && waitingIntervalCount >= 2
             && activePeak >= input.WorkerConcurrency * 0.9;
         // Concurrency is raised only when no resource or browser memory signal is present, so
         // adding workers does not deepen existing pressure.
@@ -97,7 +97,7 @@ public static class ServerResourceHistoryAnalyzer
         // At the 8192 MiB ceiling a larger limit cannot be offered, so the result flags a
         // reduction instead.
         var playwrightOomClearGuidance = playwrightClearEvidence
-            && input.PlaywrightMemoryLimitMib >= 8192;
+            && input.PlaywrightMemoryLimitMib >= PlaywrightManagedContainerModule.MaximumMemoryMib;
         long? playwrightMemoryLimit = null;
         if (playwrightClearEvidence && !playwrightOomClearGuidance)
         {
@@ -106,7 +106,7 @@ public static class ServerResourceHistoryAnalyzer
             var memoryPercent = input.PlaywrightMemory is null ? PlaywrightMemoryTargetPercent : RelevantPercent(input.PlaywrightMemory);
             // The result is capped at 8192 MiB to stay within the range Validate accepts.
             playwrightMemoryLimit = Math.Min(
-                8192L,
+                PlaywrightManagedContainerModule.MaximumMemoryMib,
                 RoundUpGibibytes(Math.Max(
                     input.PlaywrightMemoryLimitMib + 1.0,
                     input.PlaywrightMemoryLimitMib * memoryPercent / PlaywrightMemoryTargetPercent)));
@@ -149,8 +149,8 @@ public static class ServerResourceHistoryAnalyzer
         // Zero means no browser memory limit is set; any other value must be a whole GiB from 1024
         // to 8192.
         if (input.PlaywrightMemoryLimitMib != 0
-            && (input.PlaywrightMemoryLimitMib < 1024
-                || input.PlaywrightMemoryLimitMib > 8192
+            && (input.PlaywrightMemoryLimitMib < PlaywrightManagedContainerModule.MinimumMemoryMib
+                || input.PlaywrightMemoryLimitMib > PlaywrightManagedContainerModule.MaximumMemoryMib
                 || input.PlaywrightMemoryLimitMib % 1024 != 0))
         {
             throw new ArgumentOutOfRangeException(nameof(input.PlaywrightMemoryLimitMib));
