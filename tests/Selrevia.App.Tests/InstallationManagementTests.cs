@@ -36,7 +36,7 @@ public sealed class InstallationManagementTests
             22,
             "s3-1",
             new InstallationConfiguration(
-                14,
+                InstallationConfiguration.CurrentSchemaVersion,
                 "install-1",
                 "inst-1",
                 new ServerTarget("203.0.113.5", 22, "root", "SHA256:key"),

@@ -132,7 +132,7 @@ public sealed class MonitoringTests
             22,
             null,
             new InstallationConfiguration(
-                14,
+                InstallationConfiguration.CurrentSchemaVersion,
                 "install-1",
                 "inst-1",
                 new ServerTarget("127.0.0.1", 22, "root", "SHA256:pinned"),

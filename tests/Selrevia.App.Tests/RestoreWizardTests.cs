@@ -90,7 +90,7 @@ public sealed class RestoreWizardTests
             22,
             "s3-1",
             new InstallationConfiguration(
-                14,
+                InstallationConfiguration.CurrentSchemaVersion,
                 "install-1",
                 "source",
                 new ServerTarget("198.51.100.7", 22, "root", "SHA256:src"),

@@ -32,7 +32,7 @@ public sealed class AvailabilityTargetItemViewModel
 	public string TargetDisplayName => State.Name;
 
 	/// <summary>Gets the host part of the checked address (the whole address when it has none).</summary>
-	public string CurrentIpAddress =>
+	public string TargetHost =>
 		Uri.TryCreate(State.Url, UriKind.Absolute, out Uri? uri) && uri.Host.Length > 0 ? uri.Host : State.Url;
 
 	public bool IsUpPresent => State.UpPercent.HasValue;

@@ -53,7 +53,7 @@ public sealed class InstallationItemViewModel : ViewModelBase
 	public string AvailabilityText => _localization["InstallationStatus" + Installation.Status];
 
 	/// <summary>Gets the status icon.</summary>
-	public MaterialIconKind GlyphPathData => Installation.Status switch
+	public MaterialIconKind StatusIconKind => Installation.Status switch
 	{
 		ManagedInstallationStatus.Operational => MaterialIconKind.CheckCircle,
 		ManagedInstallationStatus.Warning => MaterialIconKind.AlertCircle,

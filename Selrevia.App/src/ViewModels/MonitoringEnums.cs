@@ -45,7 +45,7 @@ public enum MonitoringScope
     /// <summary>Valkey application metrics.</summary>
     Valkey,
 
-    /// <summary>BrowserQL metrics derived from installation state and /metrics probing.</summary>
+    /// <summary>Playwright container metrics.</summary>
     Playwright,
 
     /// <summary>Qdrant application metrics.</summary>

@@ -228,7 +228,7 @@ public sealed partial class S3StorageProfileSectionViewModel : ViewModelBase
 	/// Shows contextual help for S3-compatible storage.
 	/// </summary>
 	/// <returns>A task that completes when help has been opened.</returns>
-	public Task ShowHelpAsync() => _contextHelpService?.ShowAsync("s3-storage") ?? Task.CompletedTask;
+	public Task ShowHelpAsync() => _contextHelpService?.ShowAsync(HelpTopicIds.S3Storage) ?? Task.CompletedTask;
 
 	[ReactiveCommand]
 	private void Create() => OpenCreateEditor();

@@ -62,14 +62,14 @@ public sealed partial class ServerProfileManagerViewModel : ViewModelBase
 			contextHelpService,
 			connectionCheckService);
 		SftpStorageSection.PropertyChanged += OnSftpStorageSectionPropertyChanged;
-		// This view model subscribes to the service and localization events and never unsubscribes
-		// in the code shown, so those services keep it reachable while they are alive.
+		// This view model subscribes to the service and localization events and never unsubscribes,
+		// so those services keep it reachable while they are alive.
 		_profileService.ProfilesChanged += OnProfilesChanged;
 		_localization.CultureChanged += OnCultureChanged;
 		RefreshServers();
 	}
 
-	/// <summary>Gets the temporarily separate S3 storage-profile section.</summary>
+	/// <summary>Gets the S3 storage-profile section.</summary>
 	public S3StorageProfileSectionViewModel S3StorageSection { get; }
 
 	/// <summary>Gets the SFTP storage-profile section.</summary>
@@ -107,7 +107,7 @@ public sealed partial class ServerProfileManagerViewModel : ViewModelBase
 		private set
 		{
 			this.RaiseAndSetIfChanged(ref _isServersSection, value);
-			this.RaisePropertyChanged(nameof(IsS3Section));
+			this.RaisePropertyChanged(nameof(IsStorageSection));
 			this.RaisePropertyChanged(nameof(IsS3StorageType));
 			this.RaisePropertyChanged(nameof(IsSftpStorageType));
 			this.RaisePropertyChanged(nameof(SelectedSectionIndex));
@@ -115,14 +115,14 @@ public sealed partial class ServerProfileManagerViewModel : ViewModelBase
 		}
 	}
 
-	/// <summary>Gets a value indicating whether S3 storage profiles are selected.</summary>
-	public bool IsS3Section => !IsServersSection;
+	/// <summary>Gets a value indicating whether the backup storage section is selected.</summary>
+	public bool IsStorageSection => !IsServersSection;
 
 	/// <summary>Gets a value indicating whether S3 storage profiles are shown.</summary>
-	public bool IsS3StorageType => IsS3Section && SelectedStorageTypeIndex == S3StorageTypeIndex;
+	public bool IsS3StorageType => IsStorageSection && SelectedStorageTypeIndex == S3StorageTypeIndex;
 
 	/// <summary>Gets a value indicating whether SFTP storage profiles are shown.</summary>
-	public bool IsSftpStorageType => IsS3Section && SelectedStorageTypeIndex == SftpStorageTypeIndex;
+	public bool IsSftpStorageType => IsStorageSection && SelectedStorageTypeIndex == SftpStorageTypeIndex;
 
 	/// <summary>Gets or sets the first-level profile section index.</summary>
 	public int SelectedSectionIndex
@@ -218,8 +218,8 @@ public sealed partial class ServerProfileManagerViewModel : ViewModelBase
 	/// <summary>Gets a value indicating whether the selected profile controls can be used.</summary>
 	public bool CanManageSelectedProfile => !IsProfileChecking;
 
-	/// <summary>Gets a value indicating whether the selected S3 profile can be cloned.</summary>
-	public bool CanCloneStorageProfile => IsS3Section && HasSelection;
+	/// <summary>Gets a value indicating whether the selected storage profile can be cloned.</summary>
+	public bool CanCloneStorageProfile => IsStorageSection && HasSelection;
 
 	/// <summary>Gets latest feedback in the current culture.</summary>
 	public string Status
@@ -237,8 +237,8 @@ public sealed partial class ServerProfileManagerViewModel : ViewModelBase
 	/// <summary>Gets the SSH server-profile section label.</summary>
 	public string ServersSectionLabel => _localization["ProfileServersSection"];
 
-	/// <summary>Gets the S3 storage-profile section label.</summary>
-	public string S3SectionLabel => _localization["ProfileS3Section"];
+	/// <summary>Gets the backup storage section label.</summary>
+	public string StorageSectionLabel => _localization["ProfileS3Section"];
 
 	/// <summary>Gets empty title.</summary>
 	public string EmptyTitle => _localization["ProfileManagerEmptyTitle"];
@@ -284,8 +284,8 @@ public sealed partial class ServerProfileManagerViewModel : ViewModelBase
 				: verifiedAt.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)
 			: string.Empty;
 
-	/// <summary>Opens the temporarily separate S3 storage-profile section.</summary>
-	public void SelectS3Section()
+	/// <summary>Opens the backup storage section.</summary>
+	public void SelectStorageSection()
 	{
 		CloseEditors();
 		IsServersSection = false;

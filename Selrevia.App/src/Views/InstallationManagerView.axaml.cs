@@ -21,27 +21,27 @@ public partial class InstallationManagerView : UserControl
 	{
 		InitializeComponent();
 		InstallationsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Selrevia.App.ViewModels.InstallationItemViewModel>(
-			(_, _) => (Control)XamlClosure_12.Build_12(null!));
+			(_, _) => InstallationRow.Build());
 	}
 
-	private partial class XamlClosure_12
+	private static class InstallationRow
 	{
 		/// <summary>
 		/// Builds one installation row; the row's DataContext is the installation item, while
 		/// page-level values are reached through the enclosing view.
 		/// </summary>
-		public static object Build_12(IServiceProvider serviceProvider)
+		public static Control Build()
 		{
 			var grid = new Grid
 			{
-				Margin = new Thickness(8.0, 8.0, 8.0, 8.0),
+				Margin = new Thickness(8),
 				ColumnDefinitions = new ColumnDefinitions
 				{
-					new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
-					new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
-					new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
+					new ColumnDefinition(GridLength.Star),
+					new ColumnDefinition(GridLength.Auto),
+					new ColumnDefinition(GridLength.Auto)
 				},
-				ColumnSpacing = 8.0
+				ColumnSpacing = 8
 			};
 
 			var textPanel = new StackPanel
@@ -59,7 +59,7 @@ public partial class InstallationManagerView : UserControl
 
 			var topologyText = new TextBlock
 			{
-				Margin = new Thickness(0.0, 3.0, 0.0, 0.0),
+				Margin = new Thickness(0, 3, 0, 0),
 				Opacity = 0.7,
 				TextTrimming = TextTrimming.CharacterEllipsis,
 				TextWrapping = TextWrapping.NoWrap
@@ -69,8 +69,8 @@ public partial class InstallationManagerView : UserControl
 
 			var statusIcon = new MaterialIcon
 			{
-				Width = 21.0,
-				Height = 21.0,
+				Width = 21,
+				Height = 21,
 				VerticalAlignment = VerticalAlignment.Center
 			};
 			Grid.SetColumn(statusIcon, 1);
@@ -84,7 +84,7 @@ public partial class InstallationManagerView : UserControl
 			statusIcon.BindClass("availability-down", new Binding("HasProblem"), null);
 			statusIcon.BindClass("availability-paused", new Binding("IsPaused"), null);
 			statusIcon.BindClass("availability-pending", new Binding("IsPending"), null);
-			statusIcon.Bind(MaterialIcon.KindProperty, new Binding("GlyphPathData"));
+			statusIcon.Bind(MaterialIcon.KindProperty, new Binding("StatusIconKind"));
 			statusIcon.Bind(ToolTip.TipProperty, new Binding("AvailabilityText"));
 			grid.Children.Add(statusIcon);
 
@@ -92,7 +92,7 @@ public partial class InstallationManagerView : UserControl
 			// Code-built rows have no name scope, so the page is found as the ancestor view.
 			var page = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(InstallationManagerView) };
 			Grid.SetColumn(removeButton, 2);
-			// Name, command, enablement and tooltip come from Root's DataContext, so every row
+			// Name, command, enablement and tooltip come from the page's DataContext, so every row
 			// shares one delete command and one label.
 			removeButton.Bind(AutomationProperties.NameProperty, new Binding("DataContext.RemoveCardActionLabel") { RelativeSource = page });
 			removeButton.Classes.Add("management-list-remove");
@@ -105,8 +105,8 @@ public partial class InstallationManagerView : UserControl
 
 			var deleteIcon = new MaterialIcon
 			{
-				Width = 18.0,
-				Height = 18.0
+				Width = 18,
+				Height = 18
 			};
 			// The glyph follows the enclosing button's Foreground, so button styles that recolor
 			// it also recolor the icon.

@@ -2,6 +2,7 @@ using System;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.ViewModels.ManagedContainers;
 using Selrevia.App.Views.ManagedContainers;
+using Selrevia.Core.Deployment;
 
 namespace Selrevia.App.Services.Dialogs;
 
@@ -11,7 +12,7 @@ public sealed class GotenbergModuleSettingsEditorFactory(ILocalizationService lo
 	: IManagedContainerModuleSettingsEditorFactory
 {
 	/// <inheritdoc />
-	public string ModuleId => "gotenberg";
+	public string ModuleId => GotenbergManagedContainerModule.ModuleId;
 
 	/// <inheritdoc />
 	public ManagedContainerModuleSettingsEditorSession Create(
@@ -46,7 +47,7 @@ public sealed class DoclingModuleSettingsEditorFactory(ILocalizationService loca
 	: IManagedContainerModuleSettingsEditorFactory
 {
 	/// <inheritdoc />
-	public string ModuleId => "docling";
+	public string ModuleId => DoclingManagedContainerModule.ModuleId;
 
 	/// <inheritdoc />
 	public ManagedContainerModuleSettingsEditorSession Create(

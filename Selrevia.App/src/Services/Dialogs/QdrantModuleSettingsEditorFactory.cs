@@ -1,6 +1,7 @@
 using Selrevia.App.Services.Localization;
 using Selrevia.App.ViewModels.ManagedContainers;
 using Selrevia.App.Views.ManagedContainers;
+using Selrevia.Core.Deployment;
 
 namespace Selrevia.App.Services.Dialogs;
 
@@ -11,7 +12,7 @@ public sealed class QdrantModuleSettingsEditorFactory(ILocalizationService local
 	: IManagedContainerModuleSettingsEditorFactory
 {
 	/// <inheritdoc/>
-	public string ModuleId => "qdrant";
+	public string ModuleId => QdrantManagedContainerModule.ModuleId;
 
 	/// <inheritdoc/>
 	public ManagedContainerModuleSettingsEditorSession Create(ManagedContainerModuleSettingsPrompt prompt)

@@ -159,10 +159,9 @@ public sealed class UserDialogService : IUserDialogService
 			_localization["ModuleSettingsRuntimeControlDescription"],
 			_localization["ModuleSettingsRuntimeOn"],
 			_localization["ModuleSettingsRuntimeOff"]);
-		object? answer = await ShowAsync(
+		return await ShowAsync(
 			() => new ManagedContainerModuleSettingsDialog(session.View) { DataContext = viewModel },
-			opened => dialogSession = opened);
-		return answer as ManagedContainerModuleSettingsResult;
+			opened => dialogSession = opened) as ManagedContainerModuleSettingsResult;
 	}
 
 	/// <inheritdoc />

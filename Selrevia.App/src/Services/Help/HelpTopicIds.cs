@@ -74,7 +74,7 @@ public static class HelpTopicIds
     /// <summary>Explains the optional Gotenberg component.</summary>
     public const string Gotenberg = "gotenberg";
 
-    /// <summary>Explains shared BrowserQL lifecycle and data paths.</summary>
+    /// <summary>Explains the shared Playwright browser context: lifecycle and data paths.</summary>
     public const string PlaywrightSharedBrowserContext = "playwright-shared-browser-context";
 
     /// <summary>Explains the first n8n start and claiming workflow.</summary>

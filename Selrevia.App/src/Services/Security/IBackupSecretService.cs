@@ -3,8 +3,8 @@ using Selrevia.App.Services.Ssh;
 namespace Selrevia.App.Services.Security;
 
 /// <summary>
-/// Stores high-entropy backup secrets outside SQLite and places only non-sensitive
-/// references into operation metadata (D-0013, D-0022, C-0006).
+/// Stores high-entropy backup secrets in the secret store and places only non-sensitive
+/// references into operation metadata.
 /// </summary>
 public interface IBackupSecretService
 {

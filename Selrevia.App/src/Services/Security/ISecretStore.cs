@@ -3,7 +3,7 @@ namespace Selrevia.App.Services.Security;
 
 /// <summary>
 /// Abstracts where short-lived secrets are stored.
-/// The preferred Linux production backend is Secret Service/libsecret (C-0006, D-0013).
+/// The preferred Linux production backend is Secret Service/libsecret.
 /// A session backend is used for development and tests, but its data is never persisted.
 /// </summary>
 internal interface ISecretStore

@@ -6,14 +6,14 @@
 namespace Selrevia.App.Services.Ssh;
 
 /// <summary>
-/// Payload encoding for a release operation request.
+/// How a payload body is written to the server.
 /// </summary>
 public enum EnginePayloadEncoding
 {
-    /// <summary>JSON body (UTF-8 text).</summary>
+    /// <summary>Body as it is (UTF-8 text).</summary>
     Raw,
 
-    /// <summary>Base64 encoded body followed by a newline (operation result transport).</summary>
+    /// <summary>Base64 encoded body followed by a newline.</summary>
     Base64Line,
 }
 
@@ -28,7 +28,7 @@ public enum EngineTransportFailure
     /// <summary>SSH authentication failed.</summary>
     Authentication,
 
-    /// <summary>Host key did not match (SEC-014).</summary>
+    /// <summary>Host key did not match.</summary>
     HostKeyChanged,
 
     /// <summary>Timeout elapsed.</summary>

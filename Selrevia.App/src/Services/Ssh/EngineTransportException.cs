@@ -1,7 +1,7 @@
 namespace Selrevia.App.Services.Ssh;
 
 /// <summary>
-/// Category access failed without exposing target control details, command text, payloads, or checksums.
+/// A transport failure, reported by its category only, without exposing target control details, command text, payloads, or checksums.
 /// </summary>
 public sealed class EngineTransportException : Exception
 {

@@ -7,7 +7,7 @@ namespace Selrevia.App.Services.Ssh;
 public interface IAvailabilityHubOperationService
 {
     /// <summary>
-    /// Runs a minimal sequence-independent preflight (SVC-015).
+    /// Runs a minimal sequence-independent preflight.
     /// </summary>
     /// <param name="request">Operation request.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
@@ -17,7 +17,7 @@ public interface IAvailabilityHubOperationService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Executes one server-owned install or update step (SVC-004, SVC-005, SVC-006).
+    /// Executes one server-owned install or update step.
     /// </summary>
     /// <param name="request">Operation request.</param>
     /// <param name="cancellationToken">Cancellation token.</param>

@@ -39,11 +39,11 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
         // protocol failure.
         if (!events.Any(item => item.Type == "composition_inspection_completed"))
         {
-            throw new InstallationOperationException(InstallationOperationFailure.Protocol, null);
+            throw new InstallationOperationException(InstallationOperationFailure.Protocol);
         }
 
         // If several state events arrive, the last one wins.
-        InstallationOperationEvent state = events.LastOrDefault(item => item.Type == "composition_state") ?? throw new InstallationOperationException(InstallationOperationFailure.Protocol, null);
+        InstallationOperationEvent state = events.LastOrDefault(item => item.Type == "composition_state") ?? throw new InstallationOperationException(InstallationOperationFailure.Protocol);
         return ParseState(state.Data);
     }
     public async Task StartAccessProtectionAsync(InstallationAccessProtectionOperationRequest request, CancellationToken cancellationToken = default)
@@ -145,7 +145,7 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
             int workerCount = data.GetProperty("maximumValkeyWorkerCount").GetInt32();
             // The server reports between 1 and 8 workers. Anything outside that range is a
             // protocol failure.
-            if (workerCount is < 1 or > 8)
+            if (workerCount is < ValkeyConfiguration.MinimumWorkerCount or > ValkeyConfiguration.MaximumWorkerCount)
             {
                 throw new InvalidOperationException("The server worker capacity is invalid.");
             }
@@ -311,7 +311,7 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
         if (!text.StartsWith(SecretResponsePrefix, StringComparison.Ordinal)
             || text.IndexOfAny(['\r', '\n']) >= 0)
         {
-            throw new InstallationOperationException(InstallationOperationFailure.Protocol, null);
+            throw new InstallationOperationException(InstallationOperationFailure.Protocol);
         }
 
         try
@@ -460,13 +460,9 @@ public sealed class InstallationCompositionOperationService(IEngineTransport tra
         {
             return await transport.ExecuteAsync(new EngineTransportRequest(connection, acceptedHostKey, commandText, CommandTimeout, payloads), cancellationToken);
         }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
         catch (EngineTransportException exception)
         {
-            throw EngineTransportFailureMapper.ToInstallationException(exception, commandFailure);
+            throw exception.ToInstallationException(commandFailure);
         }
     }
 }

@@ -9,8 +9,6 @@ namespace Selrevia.App.Services.Ssh;
 /// </summary>
 public sealed class InstallationOperationService(IEngineTransport transport) : IInstallationOperationService
 {
-	/// <summary>Exit 87 of the cancel command: no unit runs the operation any more.</summary>
-
 	/// <inheritdoc />
 	public async Task StartAsync(InstallationOperationRequest request, CancellationToken cancellationToken = default)
 	{

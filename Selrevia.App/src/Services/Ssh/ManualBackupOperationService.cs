@@ -27,7 +27,7 @@ public sealed class ManualBackupOperationService(IEngineTransport transport) : I
 			throw new FormatException("Invalid backup comment.");
 		}
 
-		var engine = EnginePayload.Base64Line(ServerReadinessService.LoadEngine(), false);
+		var engine = EnginePayload.Base64Line(ServerReadinessService.LoadEngine());
 		// A null comment is still normalized and sent, so the command always receives the engine
 		// and comment payloads in this order.
 		var commentPayload = EnginePayload.Base64Line(Encoding.UTF8.GetBytes(BackupCommentValidation.Normalize(request.Comment)), true);
@@ -89,13 +89,9 @@ public sealed class ManualBackupOperationService(IEngineTransport transport) : I
 					new EngineTransportRequest(request.Connection, request.AcceptedHostKey, commandText, CommandTimeout, payloads),
 					cancellationToken);
 		}
-		catch (OperationCanceledException)
-		{
-			throw;
-		}
 		catch (EngineTransportException exception)
 		{
-			throw EngineTransportFailureMapper.ToInstallationException(exception, commandFailure);
+			throw exception.ToInstallationException(commandFailure);
 		}
 	}
 

@@ -15,8 +15,6 @@ public sealed class RestoreOperationService(IEngineTransport transport) : IResto
 {
 	private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
 
-	/// <summary>Exit 87 of the cancel command: no unit runs for the operation, so nothing is left to stop.</summary>
-
 	/// <summary>
 	/// Returns once the preparation emitted restore_prepared; operation_failed and
 	/// operation_cancelled throw (Launch, Cancellation).

@@ -152,7 +152,7 @@ public sealed class BackupProfileConnectionService(
 							s3.Endpoint.Trim().TrimEnd('/'),
 							s3.Bucket,
 							s3.Region,
-							"other"),
+							S3StorageProviders.Other),
 						setup.Credentials);
 					break;
 				case SftpBackupRepository sftpTarget:

@@ -154,10 +154,6 @@ internal sealed class HttpSupportClient : IFeedbackSubmissionService, IAssistant
             return await response.Content.ReadFromJsonAsync<TResponse>(SerializerOptions, timeout.Token)
                 ?? throw new SupportServiceException(emptyResponseMessage);
         }
-        catch (SupportServiceException)
-        {
-            throw;
-        }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException)
         {
             throw new SupportServiceException(requestFailedMessage, exception);

@@ -1,7 +1,7 @@
 namespace Selrevia.App.Services.Theme;
 
 /// <summary>
-/// The visual theme selection (REQ-011, REQ-012).
+/// The visual theme selection.
 /// </summary>
 public enum AppTheme
 {
@@ -23,7 +23,7 @@ public enum AppTheme
 
 /// <summary>
 /// Manages the application theme selection and system theme synchronisation.
-/// Service Layer: handles Avalonia theme loading (GOV-004, GOV-037).
+/// Handles Avalonia theme loading.
 /// CA1040 suppressed: serves as the central DI contract for theme management.
 /// </summary>
 #pragma warning disable CA1040
@@ -36,7 +36,7 @@ public interface IThemeService
     AppTheme CurrentTheme { get; }
 
     /// <summary>
-    /// Sets the application theme and persists the selection immediately (REQ-012).
+    /// Sets the application theme and persists the selection immediately.
     /// </summary>
     /// <param name="theme">The chosen theme selection.</param>
     void SetTheme(AppTheme theme);

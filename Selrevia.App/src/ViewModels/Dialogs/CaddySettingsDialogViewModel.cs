@@ -275,7 +275,7 @@ public sealed class CaddySettingsDialogViewModel : ReactiveObject
 
 	/// <summary>"/webhook/" and at least one more character, without "..", '?', '#', '*' or whitespace.</summary>
 	private static bool IsValidWebhookPath(string value) =>
-		value.Length is > 9 and <= 200
+		value.Length > WebhookPathPrefix.Length && value.Length <= 200
 		&& value.StartsWith(WebhookPathPrefix, StringComparison.Ordinal)
 		&& !value.Contains("..", StringComparison.Ordinal)
 		&& value.IndexOfAny(['?', '#', '*']) < 0

@@ -26,10 +26,10 @@ public sealed class ManagedContainerModuleSettingsDialogViewModel : ReactiveObje
 	/// <param name="close">Closes the modal with the supplied result or <see langword="null" />.</param>
 	/// <param name="allowRuntimeControl">Whether to expose the component running switch.</param>
 	/// <param name="componentRunning">Initial runtime state for the switch.</param>
-	/// <param name="runtimeControlText">Live-logger component checkbox or heading text.</param>
-	/// <param name="runtimeControlDescription">Live-logger component checkbox description.</param>
-	/// <param name="runtimeControlOnText">Live-logger active switch label.</param>
-	/// <param name="runtimeControlOffText">Live-logger suspended switch label.</param>
+	/// <param name="runtimeControlText">Component running checkbox or heading text.</param>
+	/// <param name="runtimeControlDescription">Component running checkbox description.</param>
+	/// <param name="runtimeControlOnText">Running switch label.</param>
+	/// <param name="runtimeControlOffText">Suspended switch label.</param>
 	public ManagedContainerModuleSettingsDialogViewModel(
 		IManagedContainerModuleSettingsEditorViewModel settings,
 		string applyButtonText,
