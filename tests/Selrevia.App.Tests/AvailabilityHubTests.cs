@@ -199,6 +199,8 @@ public sealed class AvailabilityHubTests
         public bool SaveSuccessfulInstallation(InstallationConfiguration configuration, string backupProfileId, DateTimeOffset completedAt) =>
             throw new NotSupportedException();
 
+        public bool SetStatus(string installationId, ManagedInstallationStatus status) => throw new NotSupportedException();
+
         public bool Remove(string installationId) => throw new NotSupportedException();
     }
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using ReactiveUI.Primitives;
 using Selrevia.App.Services.Dialogs;
+using Selrevia.App.Services.Help;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.Services.Security;
 using Selrevia.App.Services.Ssh;
@@ -47,6 +48,7 @@ public sealed class InstallationManagementTests
             installation,
             new Localization(),
             _dialogs,
+            new Help(),
             _profiles,
             _server,
             _server,
@@ -70,11 +72,12 @@ public sealed class InstallationManagementTests
     }
 
     [Fact]
-    public async Task StatusShowsTheInspectionAndTheInstallationsDiagnosticLogOnlyWithTheProfileSecret()
+    public async Task StatusIsRecordedAndShownWithTheInstallationsDiagnosticLogOnlyWithTheProfileSecret()
     {
         _profiles.Secret = string.Empty;
         await _screen.CheckStatusCommand.Execute().ToTask();
         Assert.Null(_server.Diagnostic);
+        Assert.Null(_installations.Status);
         Assert.Equal("ProfileVerifySecretUnavailable", _screen.StatusMessage);
 
         _profiles.Secret = "ssh-password";
@@ -82,6 +85,7 @@ public sealed class InstallationManagementTests
         Assert.Equal(new SshConnectionRequest("203.0.113.5", 22, "root", "ssh-password"), _server.Diagnostic!.Connection);
         Assert.StartsWith("diagnose-", _server.Diagnostic.OperationId, StringComparison.Ordinal);
         Assert.Equal("InstallationStatusWarning", _dialogs.StatusPrompt!.Status);
+        Assert.Equal(("inst-1", ManagedInstallationStatus.Warning), _installations.Status);
         Assert.Equal("check: report", _dialogs.StatusPrompt.Report);
         Assert.Equal("log of install-1", _dialogs.Log);
     }
@@ -286,6 +290,8 @@ public sealed class InstallationManagementTests
 
         public InstallationConfiguration? SavedConfiguration { get; private set; }
 
+        public (string InstallationId, ManagedInstallationStatus Status)? Status { get; private set; }
+
         public event EventHandler? InstallationsChanged { add { } remove { } }
 
         public IReadOnlyList<ManagedInstallation> GetAll() => throw new NotSupportedException();
@@ -297,7 +303,18 @@ public sealed class InstallationManagementTests
             return true;
         }
 
+        public bool SetStatus(string installationId, ManagedInstallationStatus status)
+        {
+            Status = (installationId, status);
+            return true;
+        }
+
         public bool Remove(string installationId) => throw new NotSupportedException();
+    }
+
+    private sealed class Help : IContextHelpService
+    {
+        public Task ShowAsync(string topicId) => throw new NotSupportedException();
     }
 
     private sealed class ModuleSecrets : IManagedContainerModuleSecretService

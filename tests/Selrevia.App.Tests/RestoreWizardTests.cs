@@ -171,6 +171,8 @@ public sealed class RestoreWizardTests
         public bool SaveSuccessfulInstallation(InstallationConfiguration configuration, string backupProfileId, DateTimeOffset completedAt) =>
             throw new NotSupportedException();
 
+        public bool SetStatus(string installationId, ManagedInstallationStatus status) => throw new NotSupportedException();
+
         public bool Remove(string installationId) => throw new NotSupportedException();
     }
 

@@ -26,12 +26,14 @@ public sealed class StorageServicesTests : IDisposable
 
         Assert.True(store.Update(settings => settings with { Theme = AppTheme.Dark, LastBaseDomain = "example.com" }));
         Assert.True(installations.SaveSuccessfulInstallation(Configuration("installation-1", "203.0.113.10"), "backup-1", DateTimeOffset.UnixEpoch));
+        Assert.True(installations.SetStatus("installation-1", ManagedInstallationStatus.Operational));
 
         var reopened = new JsonAppSettingsStore(path).Current;
         Assert.Equal(AppTheme.Dark, reopened.Theme);
         Assert.Equal("example.com", reopened.LastBaseDomain);
         var installation = Assert.Single(reopened.ManagedInstallations);
         Assert.Equal("n8n.example.com", installation.Domain);
+        Assert.Equal(ManagedInstallationStatus.Operational, installation.Status);
         Assert.Equal(store.Current.ManagedInstallations[0].Configuration.Backup!.Repository, installation.Configuration.Backup!.Repository);
 
         var blocked = new JsonAppSettingsStore(Path.Combine(path, "settings.json"));

@@ -4,6 +4,7 @@ using System.Text.Json;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using Selrevia.App.Services.Dialogs;
+using Selrevia.App.Services.Help;
 using Selrevia.App.Services.Localization;
 using Selrevia.App.Services.Security;
 using Selrevia.App.Services.Ssh;
@@ -32,6 +33,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 
 	private readonly ILocalizationService _localization;
 	private readonly IUserDialogService _dialogs;
+	private readonly IContextHelpService _contextHelp;
 	private readonly IServerProfileService _serverProfiles;
 	private readonly IInstallationDiagnosticService _diagnostics;
 	private readonly IInstallationCompositionOperationService _composition;
@@ -57,6 +59,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		ManagedInstallation installation,
 		ILocalizationService localization,
 		IUserDialogService dialogs,
+		IContextHelpService contextHelp,
 		IServerProfileService serverProfiles,
 		IInstallationDiagnosticService diagnostics,
 		IInstallationCompositionOperationService composition,
@@ -73,6 +76,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		_installation = installation;
 		_localization = localization;
 		_dialogs = dialogs;
+		_contextHelp = contextHelp;
 		_serverProfiles = serverProfiles;
 		_diagnostics = diagnostics;
 		_composition = composition;
@@ -240,18 +244,23 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 		_close();
 	}
 
-	/// <summary>Inspects the installation and shows the status dialog, and from there the diagnostic log.</summary>
+	/// <summary>
+	/// Inspects the installation, records the status found with it for the installations list and
+	/// shows the status dialog, and from there the diagnostic log.
+	/// </summary>
 	[ReactiveCommand]
 	private Task CheckStatus() => RunAsync("ManagementStatusChecking", async login =>
 	{
 		var request = new InstallationDiagnosticRequest(NewOperationId("diagnose"), login.Connection, login.HostKey, _installation.Domain);
 		InstallationDiagnosticResult result = await _diagnostics.InspectAsync(request, _closing.Token);
-		string status = _localization[result.Status switch
+		ManagedInstallationStatus found = result.Status switch
 		{
-			InstallationDiagnosticStatus.Success => "InstallationStatusOperational",
-			InstallationDiagnosticStatus.Warning => "InstallationStatusWarning",
-			_ => "InstallationStatusUnavailable",
-		}];
+			InstallationDiagnosticStatus.Success => ManagedInstallationStatus.Operational,
+			InstallationDiagnosticStatus.Warning => ManagedInstallationStatus.Warning,
+			_ => ManagedInstallationStatus.Unavailable,
+		};
+		_installations.SetStatus(_installation.InstallationId, found);
+		string status = _localization["InstallationStatus" + found];
 		string logTitle = _localization["ManagementDiagnosticLog"];
 		if (await _dialogs.ShowInstanceStatusAsync(new InstanceStatusPrompt(Title, status, result.Report, logTitle, CloseLabel, true))
 			== InstanceStatusDialogResult.DiagnosticLog)
@@ -298,6 +307,7 @@ public sealed partial class InstallationManagementViewModel : ViewModelBase
 			module.Configuration,
 			stored,
 			state.ValkeyMaximumWorkerCount,
+			_contextHelp.ShowAsync,
 			AvailableSecretKeys: state.AvailableManagedContainerModuleSecretKeys.GetValueOrDefault(moduleId),
 			LoadSecretAsync: key => ReadModuleSecretAsync(moduleId, key),
 			AllowRuntimeControl: module.Configuration.Enabled));

@@ -314,7 +314,7 @@ public sealed partial class MainViewModel : ViewModelBase
 		if (SelectedInstallation is { } item)
 		{
 			CurrentPage = new InstallationManagementViewModel(
-				item.Installation, _localization, _dialogService, _profileService, _diagnosticService,
+				item.Installation, _localization, _dialogService, _contextHelpService, _profileService, _diagnosticService,
 				_compositionOperationService, _moduleCatalog, _managedContainerSecrets, _backupStorageProfiles,
 				_managedInstallations, _manualBackupOperationService, _backupManagementOperationService,
 				_updateOperationService, _operationUserActions, ShowHome);

@@ -3,7 +3,6 @@ namespace Selrevia.App.Views
     using System;
     using Avalonia;
     using Avalonia.Controls;
-    using Avalonia.Controls.Primitives;
     using Avalonia.Controls.Templates;
     using Avalonia.Data;
     using Avalonia.Layout;
@@ -20,8 +19,8 @@ namespace Selrevia.App.Views
     public partial class AvailabilityHubView : UserControl
     {
         /// <summary>
-        /// Resource key shared by captions, descriptions, the default status icon colour and metric
-        /// values, so one theme entry recolours all of them.
+        /// Resource key shared by captions, descriptions and metric values (and, in App.axaml, the
+        /// default status icon colour), so one theme entry recolours all of them.
         /// </summary>
         private const string SecondaryTextBrush = "SelreviaTextSecondaryBrush";
 
@@ -35,9 +34,8 @@ namespace Selrevia.App.Views
 
         /// <summary>
         /// Styles are added before any control is built, so every control created below matches
-        /// them from its first layout pass. The compound status selectors come after the plain
-        /// "availability-status" one; with equal targets the later style wins, so an icon carrying
-        /// both classes takes the state colour.
+        /// them from its first layout pass. The status icon colours are in App.axaml, which the
+        /// installations list shares.
         /// </summary>
         private void InitializeComponent()
         {
@@ -54,16 +52,6 @@ namespace Selrevia.App.Views
                 Resource(Border.BorderBrushProperty, "ComponentNeutralBorderBrush"),
                 new Setter(Border.BorderThicknessProperty, new Thickness(1.5)),
                 new Setter(Border.CornerRadiusProperty, new CornerRadius(14))));
-            Styles.Add(CreateStyle(x => x.OfType<MaterialIcon>().Class("availability-status"),
-                Resource(TemplatedControl.ForegroundProperty, SecondaryTextBrush)));
-            Styles.Add(CreateStyle(x => x.OfType<MaterialIcon>().Class("availability-status").Class("availability-up"),
-                Resource(TemplatedControl.ForegroundProperty, "ConnectionActiveBrush")));
-            Styles.Add(CreateStyle(x => x.OfType<MaterialIcon>().Class("availability-status").Class("availability-down"),
-                Resource(TemplatedControl.ForegroundProperty, "ConnectionFailedBrush")));
-            Styles.Add(CreateStyle(x => x.OfType<MaterialIcon>().Class("availability-status").Class("availability-paused"),
-                Resource(TemplatedControl.ForegroundProperty, "ConnectionVerifiedBrush")));
-            Styles.Add(CreateStyle(x => x.OfType<MaterialIcon>().Class("availability-status").Class("availability-pending"),
-                Resource(TemplatedControl.ForegroundProperty, "AvailabilityPendingBrush")));
             Styles.Add(CreateStyle(x => x.OfType<TextBlock>().Class("metric-value"),
                 new Setter(TextBlock.FontSizeProperty, 13d),
                 Resource(TextBlock.ForegroundProperty, SecondaryTextBrush)));

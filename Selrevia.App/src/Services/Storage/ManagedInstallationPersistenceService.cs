@@ -69,6 +69,25 @@ internal sealed class ManagedInstallationPersistenceService(IAppSettingsStore se
 	}
 
 	/// <summary>
+	/// Records the status a check found for the installation; the other installations stay as
+	/// they are. False means the list could not be saved.
+	/// </summary>
+	public bool SetStatus(string installationId, ManagedInstallationStatus status)
+	{
+		var saved = _settingsStore.Update(settings => settings with
+		{
+			ManagedInstallations = [.. settings.ManagedInstallations.Select(installation =>
+				installation.InstallationId == installationId ? installation with { Status = status } : installation)],
+		});
+		if (saved)
+		{
+			InstallationsChanged?.Invoke(this, EventArgs.Empty);
+		}
+
+		return saved;
+	}
+
+	/// <summary>
 	/// Removes the installation from the list; nothing on the server changes. An id that is not in
 	/// the list changes nothing and returns true; false means the list could not be saved.
 	/// </summary>

@@ -268,6 +268,9 @@ public interface IManagedInstallationService
 
 	bool SaveSuccessfulInstallation(InstallationConfiguration configuration, string backupProfileId, DateTimeOffset completedAt);
 
+	/// <summary>Records the status a check found. Returns false when the list cannot be saved.</summary>
+	bool SetStatus(string installationId, ManagedInstallationStatus status);
+
 	/// <summary>
 	/// Removes the installation from the list (nothing changes on the server). Returns false when
 	/// the list cannot be saved.
